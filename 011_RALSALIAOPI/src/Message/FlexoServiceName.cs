@@ -1,0 +1,11 @@
+namespace RALSALIA.OPI.Message
+{
+    /// <summary>
+    /// ToString yields "Giftcard" and "PosPrinting" with this exact casing.
+    /// </summary>
+    public enum FlexoServiceName
+    {
+        Giftcard,
+        PosPrinting
+    }
+}

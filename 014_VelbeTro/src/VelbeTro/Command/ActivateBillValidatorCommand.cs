@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using Draveza.Board;
+using System.Threading.Tasks;
+
+namespace VelbeTro.Command
+{
+    class ActivateBillValidatorCommand
+    {
+        public async Task<bool> Start(IDravezaBoardProtocol protocol,ProtocolTypes.BoardType destination, bool on)
+        {
+            List<byte> data = new List<byte>();
+            data.Add((byte)ProtocolTypes.Device.BillValidator);
+            // The single data byte selects the bill validator; on sends SN and off sends EN, with
+            // no answer awaited.
+            CommandFrame fr = new CommandFrame()
+            {
+                Source = (byte)ProtocolTypes.BoardType.PC,
+                Destination = (byte)destination,
+                CommandId = on? "SN": "EN",
+                DataSize = data.Count,
+                Data = data.ToArray()
+            };
+            return await protocol.SendFrame(fr);
+        }
+    }
+}

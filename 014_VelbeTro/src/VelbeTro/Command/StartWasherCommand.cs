@@ -1,0 +1,34 @@
+using Draveza.Board;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace VelbeTro.Command
+{
+    public class StartWasherCommand
+    {
+        /// <summary>
+        /// Takes the period before the pulse count; swapped arguments still compile, since both are
+        /// int.
+        /// </summary>
+        public async Task<(bool success, byte[] data)> Start(IDravezaBoardProtocol protocol, ProtocolTypes.BoardType destination, int relayId, int period10Ms, int nbPulses)
+        {
+            List<byte> data = new List<byte>();
+            // PR payload: two-digit relay id, two-digit pulse count, period as two base64
+            // characters.
+            data.AddRange(FrameHelpers.IntegerToASCIIBytes(relayId, 2));
+            data.AddRange(FrameHelpers.IntegerToASCIIBytes(nbPulses, 2));
+            data.AddRange(FrameHelpers.GetBase64ASCIIBytes(period10Ms, 2));
+            CommandFrame fr = new CommandFrame()
+            {
+                Source = (byte)ProtocolTypes.BoardType.PC,
+                Destination = (byte)destination,
+                CommandId = "PR",
+                DataSize = data.Count,
+                Data = data.ToArray()
+            };
+            return await protocol.SendFrameWithAnswer(fr, 2000);
+
+        }
+    }
+}
