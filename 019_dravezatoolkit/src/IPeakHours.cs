@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using draveza.model.configuration.global;
 
 namespace draveza.toolkit
 {
@@ -13,7 +14,7 @@ namespace draveza.toolkit
     
     public interface IPeakHours
     {
-        PeakHoursData Data { get; set; }
+        PeakHoursModel Data { get; set; }
         PeakHour CheckPeakHourNow();
         Task<bool> Save();
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using draveza.toolkit.dravezaLauncher;
 using draveza.toolkit.patch;
+using draveza.model.configuration.global;
 
 namespace draveza.toolkit {
     /// <summary>
@@ -43,7 +44,7 @@ namespace draveza.toolkit {
         
         string GetServiceConfigurationFolder(string serviceName);
 
-        GlobalInformationData GetGlobalInformations();
+        GlobalModel GetGlobalInformations();
 
         IApplicationLock GetApplicationLock();
         IApplicationReboot GetApplicationReboot();
