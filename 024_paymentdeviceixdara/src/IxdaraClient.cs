@@ -115,7 +115,7 @@ namespace payment_device_ixdara
 
                 // ERROR_ALREADY counts as success, so an already open native client is reused
                 // instead of failing initialisation.
-                if(err == IxdaraNativeWrapper.SWimApiError.SWIMAPI_SUCCESS ||
+                if(err == IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK ||
                     err == IxdaraNativeWrapper.SWimApiError.SWIMAPI_ERROR_ALREADY)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Initialize() suceeded");
@@ -697,7 +697,7 @@ namespace payment_device_ixdara
             }
 
             nativeRetCode = m_ixdaraLib.SWimApiSendMessage(service, message);
-            if (nativeRetCode == IxdaraNativeWrapper.SWimApiError.SWIMAPI_SUCCESS)
+            if (nativeRetCode == IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK)
             {
                 // TickCount is an int and timeoutMs a uint, so the sum is computed as long and
                 // cannot overflow.
@@ -705,12 +705,12 @@ namespace payment_device_ixdara
                 do
                 {
                     nativeRetCode = m_ixdaraLib.SWimApiWaitSynchro(200);
-                    if (nativeRetCode == IxdaraNativeWrapper.SWimApiError.SWIMAPI_SUCCESS)
+                    if (nativeRetCode == IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK)
                     {
                         string serviceOut;
                         string messageOut;
                         nativeRetCode = m_ixdaraLib.SWimApiGetMessage(out serviceOut, out messageOut);
-                        if (nativeRetCode ==  IxdaraNativeWrapper.SWimApiError.SWIMAPI_SUCCESS)
+                        if (nativeRetCode ==  IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK)
                         {
                             // Only the first message on the requested service ends the wait, and
                             // it is taken as the final answer whatever its content.
@@ -752,7 +752,7 @@ namespace payment_device_ixdara
             }
             // This is checked after the timeout, so -2 overrides -1: a wait whose last poll
             // reported NO_MESS returns -2. A 0 return always means a matching answer was received.
-            if(nativeRetCode != IxdaraNativeWrapper.SWimApiError.SWIMAPI_SUCCESS)
+            if(nativeRetCode != IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK)
             {
                 ret = -2;
             }

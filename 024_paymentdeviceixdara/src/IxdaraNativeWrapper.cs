@@ -123,13 +123,13 @@ namespace payment_device_ixdara
         public static string NativeLibFolder { get; set; }
 
         // linux library, default location, fallback to application folder
-        [DllImport("libdl.so")]
+        [DllImport("libdl.so.2")]
         protected static extern IntPtr dlopen(String filename, int flags);
 
-        [DllImport("libdl.so")]
+        [DllImport("libdl.so.2")]
         protected static extern IntPtr dlsym(IntPtr handle, String symbol);
 
-        [DllImport("libdl.so")]
+        [DllImport("libdl.so.2")]
         protected static extern int dlclose(IntPtr handle);
 
         // windows library, delay loading from application folder to handle managed/unmanaged dll

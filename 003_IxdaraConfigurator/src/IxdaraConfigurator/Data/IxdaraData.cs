@@ -42,6 +42,7 @@ namespace IxdaraConfigurator.Data
 
         [Required]
         [Display(Name = "Primary IP address")]
+        [JsonPropertyName("ServerIPAddressPrimary")]
         public string ServerIpAddressPrimary { get; set; }
         [Required]
         [Display(Name = "Primary port")]

@@ -13,7 +13,7 @@ namespace IxdaraConfigurator.Data
     
     public static class IxdaraService
     {
-        const string IxdaraNetFile = "/draveza/static/configuration/services/payment/client/WCFG/net_00.wt";
+        static string IxdaraNetFile => Path.Combine(ProjectInformations.Instance.GetServiceStaticConfigurationFolder("payment"), "client/WCFG/net_00.wt");
         public static Task<IxdaraData> GetIxdaraDataAsync()
         {
             string configFile = ProjectInformations.Instance.GetServiceConfigurationFile("payment", "payment-device-ixdara.json");
