@@ -374,9 +374,9 @@ namespace Draveza.Board
                         break;
                 }
 
-                // Only FULL continues. After PARTIAL or WRONG, the remaining bytes stay buffered
-                // until the next chunk arrives.
-                if (result.Item1 != FrameState.FULL) break;
+                // FULL and WRONG have consumed their bytes, so the frames behind them are handled
+                // now. After PARTIAL the remaining bytes stay buffered until the next chunk arrives.
+                if (result.Item1 == FrameState.PARTIAL) break;
             }
         }
 
@@ -464,7 +464,9 @@ namespace Draveza.Board
 
                     return (FrameState.FULL, frameToBuild, error);
                 }
-                else if (error == FrameError.Length)
+                // Incomplete only while no later SOF follows: a frame cut short by the next one
+                // never completes and is dropped below as wrong.
+                else if (error == FrameError.Length && indexNextSOF < 0)
                 {
                     Log($"[DravezaBoardProtocol] - CheckAndExtractFrame - BuildFromRaw PARTIAL", LogLevel.Debug);
 
@@ -473,7 +475,11 @@ namespace Draveza.Board
 
                 Log($"[DravezaBoardProtocol] - CheckAndExtractFrame - BuildFromRaw WRONG", LogLevel.Error);
 
-                return (FrameState.WRONG, new Frame(), error);
+                // The bad frame is dropped, and its parsed Id and source let ProcessFrames send the
+                // negative ack.
+                StartFromNextSOF();
+
+                return (FrameState.WRONG, frameToBuild, error);
             }
             else
             {
@@ -485,7 +491,7 @@ namespace Draveza.Board
 
         /// <summary>
         /// Discards the leading byte, then everything up to the next SOF, or the whole buffer if
-        /// none is left. RemoveAt(0) throws on an empty list, and both callers reach this only
+        /// none is left. RemoveAt(0) throws on an empty list, and all callers reach this only
         /// after CheckMinSize accepted the buffer.
         /// </summary>
         private void StartFromNextSOF()

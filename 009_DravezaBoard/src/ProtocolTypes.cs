@@ -25,6 +25,16 @@ namespace Draveza.Board
             Board10 = 0x4B,
         }
 
+        /// <summary>
+        /// The device selected by the single data byte of SN (enable) and EN (disable). The values are ASCII
+        /// letters (decided here; the board's own values are not in the code) so that they can never be the SOF.
+        /// </summary>
+        public enum Device : byte
+        {
+            CoinAcceptor = (byte)'C',
+            BillValidator = (byte)'B',
+        }
+
         public enum FrameType : byte
         {
             Ack = 0x41,
@@ -56,7 +66,7 @@ namespace Draveza.Board
             None = 0,
             Crc = 1,
             /// <summary>
-            /// Treated by the receiver as an incomplete frame rather than a fault.
+            /// Treated by the receiver as an incomplete frame while no later SOF follows.
             /// </summary>
             Length = 2,
             Address = 3,

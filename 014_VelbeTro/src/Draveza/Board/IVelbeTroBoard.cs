@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Draveza.Board.ProtocolTypes;
+using static Draveza.Board.ProtocolTypes;
 using VelbeTro.Command;
 
 namespace Draveza.Board

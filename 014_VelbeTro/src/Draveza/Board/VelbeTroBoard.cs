@@ -68,7 +68,7 @@ namespace Draveza.Board
             _protocol.OnNotification += OnBoardNotification;
             // LoggingLevel still has its default here; Initialize later sets the chosen level on
             // both this class and the protocol.
-            _protocol.LoggingLevel = LoggingLevel;
+            _protocol.LoggingLevel = (ProtocolTypes.LogLevel)LoggingLevel;
             // Protocol and serial log messages go through OnProtocolLog, which forwards them
             // without applying LoggingLevel.
             _protocol.OnLog += OnProtocolLog;
@@ -85,7 +85,7 @@ namespace Draveza.Board
             _comSpeed = speed;
             LoggingLevel = level;
             // The protocol filters with its own level, so it must be set alongside the property.
-            _protocol.LoggingLevel = level;
+            _protocol.LoggingLevel = (ProtocolTypes.LogLevel)level;
 
             // Check connectivity
             if (await CheckConnection(comPort, speed))

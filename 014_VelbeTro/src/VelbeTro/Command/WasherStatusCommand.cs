@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Draveza.Board;
-using Draveza.Board.ProtocolTypes;
+using static Draveza.Board.ProtocolTypes;
 
 namespace VelbeTro.Command
 {
@@ -24,14 +24,14 @@ namespace VelbeTro.Command
                 Data = Integerdatas.ToArray()
             };
             var dd = await protocol.SendFrameWithAnswer(frame, 2000);
-            if(dd.answer)
+            if(dd.Item1)
             {
                 var washerStatuses = new Dictionary<int, bool>();
-                for (var i = 0; i < dd.value.Length; i++)
+                for (var i = 0; i < dd.Item2.Length; i++)
                 {
                     // Character i of the answer belongs to Integerinputs[i]. Only '1' reads as
                     // true, and a repeated input keeps its last value.
-                    washerStatuses[Integerinputs[i]] = dd.value[i]=='1';
+                    washerStatuses[Integerinputs[i]] = dd.Item2[i]=='1';
                 }
                 return washerStatuses;
             }

@@ -25,7 +25,7 @@ namespace Draveza.Board.Command
 
             CommandFrame com = new()
             {
-                Source = (byte)ProtocolTypes.BoardType.Pc,
+                Source = (byte)ProtocolTypes.BoardType.PC,
                 Destination = (byte)destination,
                 CommandId = "RI",
                 DataSize = taskDatas.Count,
