@@ -1,6 +1,4 @@
-using Draveza.Services;
 using draveza.service.client.superIo;
-using draveza.service.util.extensions;
 using draveza.service.payment.device;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,8 +49,8 @@ namespace draveza.service.payment.devices.coinAcceptor.superIo
         public bool IsInternetNeeded() { return false; }
         public bool IsStandalone() { return false; }
         public string GetId() { return "CoinAcceptorSuperIo"; }
-        public PaymentType GetPaymentType() { return PaymentType.ACCEPTOR; }
-        public ReceiptTicketMode GetReceiptTicketMode() { return ReceiptTicketMode.CHANGE; }
+        public PaymentType GetPaymentType() { return PaymentType.Coin; }
+        public ReceiptTicketMode GetReceiptTicketMode() { return ReceiptTicketMode.Optional; }
 
         public async Task<bool> CloseAsync()
         {
@@ -72,8 +70,8 @@ namespace draveza.service.payment.devices.coinAcceptor.superIo
         {
             // This blocks the caller until the board answers.
             var minMax = _superIoPaymentClient.GetMinMaxAmountAsync(_superIoDeviceId).GetAwaiter().GetResult();
-            minAmount = minMax.Min;
-            maxAmount = minMax.Max * 100;
+            minAmount = minMax.Min / 100;
+            maxAmount = minMax.Max / 100;
         }
 
         public PaymentDeviceStatus GetStatus()
@@ -224,16 +222,16 @@ namespace draveza.service.payment.devices.coinAcceptor.superIo
 
         private static PaymentDeviceStatus ConvertLowLevelStatusToDeviceStatus(SuperIoPaymentStatus status)
         {
-            // Any status not listed, including new ones, is reported as Ok.
+            // Any status not listed, including new ones, is reported as Closed.
             return status switch
             {
-                SuperIoPaymentStatus.Disabled => PaymentDeviceStatus.Ok,
-                SuperIoPaymentStatus.Initialized => PaymentDeviceStatus.Ok,
-                SuperIoPaymentStatus.Enabled => PaymentDeviceStatus.Running,
-                SuperIoPaymentStatus.Filled => PaymentDeviceStatus.Locked,
-                SuperIoPaymentStatus.Full => PaymentDeviceStatus.Warning,
+                SuperIoPaymentStatus.Disabled => PaymentDeviceStatus.Closed,
+                SuperIoPaymentStatus.Initialized => PaymentDeviceStatus.Closed,
+                SuperIoPaymentStatus.Enabled => PaymentDeviceStatus.Opened,
+                SuperIoPaymentStatus.Filled => PaymentDeviceStatus.Suspended,
+                SuperIoPaymentStatus.Full => PaymentDeviceStatus.Error,
                 SuperIoPaymentStatus.Jammed => PaymentDeviceStatus.Error,
-                _ => PaymentDeviceStatus.Ok,
+                _ => PaymentDeviceStatus.Closed,
             };
         }
     }

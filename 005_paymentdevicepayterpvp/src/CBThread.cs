@@ -65,8 +65,8 @@ namespace payment_device_payterpvp
         private int m_RecordStatus = -1;
 
         /// <summary>
-        /// Raw TLV from the last Approved EMV event. Clearing decodes it and adds the final amount.
-        /// It stays null until the first approval.
+        /// Raw TLV from the Approved EMV event of the current authorisation. Clearing decodes it and
+        /// adds the final amount. It is null until that approval arrives.
         /// </summary>
         private byte[] m_PendingTransactionData;
 
@@ -170,6 +170,7 @@ namespace payment_device_payterpvp
 
             m_AutorisationAmount = amount;
             m_AutorisationStatus = -1;
+            m_PendingTransactionData = null;
 
             m_RecordAmount = 0;
             m_RecordStatus = -1;

@@ -37,7 +37,7 @@ namespace draveza.service.payment.device
                 {
                     using var loggerFactory = LoggerFactory.Create(loggingBuilder =>
                         loggingBuilder
-                            .SetMinimumLevel(LogLevel.Trace)
+                            .SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace)
                             .AddConsole());
                     var vendingConfigurationLogger = loggerFactory.CreateLogger<TestDeviceConfigurationParser>();
                     _configuration = new TestDeviceConfigurationParser(vendingConfigurationLogger);
@@ -68,7 +68,7 @@ namespace draveza.service.payment.device
 
         public async Task<bool> InitializeAsync()
         {
-            Status = PaymentDeviceStatus.Available;
+            Status = PaymentDeviceStatus.Closed;
             // A failed open is only logged; initialization still reports success.
             if (!Configuration.Open(_projectInformation.GetServiceConfigurationFile("payment", CONFIG_FILE_NAME)))
                 _logger.Warn("Cannot open config file : {ConfigFile}", CONFIG_FILE_NAME);
@@ -80,7 +80,7 @@ namespace draveza.service.payment.device
         public async Task<bool> OpenAsync(decimal amount)
         {
             SessionAmount = amount;
-            Status = PaymentDeviceStatus.Ready;
+            Status = PaymentDeviceStatus.Opened;
             // Not awaited, so OpenAsync returns before the delay starts and handlers run on a
             // thread-pool thread.
             Task.Run(InsertMoney);
@@ -90,20 +90,20 @@ namespace draveza.service.payment.device
         public async Task<bool> CloseAsync()
         {
             SessionAmount = 0.0M;
-            Status = PaymentDeviceStatus.Terminate;
+            Status = PaymentDeviceStatus.Closed;
             return await Task.FromResult(true);
         }
 
         public async Task<bool> SuspendAsync()
         {
-            Status = PaymentDeviceStatus.Suspend;
+            Status = PaymentDeviceStatus.Suspended;
             return await Task.FromResult(true);
         }
 
         public async Task<bool> ResumeAsync(decimal newAmount)
         {
             SessionAmount = newAmount;
-            Status = PaymentDeviceStatus.Ready;
+            Status = PaymentDeviceStatus.Opened;
 
             // Each resume starts its own insertion, in addition to any earlier one still waiting.
             Task.Run(InsertMoney);
@@ -143,7 +143,7 @@ namespace draveza.service.payment.device
         {
         }
 
-        public ReceiptTicketMode GetReceiptTicketMode() => ReceiptTicketMode.ReceiptAndTicket;
+        public ReceiptTicketMode GetReceiptTicketMode() => ReceiptTicketMode.Mandatory;
 
         private void InsertMoney()
         {
@@ -168,9 +168,9 @@ namespace draveza.service.payment.device
             _logger.Debug(
                 "Test device trying to insert {Amount}/{SessionAmount} in {Time}ms with result {Result}. Current status : {Status}",
                 InsertedAmount, SessionAmount, timeToInsert, result, Status);
-            // A close or suspend during the delay changes Status away from Ready, so that
+            // A close or suspend during the delay changes Status away from Opened, so that
             // insertion ends without raising any event.
-            if (Status != PaymentDeviceStatus.Ready) return;
+            if (Status != PaymentDeviceStatus.Opened) return;
 
             if (result)
             {

@@ -25,7 +25,7 @@ namespace draveza.service.payment.devices
         }
 
         private Param? _param;
-        PaymentDeviceStatus _currentStatus = PaymentDeviceStatus.CLOSED;
+        PaymentDeviceStatus _currentStatus = PaymentDeviceStatus.Closed;
         /// <summary>
         /// Inserted total in currency units, while _waitedAmount is in hundredths. OpenAsync(2.50)
         /// waits for 250, and the comparison multiplies the inserted total by 100.
@@ -61,7 +61,7 @@ namespace draveza.service.payment.devices
         private const String m_ConfigFileName = "payment-device-coinacceptor-velbetro.json";
         private const String ModuleName = "CoinAcceptorPaymentDevice";
         private const String m_ModuleID = "CoinAcceptorVelbetro";
-        private const PaymentType m_ModuleType = PaymentType.COINACCEPTOR;
+        private const PaymentType m_ModuleType = PaymentType.Coin;
         private const bool m_ModuleStandalone = false;
         private const bool m_ModuleInternetNeeded = false;
         #endregion
@@ -81,7 +81,7 @@ namespace draveza.service.payment.devices
 
             switch (_currentStatus)
             {
-                case PaymentDeviceStatus.OPENED:
+                case PaymentDeviceStatus.Opened:
                     _goToSuspendedOrClosed = true;
                     LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, $"CloseAsync() Inhibating device");
                     try
@@ -99,21 +99,21 @@ namespace draveza.service.payment.devices
                     _velbetroClient.OnCoinInsertionEvent -= OnCoinInserted;
                     _waitedAmount = 0.0M;
                     _insertedAmount = 0.0M;
-                    _currentStatus = PaymentDeviceStatus.CLOSED;
+                    _currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(_currentStatus);
                     break;
 
-                case PaymentDeviceStatus.SUSPENDED:
+                case PaymentDeviceStatus.Suspended:
                     _waitedAmount = 0.0M;
                     _insertedAmount = 0.0M;
-                    _currentStatus = PaymentDeviceStatus.CLOSED;
+                    _currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(_currentStatus);
                     break;
 
-                case PaymentDeviceStatus.ERROR:
+                case PaymentDeviceStatus.Error:
                     _waitedAmount = 0.0M;
                     _insertedAmount = 0.0M;
-                    _currentStatus = PaymentDeviceStatus.CLOSED;
+                    _currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(_currentStatus);
                     break;
 
@@ -160,12 +160,12 @@ namespace draveza.service.payment.devices
 
         public PaymentType GetPaymentType()
         {
-            return PaymentType.COINACCEPTOR;
+            return PaymentType.Coin;
         }
 
         public ReceiptTicketMode GetReceiptTicketMode()
         {
-            return ReceiptTicketMode.BOTH;
+            return ReceiptTicketMode.Optional;
         }
 
         public PaymentDeviceStatus GetStatus()
@@ -270,7 +270,7 @@ namespace draveza.service.payment.devices
                 proceed = false;
             }
 
-            if (proceed && _currentStatus == PaymentDeviceStatus.OPENED)
+            if (proceed && _currentStatus == PaymentDeviceStatus.Opened)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, $"OpenAsync() ERROR already opened");
                 proceed = false;
@@ -299,7 +299,7 @@ namespace draveza.service.payment.devices
                 // _insertedAmount is not reset here, so after a resume earlier coins still count
                 // toward the new target.
                 _waitedAmount = amount * 100.0M;
-                _currentStatus = PaymentDeviceStatus.OPENED;
+                _currentStatus = PaymentDeviceStatus.Opened;
 
                 // Removing before adding keeps a single subscription across repeated opens, so
                 // each coin is counted once.
@@ -312,7 +312,7 @@ namespace draveza.service.payment.devices
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, $"OpenAsync() ERROR Can't activate device");
                 // ERROR can be left by CloseAsync or by another OpenAsync.
-                _currentStatus = PaymentDeviceStatus.ERROR;
+                _currentStatus = PaymentDeviceStatus.Error;
                 NotifyStatusChangedEvent(_currentStatus);
             }
 
@@ -335,7 +335,7 @@ namespace draveza.service.payment.devices
                 proceed = false;
             }
 
-            if (proceed && _currentStatus != PaymentDeviceStatus.SUSPENDED)
+            if (proceed && _currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, $"RefundAsync() ERROR we should be suspended");
                 proceed = false;
@@ -376,7 +376,7 @@ namespace draveza.service.payment.devices
 
             }
 
-            if (proceed && _currentStatus != PaymentDeviceStatus.SUSPENDED)
+            if (proceed && _currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, $"RefundAsync() ERROR we should be suspended");
                 proceed = false;
@@ -429,7 +429,7 @@ namespace draveza.service.payment.devices
 
             _velbetroClient.OnCoinInsertionEvent -= OnCoinInserted;
 
-            _currentStatus = PaymentDeviceStatus.SUSPENDED;
+            _currentStatus = PaymentDeviceStatus.Suspended;
             NotifyStatusChangedEvent(_currentStatus);
 
             return true;
@@ -484,7 +484,7 @@ namespace draveza.service.payment.devices
         {
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, $"OnCoinInserted channel={channel}");
 
-            if (_currentStatus == PaymentDeviceStatus.OPENED)
+            if (_currentStatus == PaymentDeviceStatus.Opened)
             {
                 UInt32 toAdd = _param!.coinAcceptor.ChannelValue[channel - 1];
                 // A channel value of 200 adds 2.00.

@@ -1,4 +1,5 @@
 using Elvotor.Util;
+using payment_device_nayaxmarshall;
 using System;
 using System.Text;
 using System.Threading;

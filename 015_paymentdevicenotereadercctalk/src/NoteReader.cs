@@ -1,4 +1,5 @@
 using Elvotor.Util;
+using payment_device_nayaxmarshall;
 using System;
 using System.IO.Ports;
 using System.Threading;
@@ -138,7 +139,7 @@ namespace payment_device_notereader_cctalk
             byte[] readBufferResult;
 
             errCode = m_cctalk.SendCommand(159, null, out readBufferResult);
-            if (errCode!=CCTalk.eErrorCode.NO_ERROR)
+            if (errCode!=CCTalk.eErrorCode.Ok)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "ReadBufferEvents ERROR failed to read buffer with err "+errCode.ToString());
                 return false;
@@ -161,10 +162,11 @@ namespace payment_device_notereader_cctalk
             byte nbEvents;
 
             // New events are the distance between the two counters. For example, last 3 and new 5
-            // give 2 events.
+            // give 2 events. The counter wraps from 255 to 1 (0 only follows a reset), so last 255
+            // and new 1 give 1 event.
             if (m_lastEventCounter > newEventCounter)
             {
-                nbEvents = (byte)(m_lastEventCounter - newEventCounter);
+                nbEvents = (byte)(newEventCounter + 255 - m_lastEventCounter);
             }
             else
             {
@@ -249,7 +251,7 @@ namespace payment_device_notereader_cctalk
             m_lastEventCounter = 0;
 
             CCTalk.eErrorCode errCode = m_cctalk.Reset();
-            if (errCode != CCTalk.eErrorCode.NO_ERROR)
+            if (errCode != CCTalk.eErrorCode.Ok)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "StartupProcedure() ERROR failed to reset with err "+errCode);
                 return false;
@@ -272,13 +274,13 @@ namespace payment_device_notereader_cctalk
                 errCode = m_cctalk.GetCategoryId(out m_categoryId);
                 // Each identification step runs only if the previous one succeeded, so the first
                 // failure code is the one logged.
-                if (errCode == CCTalk.eErrorCode.NO_ERROR) {
+                if (errCode == CCTalk.eErrorCode.Ok) {
                     errCode = m_cctalk.GetProductCode(out m_productCode);
                 }
-                if (errCode == CCTalk.eErrorCode.NO_ERROR) {
+                if (errCode == CCTalk.eErrorCode.Ok) {
                     errCode = m_cctalk.GetVendorId(out m_vendorId);
                 }
-                if (errCode != CCTalk.eErrorCode.NO_ERROR)
+                if (errCode != CCTalk.eErrorCode.Ok)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "StartupProcedure() ERROR failed to identify device with err "+errCode);
                     ret = false;
@@ -355,7 +357,7 @@ namespace payment_device_notereader_cctalk
                 byteValue = 1;
             }
             CCTalk.eErrorCode errCode = m_cctalk.SendCommand(228, new byte[] { byteValue }, out result);
-            if (errCode != CCTalk.eErrorCode.NO_ERROR)
+            if (errCode != CCTalk.eErrorCode.Ok)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SetMasterInhibit ERROR failed with errCode=" + errCode);
                 ret = false;
@@ -399,7 +401,7 @@ namespace payment_device_notereader_cctalk
             dataBuffer[0] = (byte)(value & 0xFF);
             dataBuffer[1] = (byte)(value >> 8);
             CCTalk.eErrorCode errCode = m_cctalk.SendCommand(231, dataBuffer, out result);
-            if (errCode != CCTalk.eErrorCode.NO_ERROR)
+            if (errCode != CCTalk.eErrorCode.Ok)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SetInhibitStatus ERROR failed with errCode=" + errCode);
                 ret = false;
@@ -429,7 +431,7 @@ namespace payment_device_notereader_cctalk
             byte[] data = new byte[1];
             data[0] = route;
             CCTalk.eErrorCode errCode = m_cctalk.SendCommand(154, data, out result);
-            if (errCode != CCTalk.eErrorCode.NO_ERROR)
+            if (errCode != CCTalk.eErrorCode.Ok)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RouteBill ERROR failed with errCode=" + errCode);
                 ret = false;
@@ -456,7 +458,7 @@ namespace payment_device_notereader_cctalk
             channelValue = 0;
             // Device channels are numbered 1 to 16, hence the + 1.
             CCTalk.eErrorCode errCode = m_cctalk.SendCommand(157, new byte[] { (byte)(numChannel + 1) }, out result);
-            if (errCode == CCTalk.eErrorCode.NO_ERROR)
+            if (errCode == CCTalk.eErrorCode.Ok)
             {
                 //check length of buffer
                 if (result != null && result.Length >= 6)

@@ -19,7 +19,7 @@ namespace payment_device_notereader_cctalk
 
         private const String ModuleName = "NoteReaderPaymentDevice";
         private const String m_ModuleID = "NoteReaderCCTalk";
-        private const PaymentType m_ModuleType = PaymentType.Cash;
+        private const PaymentType m_ModuleType = PaymentType.Bill;
 
         private const bool m_ModuleStandalone = false;
         private const bool m_ModuleInternetNeeded = false;
@@ -62,7 +62,7 @@ namespace payment_device_notereader_cctalk
         /// </summary>
         public bool CanSessionBeClosed { get; } = true;
 
-        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.PaymentDeviceClosed;
+        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.Closed;
         private string m_currentLanguage = "fr";
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace payment_device_notereader_cctalk
         /// <returns></returns>
         public ReceiptTicketMode GetReceiptTicketMode()
         {
-            return ReceiptTicketMode.SameTicket;
+            return ReceiptTicketMode.Optional;
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace payment_device_notereader_cctalk
                 // session resets the inserted total to zero.
                 m_currentAmount = 0;
                 m_goToSuspendedOrClosed = false;
-                m_currentStatus = PaymentDeviceStatus.PaymentDeviceOpened;
+                m_currentStatus = PaymentDeviceStatus.Opened;
                 NotifyStatusChangedEvent(m_currentStatus);
                 // The returned task completes once the reader has been enabled, not when payment
                 // ends. Progress is reported only through the events.
@@ -306,7 +306,7 @@ namespace payment_device_notereader_cctalk
                 ret = false;
             }
 
-            if (ret && m_currentStatus != PaymentDeviceStatus.PaymentDeviceSuspended)
+            if (ret && m_currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                 ret = false;
@@ -343,7 +343,7 @@ namespace payment_device_notereader_cctalk
                 ret = false;
             }
 
-            if (ret && m_currentStatus != PaymentDeviceStatus.PaymentDeviceSuspended)
+            if (ret && m_currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                 ret = false;
@@ -370,7 +370,7 @@ namespace payment_device_notereader_cctalk
                 // OpenAsync.
                 m_SessionAmount = (uint)(newAmount * 100);
                 m_goToSuspendedOrClosed = false;
-                m_currentStatus = PaymentDeviceStatus.PaymentDeviceOpened;
+                m_currentStatus = PaymentDeviceStatus.Opened;
                 NotifyStatusChangedEvent(m_currentStatus);
                 return Task.Run(openAsync);
             }
@@ -395,7 +395,7 @@ namespace payment_device_notereader_cctalk
 
             // Suspend is only accepted from Opened. Once the threshold in M_device_MoneyInserted
             // has moved the session to Suspended, this returns false.
-            if (ret && (m_currentStatus != PaymentDeviceStatus.PaymentDeviceOpened))
+            if (ret && (m_currentStatus != PaymentDeviceStatus.Opened))
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SuspendAsync() ERROR failed, we are not in Opened state. currentState=" + m_currentStatus.ToString());
                 ret = false;
@@ -452,7 +452,7 @@ namespace payment_device_notereader_cctalk
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "openAsync ERROR SetMasterInhibit failed, can't open session");
 
-                m_currentStatus = PaymentDeviceStatus.PaymentDeviceError;
+                m_currentStatus = PaymentDeviceStatus.Error;
                 NotifyStatusChangedEvent(m_currentStatus);
                 return false;
             }
@@ -469,7 +469,7 @@ namespace payment_device_notereader_cctalk
             cancelAsync();
             // The status changes only after the inhibit attempts and the 500 ms pause. A credit
             // reported in that window is still counted, because the status is Opened until here.
-            m_currentStatus = PaymentDeviceStatus.PaymentDeviceSuspended;
+            m_currentStatus = PaymentDeviceStatus.Suspended;
             NotifyStatusChangedEvent(m_currentStatus);
             return true;
         }
@@ -508,28 +508,28 @@ namespace payment_device_notereader_cctalk
             // inhibited, and Error never had its inhibit lifted.
             switch (m_currentStatus)
             {
-                case PaymentDeviceStatus.PaymentDeviceOpened:
+                case PaymentDeviceStatus.Opened:
                     m_goToSuspendedOrClosed = true;
                     cancelAsync();
                     // Totals are cleared on close, so the host must read GetInsertedAmount before
                     // calling CloseAsync.
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.PaymentDeviceClosed;
+                    m_currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(m_currentStatus);
                     ret = true;
                     break;
-                case PaymentDeviceStatus.PaymentDeviceSuspended:
+                case PaymentDeviceStatus.Suspended:
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.PaymentDeviceClosed;
+                    m_currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(m_currentStatus);
                     ret = true;
                     break;
-                case PaymentDeviceStatus.PaymentDeviceError:
+                case PaymentDeviceStatus.Error:
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.PaymentDeviceClosed;
+                    m_currentStatus = PaymentDeviceStatus.Closed;
                     NotifyStatusChangedEvent(m_currentStatus);
                     ret = true;
                     break;
@@ -564,7 +564,7 @@ namespace payment_device_notereader_cctalk
 
             // A credit that arrives in any state other than Opened is logged and dropped. It never
             // reaches m_currentAmount or MoneyInsertedEvent.
-            if (m_currentStatus == PaymentDeviceStatus.PaymentDeviceOpened)
+            if (m_currentStatus == PaymentDeviceStatus.Opened)
             {
                 decimal value = amount;
                 // The reader reports cents, so 500 adds 5.00.
@@ -595,7 +595,7 @@ namespace payment_device_notereader_cctalk
                     }
                     // Suspended rather than Closed keeps m_currentAmount. The host can then
                     // ResumeAsync with a higher total or CloseAsync.
-                    m_currentStatus = PaymentDeviceStatus.PaymentDeviceSuspended;
+                    m_currentStatus = PaymentDeviceStatus.Suspended;
                     NotifyStatusChangedEvent(m_currentStatus);
                 }
             }

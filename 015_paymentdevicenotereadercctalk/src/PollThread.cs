@@ -1,4 +1,5 @@
 using Elvotor.Util;
+using payment_device_nayaxmarshall;
 using System;
 using System.IO.Ports;
 using System.Threading;
@@ -140,7 +141,7 @@ namespace payment_device_notereader_cctalk
                 ret = 0;
 
                 // test the COM port
-                if ((m_rs232 == null) || (m_rs232.GetStatus() != Rs232Itf.StatusE.Opened))
+                if ((m_rs232 == null) || (m_rs232.GetStatus() != Rs232Itf.Rs232ErrorCode.OK))
                 {
                     // A port that is not reported Opened is closed and replaced by a fresh
                     // Rs232Itf on each cycle.
@@ -150,7 +151,7 @@ namespace payment_device_notereader_cctalk
                     }
 
                     m_rs232 = new Rs232Itf();
-                    if (m_rs232.Open(m_param.noteReader.PortName, (int)m_param.noteReader.BaudRate, Parity.None, 8, StopBits.One) != Rs232Itf.ErrorE.Ok)
+                    if (m_rs232.Open(m_param.noteReader.PortName, (int)m_param.noteReader.BaudRate, Parity.None, 8, StopBits.One) != Rs232Itf.Rs232ErrorCode.OK)
                     {
                         ret = -1;
                     }

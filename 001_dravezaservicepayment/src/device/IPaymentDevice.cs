@@ -37,17 +37,19 @@ namespace draveza.service.payment.device
     }
 
     /// <summary>
-    /// Like PaymentDeviceStatus plus Initializing, so equal names have different numbers; convert
-    /// by name, not by cast.
+    /// Status of the payment service (not of one device). The gRPC ProtoEPaymentStatus has the same
+    /// names and numbers, so the two convert by cast.
     /// </summary>
     public enum PaymentStatus
     {
         None,
-        Initializing,
-        Opened,
-        Closed,
-        Suspended,
-        Error
+        Ready,
+        Initialized,
+        NotReady,
+        InProgress,
+        InSuspension,
+        InError,
+        Closed
     }
 
     public delegate void MoneyInsertedHandler(IPaymentDevice sender, decimal amount);

@@ -25,6 +25,7 @@ namespace Services
 	using System.ComponentModel.Composition.Hosting;
 	using System.ComponentModel.Composition;
 	using Microsoft.Extensions.DependencyInjection;
+	using Microsoft.Extensions.Configuration;
 	using System.Net;
 	using System.Net.Security;
 
@@ -36,6 +37,11 @@ namespace Services
 	public class PaymentService : DravezaServiceCore, IPaymentService
 	{
 		private const string debsUrl = "https://connectivity-check.example";
+
+		/// <summary>
+		/// The connectivity-check URL: the setting ConnectivityCheck:Url, else debsUrl.
+		/// </summary>
+		private string ConnectivityCheckUrl => _serviceProvider.GetService<IConfiguration>()?["ConnectivityCheck:Url"] ?? debsUrl;
 
 		private readonly AsyncLock _lock = new AsyncLock();
 
@@ -371,6 +377,8 @@ namespace Services
 
 						if (finalResult)
 						{
+							// Closed tells the counters that the session ended, then the service is ready again.
+							CurrentStatus = PaymentStatus.Closed;
 							CurrentStatus = PaymentStatus.Ready;
 							SessionPaymentDevicePlugins.Clear();
 							_sessionInsertedAmount = 0.0m;
@@ -519,7 +527,11 @@ namespace Services
 					if (paymentDevice.CanRefund)
 					{
 						result = await paymentDevice.RefundAsync(amount).ConfigureAwait(false);
-						PaymentRefundEvent?.Invoke(paymentDevice.GetPaymentType(), paymentDevice.GetId(), amount);
+						// Only a refund that was made lowers the counters.
+						if (result)
+						{
+							PaymentRefundEvent?.Invoke(paymentDevice.GetPaymentType(), paymentDevice.GetId(), amount);
+						}
 					}
 					else
 					{
@@ -559,7 +571,7 @@ namespace Services
 			return _sessionInsertedAmount;
 		}
 		
-		public IList<draveza.model.configuration.payment.DeviceData> GetConfiguredPaymentDevices() => Configuration.Configuration.Devices;
+		public IList<DeviceData> GetConfiguredPaymentDevices() => Configuration.Configuration.Devices;
 
 		public async Task<List<PaymentType>> GetAvailablePaymentDevices()
 		{
@@ -593,7 +605,7 @@ namespace Services
 						// device needs it.
 						if (internetChecked == false)
 						{
-							internetAvailable = await CheckForInternetConnectionAsync();
+							internetAvailable = await CheckForInternetConnectionAsync(url: ConnectivityCheckUrl);
 							internetChecked = true;
 						}
 
@@ -965,9 +977,9 @@ namespace Services
 				_logger.LogPaymentOnPrintReceiptEventWithDevice(sender.GetId());
 
 				var printTask = _receipt?.PrintTextAsync(receiptText);
-				// Blocks the device's event thread for up to 60 s. With no receipt client, printed
+				// Blocks the device's event thread for up to 60 s. With no receipt client or no answer in time, printed
 				// is null and is logged as a failure.
-				var printed = printTask?.Wait(60 * 1000);
+				var printed = printTask?.Wait(60 * 1000) == true ? printTask.Result : (bool?)null;
 				if (printed != true)
 				{
 					_logger.LogPaymentPrintReceiptEventCannotPrintBank(sender.GetId(), printed);
@@ -979,7 +991,7 @@ namespace Services
 			}
 
 			var task = _receipt?.AddBankReceipt(receiptText);
-			var added = task?.Wait(60000);
+			var added = task?.Wait(60000) == true ? task.Result : (bool?)null;
 			if (added != true)
 			{
 				_logger.LogPaymentPrintReceiptEventCannotAddBank(sender.GetId(), added);

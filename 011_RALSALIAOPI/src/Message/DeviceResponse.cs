@@ -81,6 +81,17 @@ namespace RALSALIA.OPI.Message
         }
 
 
+        // Output only (no input part) ////////////////////////////////////////
+        public DeviceResponse(string WorkstationID,
+                              string RequestID,
+                              string RequestType,
+                              string OverallResult,
+                              string OutDeviceTarget,
+                              string OutResult)
+            : this(WorkstationID, RequestID, RequestType, OverallResult, OutDeviceTarget, OutResult, null, null, null, null, null)
+        {
+        }
+
         // For Currency Target device(ex:DeliveryBox) ////////////////////////////////////////
         public DeviceResponse(string WorkstationID,
                               string RequestID,

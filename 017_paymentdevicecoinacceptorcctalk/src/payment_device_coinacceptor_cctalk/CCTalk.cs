@@ -1,4 +1,5 @@
 using System;
+using payment_device_nayaxmarshall;
 using System.Text;
 using System.Threading;
 using Elvotor.Util;

@@ -1,4 +1,5 @@
 using System;
+using payment_device_nayaxmarshall;
 using System.Text;
 using System.Threading;
 using Elvotor.Util;
@@ -96,12 +97,12 @@ namespace payment_device_coinacceptor_cctalk
             LogFile.WriteLine(LogFile.eLogLevel.DEBUG, ModuleName, "ReadBufferEvents event counter is " + optionalEventCounter.ToString());
 
             byte eventCounter;
-            // The number of new events is the distance between the last seen counter and the
-            // current one, taken in whichever direction is positive. Going from 3 to 5 gives 2
-            // events, read from the first two pairs.
+            // The number of new events is the distance from the last seen counter to the current
+            // one. Going from 3 to 5 gives 2 events, read from the first two pairs. The counter
+            // wraps from 255 to 1 (0 only follows a reset), so going from 255 to 1 gives 1 event.
             if (m_lastEventCounter > optionalEventCounter)
             {
-                eventCounter = (byte)(m_lastEventCounter - optionalEventCounter);
+                eventCounter = (byte)(optionalEventCounter + 255 - m_lastEventCounter);
             } else {
                 eventCounter = (byte)(optionalEventCounter - m_lastEventCounter);
             }

@@ -18,7 +18,7 @@ namespace payment_device_coinacceptor_cctalk
         const string m_ConfigFileName = "payment-device-coinacceptor-cctalk.json";
         private const string ModuleName = "CoinAcceptorPaymentDevice";
         private const string m_ModuleID = "CoinAcceptorCCTalk";
-        private const PaymentType m_ModuleType = PaymentType.CASH;
+        private const PaymentType m_ModuleType = PaymentType.Coin;
         private const bool m_ModuleStandalone = false;
         private const bool m_ModuleInternetNeeded = false;
 
@@ -38,7 +38,7 @@ namespace payment_device_coinacceptor_cctalk
         private Param m_param;
         private PollThread m_device;
 
-        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.CLOSED;
+        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.Closed;
         private string m_currentLanguage = "fr";
 
         public PaymentDeviceCoinAcceptorCCTalk()
@@ -110,7 +110,7 @@ namespace payment_device_coinacceptor_cctalk
 
         public ReceiptTicketMode GetReceiptTicketMode()
         {
-            return ReceiptTicketMode.BOTH;
+            return ReceiptTicketMode.Optional;
         }
 
         public event MoneyInsertedHandler MoneyInsertedEvent;
@@ -190,8 +190,8 @@ namespace payment_device_coinacceptor_cctalk
                 // OPENED is announced before coins are enabled. If enabling fails, openAsync
                 // switches the status to DEVICE_ERROR, so callers can see OPENED followed by
                 // DEVICE_ERROR.
-                m_currentStatus = PaymentDeviceStatus.OPENED;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.OPENED);
+                m_currentStatus = PaymentDeviceStatus.Opened;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
 
                 // The task result tells whether the acceptor was actually enabled.
                 return Task.Run(() => openAsync());
@@ -227,7 +227,7 @@ namespace payment_device_coinacceptor_cctalk
                 ret = false;
             }
 
-            if (ret && m_currentStatus != PaymentDeviceStatus.SUSPENDED)
+            if (ret && m_currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                 ret = false;
@@ -258,7 +258,7 @@ namespace payment_device_coinacceptor_cctalk
                 ret = false;
             }
 
-            if (ret && m_currentStatus != PaymentDeviceStatus.SUSPENDED)
+            if (ret && m_currentStatus != PaymentDeviceStatus.Suspended)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                 ret = false;
@@ -284,8 +284,8 @@ namespace payment_device_coinacceptor_cctalk
                 m_SessionAmount = (UInt32)(newAmount * 100);
                 // Clears the flag so that reaching the new total suspends automatically again.
                 m_goToSuspendedOrClosed = false;
-                m_currentStatus = PaymentDeviceStatus.OPENED;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.OPENED);
+                m_currentStatus = PaymentDeviceStatus.Opened;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
                 return Task.Run(() => openAsync());
             }
 
@@ -303,7 +303,7 @@ namespace payment_device_coinacceptor_cctalk
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SuspendAsync() ERROR not initialized");
                 ret = false;
             }
-            if (ret && m_currentStatus != PaymentDeviceStatus.OPENED)
+            if (ret && m_currentStatus != PaymentDeviceStatus.Opened)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SuspendAsync() ERROR failed, we are not in Opened state. currentState=" + m_currentStatus);
                 ret = false;
@@ -365,8 +365,8 @@ namespace payment_device_coinacceptor_cctalk
             if (!m_device.SetMasterInhibit(false))
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "openAsync ERROR SetMasterInhibit failed, can't open session");
-                m_currentStatus = PaymentDeviceStatus.DEVICE_ERROR;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.DEVICE_ERROR);
+                m_currentStatus = PaymentDeviceStatus.Error;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                 return false;
             }
 
@@ -383,8 +383,8 @@ namespace payment_device_coinacceptor_cctalk
 
             cancelAsync();
 
-            m_currentStatus = PaymentDeviceStatus.SUSPENDED;
-            NotifyStatusChangedEvent(PaymentDeviceStatus.SUSPENDED);
+            m_currentStatus = PaymentDeviceStatus.Suspended;
+            NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
 
             return true;
         }
@@ -421,29 +421,29 @@ namespace payment_device_coinacceptor_cctalk
             // and returns false.
             switch (m_currentStatus)
             {
-                case PaymentDeviceStatus.OPENED:
+                case PaymentDeviceStatus.Opened:
                     m_goToSuspendedOrClosed = true;
                     cancelAsync();
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.CLOSED;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.CLOSED);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
                     ret = true;
                     break;
 
-                case PaymentDeviceStatus.SUSPENDED:
+                case PaymentDeviceStatus.Suspended:
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.CLOSED;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.CLOSED);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
                     ret = true;
                     break;
 
-                case PaymentDeviceStatus.DEVICE_ERROR:
+                case PaymentDeviceStatus.Error:
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
-                    m_currentStatus = PaymentDeviceStatus.CLOSED;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.CLOSED);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
                     ret = true;
                     break;
 
@@ -483,7 +483,7 @@ namespace payment_device_coinacceptor_cctalk
 
             // Coins reported while not OPENED are logged only. They are neither added to the total
             // nor forwarded.
-            if (m_currentStatus == PaymentDeviceStatus.OPENED)
+            if (m_currentStatus == PaymentDeviceStatus.Opened)
             {
                 decimal decAmount = amount;
                 // For example, 200 adds 2.00.
@@ -511,8 +511,8 @@ namespace payment_device_coinacceptor_cctalk
                         LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "M_device_MoneyInserted ERROR failed to inhibate device try " + (i+1));
                     }
 
-                    m_currentStatus = PaymentDeviceStatus.SUSPENDED;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.SUSPENDED);
+                    m_currentStatus = PaymentDeviceStatus.Suspended;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
                 }
             }
             else

@@ -1,4 +1,5 @@
 using System;
+using payment_device_nayaxmarshall;
 using System.Threading;
 using System.IO.Ports;
 using Elvotor.Util;
@@ -113,7 +114,7 @@ namespace payment_device_coinacceptor_cctalk
                 iRes = 0;
 
                 // previous instance is null or in error => free everything
-                if (m_rs232 == null || m_rs232.GetStatus() != Rs232ItfErrors.RS232_OK)
+                if (m_rs232 == null || m_rs232.GetStatus() != Rs232Itf.Rs232ErrorCode.OK)
                 {
                     // The old port is closed before a new one is opened on the same port name.
                     if (m_rs232 != null)
@@ -122,7 +123,7 @@ namespace payment_device_coinacceptor_cctalk
                     // open RS232 connection
                     m_rs232 = new Rs232Itf();
                     // Uses 8 data bits, no parity and one stop bit at the configured baud rate.
-                    if (m_rs232.Open(m_param.coinAcceptor.PortName, (int)m_param.coinAcceptor.BaudRate, System.IO.Ports.Parity.None, 8, StopBits.One) != Rs232ItfErrors.RS232_OK)
+                    if (m_rs232.Open(m_param.coinAcceptor.PortName, (int)m_param.coinAcceptor.BaudRate, System.IO.Ports.Parity.None, 8, StopBits.One) != Rs232Itf.Rs232ErrorCode.OK)
                         iRes = -1;
                 }
 

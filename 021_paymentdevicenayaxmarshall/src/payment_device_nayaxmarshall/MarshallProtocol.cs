@@ -175,7 +175,8 @@ namespace payment_device_nayaxmarshall
             repReceived = new ManualResetEvent(false);
 
             // Creation du thread de lecture
-            m_ThreadHandle = new Thread(() => ThreadLecture());
+            // Background threads: the host's process may end without calling Dispose.
+            m_ThreadHandle = new Thread(() => ThreadLecture()) { IsBackground = true };
             m_ThreadHandle.Start();
         }
 
@@ -473,7 +474,7 @@ namespace payment_device_nayaxmarshall
                     m_ExitThreadKeepAliveFlag = false;
                     // The new thread loops only while the state is IDLE, which TreatMessageConfig
                     // sets.
-                    m_ThreadKeepAliveHandle = new Thread(() => ThreadKeepAlive());
+                    m_ThreadKeepAliveHandle = new Thread(() => ThreadKeepAlive()) { IsBackground = true };
                     m_ThreadKeepAliveHandle.Start();
                     break;
 

@@ -228,15 +228,26 @@ namespace payment_device_nayaxmarshall
         {
             bool status = false;
 
-            if (mPort == null)
+            try
             {
-                return false;
-            }
+                if (mPort == null || !mPort.IsOpen)
+                {
+                    // No open port (open failed, or dropped after a write error): wait like a
+                    // silent line, so that a reader loop does not spin.
+                    Thread.Sleep((int)TimeoutMs);
+                    return false;
+                }
 
-            if (WaitData(nbBytesToRead, TimeoutMs) == true)
+                if (WaitData(nbBytesToRead, TimeoutMs) == true)
+                {
+                    mPort.Read(recvBuf, offset, nbBytesToRead);
+                    status = true;
+                }
+            }
+            catch (Exception e)
             {
-                mPort.Read(recvBuf, offset, nbBytesToRead);
-                status = true;
+                // WriteData, on another thread, may drop the port during the wait.
+                LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "ReadData() ERROR failed with exception " + e.Message);
             }
 
             return status;

@@ -23,7 +23,7 @@ namespace payment_device_ccvinsync
         /// Holds an enum name, read by ToLanguage only in StartTransaction. All other flows always
         /// use French.
         /// </summary>
-        public string m_Language = LanguageCode.Francais.ToString();
+        public string m_Language = LanguageCode.fr.ToString();
         /// <summary>
         /// volatile lets the delivery-box polling loop and GetCurrentState read changes made on
         /// other threads without taking mutexState.
@@ -152,7 +152,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "GetStatus() before GetStatusFlow");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartGetStatusFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartGetStatusFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA == null)
@@ -192,7 +192,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Activation() NOTICE start");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartActivationFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartActivationFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA == null)
@@ -222,7 +222,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Desactivation() NOTICE start");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartDeactivationFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartDeactivationFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA == null)
@@ -249,7 +249,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "FinalBalance() NOTICE start");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartFinalBalanceFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartFinalBalanceFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA == null)
@@ -276,7 +276,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "TransmissionTMS() NOTICE start");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartTransmissionFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartTransmissionFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA==null)
@@ -303,7 +303,7 @@ namespace payment_device_ccvinsync
 
             mutexFct.WaitOne();
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "ContactTMS() NOTICE start");
-            ServiceResponse reponseMIDARIA = midariaOPI.StartContactTMSFlow(m_WorkstationId, LanguageCode.Francais, PrinterStatus.Available);
+            ServiceResponse reponseMIDARIA = midariaOPI.StartContactTMSFlow(m_WorkstationId, LanguageCode.fr, PrinterStatus.Available);
             mutexFct.ReleaseMutex();
 
             if (reponseMIDARIA==null)
@@ -335,8 +335,8 @@ namespace payment_device_ccvinsync
             CardServiceResponse reponseMIDARIA = midariaOPI.StartCardServiceFlow
             (
                 m_WorkstationId,
-                CardServiceRequestType.ReprintLastTicket,
-                LanguageCode.Francais,
+                CardServiceRequestType.TicketReprint,
+                LanguageCode.fr,
                 0, 0,
                 PrinterStatus.Available,
                 JournalPrinterStatus.Available,
@@ -375,7 +375,7 @@ namespace payment_device_ccvinsync
             CardServiceResponse reponseMIDARIA = midariaOPI.StartCardServiceFlow
             (
                 m_WorkstationId, CardServiceRequestType.RepeatLastMessage,
-                LanguageCode.Francais,
+                LanguageCode.fr,
                 0, 0,
                 PrinterStatus.Available,
                 JournalPrinterStatus.Available,
@@ -411,10 +411,10 @@ namespace payment_device_ccvinsync
             }
 
             LanguageCode language = ToLanguage(m_Language);
-            PrinterStatus printerStatus = m_ImpStatus ? PrinterStatus.Available : PrinterStatus.NoPaper;
+            PrinterStatus printerStatus = m_ImpStatus ? PrinterStatus.Available : PrinterStatus.PaperEnpty;
             JournalPrinterStatus journalStatus = JournalPrinterStatus.Available;
             EJournalStatus ejournalstatus = EJournalStatus.Available;
-            Currency midariaCurrency = Currency.EUR;
+            Currency midariaCurrency = Enum.Parse<Currency>(currency);
 
             //Initialisation donnees membres
             m_MontantPaiement = Montant;
@@ -441,10 +441,9 @@ namespace payment_device_ccvinsync
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "StartTransaction() NOTICE Amount=" + m_MontantPaiement + " language=" + language 
                     + "printerStatus=" + printerStatus + " journalPrinter=available, ejournalstatus=available, currency=" + currency);
                 // The cast to decimal comes before the division so cents are kept: 1250 gives
-                // 12.50, where integer division would give 12. Currency is always EUR, whatever
-                // the currency argument says; the argument is only logged.
+                // 12.50, where integer division would give 12. The currency is the configured one.
                 CardServiceResponse reponseMIDARIA = midariaOPI.StartCardServiceFlow(
-                    m_WorkstationId, CardServiceRequestType.CardTransaction,
+                    m_WorkstationId, CardServiceRequestType.CardPayment,
                     language, 0, 0, 
                     printerStatus, journalStatus, ejournalstatus, midariaCurrency, (decimal)m_MontantPaiement / 100);
                 mutexFct.ReleaseMutex();
@@ -583,7 +582,7 @@ namespace payment_device_ccvinsync
         private void midariaOPI_CashierDisplay(object sender, FlowManagerEventArgs e)
         {
             // Confirmation prompts from the terminal are always answered no.
-            if (e.DeviceRequest.Command == DeviceRequestCommand.Confirmation.ToString())
+            if (e.DeviceRequest.Command == DeviceRequestCommand.GetConfirmation.ToString())
             {
                 LogFile.WriteLine(LogFile.eLogLevel.WARNING, ModuleName, "midariaOPI_CashierDisplay() WARNING received confirmation request, unhandled, reply no");
                 e.DeviceResponseInBoolean = false;
@@ -644,26 +643,26 @@ namespace payment_device_ccvinsync
 
             LanguageCode languageCode;
 
-            if (strLanguage == LanguageCode.Italian.ToString()) {
-                languageCode = LanguageCode.Italian;
+            if (strLanguage == LanguageCode.it.ToString()) {
+                languageCode = LanguageCode.it;
 
-            } else if (strLanguage == LanguageCode.Espanol.ToString()) {
-                languageCode = LanguageCode.Espanol;
+            } else if (strLanguage == LanguageCode.es.ToString()) {
+                languageCode = LanguageCode.es;
 
-            } else if (strLanguage == LanguageCode.Inglese.ToString()) {
-                languageCode = LanguageCode.Inglese;
+            } else if (strLanguage == LanguageCode.en.ToString()) {
+                languageCode = LanguageCode.en;
 
-            } else if (strLanguage == LanguageCode.Francais.ToString()) {
-                languageCode = LanguageCode.Francais;
+            } else if (strLanguage == LanguageCode.fr.ToString()) {
+                languageCode = LanguageCode.fr;
 
-            } else if (strLanguage == LanguageCode.Deutsch.ToString()) {
-                languageCode = LanguageCode.Deutsch;
-            } else if (strLanguage == LanguageCode.Nederlands.ToString()) {
-                languageCode = LanguageCode.Nederlands;
+            } else if (strLanguage == LanguageCode.de.ToString()) {
+                languageCode = LanguageCode.de;
+            } else if (strLanguage == LanguageCode.nl.ToString()) {
+                languageCode = LanguageCode.nl;
 
             } else { 
                 LogFile.WriteLine(LogFile.eLogLevel.WARNING, ModuleName, "ToLanguage() WARNING unknown language " + m_Language + " default: French");
-                languageCode = LanguageCode.Francais;
+                languageCode = LanguageCode.fr;
             }
 
             return languageCode;
@@ -768,18 +767,18 @@ namespace payment_device_ccvinsync
             MIDARIAItfErrorCode erreurMIDARIA;
 
             // Approved and Success both count as success, so both flow families share None.
-            if (strResult == ServiceResponseOverallResult.Approved.ToString()
+            if (strResult == CardServiceResponseOverallResult.Success.ToString()
                 || strResult == ServiceResponseOverallResult.Success.ToString())
             {
                 erreurMIDARIA = MIDARIAItfErrorCode.None;
 
-            } else if (strResult == ServiceResponseOverallResult.CommunicationError.ToString()) {
+            } else if (strResult == ServiceResponseOverallResult.ConnectionError.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.CommunicationError;
 
             } else if (strResult == ServiceResponseOverallResult.DayClosed.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.DayClosed;
 
-            } else if (strResult == ServiceResponseOverallResult.Desactivated.ToString()) {
+            } else if (strResult == ServiceResponseOverallResult.Deactivated.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.Desactivated;
 
             } else if (strResult == ServiceResponseOverallResult.DeviceUnavailable.ToString()) {
@@ -800,10 +799,10 @@ namespace payment_device_ccvinsync
             } else if (strResult == ServiceResponseOverallResult.ParsingError.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.ParsingError;
 
-            } else if (strResult == ServiceResponseOverallResult.TimeOut.ToString()) {
+            } else if (strResult == ServiceResponseOverallResult.TimedOut.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.TimeOut;
 
-            } else if (strResult == ServiceResponseOverallResult.Unknown.ToString()) {
+            } else if (strResult == ServiceResponseOverallResult.UnknownStatus.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.Unknown;
 
             } else if (strResult == ServiceResponseOverallResult.ValidationError.ToString()) {
@@ -812,10 +811,10 @@ namespace payment_device_ccvinsync
             } else if (strResult == CardServiceResponseOverallResult.Aborted.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.Aborted;
 
-            } else if (strResult == CardServiceResponseOverallResult.ReprintLastTicket.ToString()) {
+            } else if (strResult == CardServiceResponseOverallResult.PrintLastTicket.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.ReprintLastTicket;
 
-            } else if (strResult == CardServiceResponseOverallResult.TerminalBusy.ToString()) {
+            } else if (strResult == CardServiceResponseOverallResult.Busy.ToString()) {
 				erreurMIDARIA = MIDARIAItfErrorCode.TerminalBusy;
 
             } else {

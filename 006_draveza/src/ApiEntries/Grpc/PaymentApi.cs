@@ -1,7 +1,6 @@
-using Common.Exceptions;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
-using draveza.Protos.CustomTypes;
+using Draveza.Protos.CustomTypes;
 using Device = draveza.service.payment.device;
 using draveza.service.payment.Infrastructure.Logging;
 using Draveza.Services;
@@ -54,6 +53,8 @@ namespace ApiEntries.Grpc
 
         private Device.PaymentType _currentMessagePaymentType;
         private string _currentMessageDeviceId;
+        private string _currentMessage;
+        private int _currentRefusedStatus;
 
         private readonly ILogger<PaymentApi> _logger;
 
@@ -120,7 +121,7 @@ namespace ApiEntries.Grpc
         public async override Task<PaymentBoolMessage> ForceOneInitialization(PaymentType request, ServerCallContext context)
         {
             var message = new PaymentBoolMessage();
-            message.Data = await _payment.ForceOneInitializationAsync(request.PaymentType_);
+            message.Data = await _payment.ForceOneInitializationAsync((Device.PaymentType)request.PaymentType_);
             return message;
         }
 
@@ -184,7 +185,7 @@ namespace ApiEntries.Grpc
         {
             // The service returns both limits for the requested payment type through out
             // parameters.
-            _payment.GetMinMaxAmount(out decimal min, out decimal max, request.PaymentType_);
+            _payment.GetMinMaxAmount(out decimal min, out decimal max, (Device.PaymentType)request.PaymentType_);
             var message = new PaymentMinMaxAmountMessage()
             {
                 Min = min,
@@ -194,10 +195,10 @@ namespace ApiEntries.Grpc
         }
 
         public override Task<PaymentStatusMessage> GetStatus(Empty request, ServerCallContext context)
-            => Task.FromResult(new PaymentStatusMessage() { Status = _payment.GetStatus() });
+            => Task.FromResult(new PaymentStatusMessage() { Status = (ProtoEPaymentStatus)_payment.GetStatus() });
 
         public override Task<PaymentBoolMessage> IsInternetNeeded(PaymentInternetNeededMessage request, ServerCallContext context)
-            => Task.FromResult(new PaymentBoolMessage() { Data = _payment.IsInternetNeeded(request.PaymentType) });
+            => Task.FromResult(new PaymentBoolMessage() { Data = _payment.IsInternetNeeded((Device.PaymentType)request.PaymentType) });
 
         /// reference: https://stackoverflow.com/questions/50144400/calling-async-method-within-an-event-handler
         ///            https://stackoverflow.com/questions/13329257/thread-safe-async-event-signalling-event-handling-handleable-events-and-deadlo
@@ -220,7 +221,7 @@ namespace ApiEntries.Grpc
                         {
                             Amount = _currentInsertedAmount,
                             DeviceId = _currentInsertedDeviceId,
-                            PaymentType = _currentInsertedPaymentType
+                            PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType
                         };
                         await responseStream.WriteAsync(message);
                         // Fields are cleared after the write, so an event that lands during the
@@ -257,7 +258,8 @@ namespace ApiEntries.Grpc
                         PaymentMessageReceivedMessage message = new PaymentMessageReceivedMessage
                         {
                             DeviceId = _currentMessageDeviceId,
-                            PaymentType = _currentMessagePaymentType,
+                            PaymentType = (ProtoEPaymentType)_currentMessagePaymentType,
+                            Message = _currentMessage ?? string.Empty,
                         };
                         await responseStream.WriteAsync(message);
                         _currentMessageDeviceId = string.Empty;
@@ -288,10 +290,9 @@ namespace ApiEntries.Grpc
 
         private void OnMessageReceived(Device.PaymentType paymenttype, string deviceid, string message)
         {
-            // Only the payment type and device id are kept. The message text from the event is not
-            // forwarded to the stream.
             _currentMessagePaymentType = paymenttype;
             _currentMessageDeviceId = deviceid;
+            _currentMessage = message;
             _arMessageReceived.Set();
         }
 
@@ -305,12 +306,12 @@ namespace ApiEntries.Grpc
 
         private void OnPaymentRefused(Device.PaymentType paymenttype, string deviceid, int status)
         {
-            // -1 marks the shared fields as a refusal rather than an insertion.
-            // ListenPaymentRefused sends only the device id and payment type, so this amount never
-            // reaches the client.
+            // -1 marks the shared fields as a refusal rather than an insertion. ListenPaymentRefused
+            // sends the device id, payment type and status, so this amount never reaches the client.
             _currentInsertedAmount = -1.0m;
             _currentInsertedPaymentType = paymenttype;
             _currentInsertedDeviceId = deviceid;
+            _currentRefusedStatus = status;
             _arPaymentRefusedReceived.Set();
         }
 
@@ -320,6 +321,9 @@ namespace ApiEntries.Grpc
         /// </summary>
         public override async Task ListenStatusChanged(Empty request, IServerStreamWriter<PaymentStatusMessage> responseStream, ServerCallContext context)
         {
+            _payment.StatusChangedEvent += OnStatusChanged;
+            try
+            {
             while (!context.CancellationToken.IsCancellationRequested)
             {
                 try
@@ -339,7 +343,7 @@ namespace ApiEntries.Grpc
                         // An empty queue after a signal sends nothing and just waits again.
                         foreach (var currentStatus in currentStatusArray)
                         {
-                            PaymentStatusMessage message = new PaymentStatusMessage { Status = currentStatus };
+                            PaymentStatusMessage message = new PaymentStatusMessage { Status = (ProtoEPaymentStatus)currentStatus };
                             await responseStream.WriteAsync(message);
                             message = null;
                         }
@@ -351,6 +355,11 @@ namespace ApiEntries.Grpc
                     _logger.LogGenericError("Error", e);
                     return;
                 }
+            }
+            }
+            finally
+            {
+                _payment.StatusChangedEvent -= OnStatusChanged;
             }
         }
 
@@ -369,7 +378,8 @@ namespace ApiEntries.Grpc
                         var message = new PaymentRefusedMessage
                         {
                             DeviceId = _currentInsertedDeviceId,
-                            PaymentType = _currentInsertedPaymentType
+                            PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType,
+                            Status = _currentRefusedStatus
                         };
                         await responseStream.WriteAsync(message);
                         // Clears the same fields used by money insertion, so a refusal and an
@@ -422,7 +432,7 @@ namespace ApiEntries.Grpc
         public override async Task<PaymentDecimalMessage> GetCounterValue(PaymentTypeMessage request, ServerCallContext context)
         {
             var message = new PaymentDecimalMessage();
-            var result = await _payment.GetCounterValueAsync(request.PaymentType);
+            var result = await _payment.GetCounterValueAsync((Device.PaymentType)request.PaymentType);
             message.Data = (DecimalValue)result;
             return message;
         }
@@ -430,7 +440,7 @@ namespace ApiEntries.Grpc
         public override async Task<PaymentBoolMessage> SetCounterValue(SetCounterMessage request, ServerCallContext context)
         {
             var message = new PaymentBoolMessage();
-            var result = await _payment.SetCounterValueAsync(request.PaymentType, request.Amount);
+            var result = await _payment.SetCounterValueAsync((Device.PaymentType)request.PaymentType, request.Amount);
             message.Data = result;
             return message;
         }

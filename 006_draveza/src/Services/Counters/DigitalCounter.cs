@@ -132,7 +132,7 @@ namespace Services.Counters
                     // ignored.
                     if (device?.IsCounted ?? false)
                     {
-                        if (PaymentType.Money.Equals(paymentType) || PaymentType.Coin.Equals(paymentType))
+                        if (PaymentType.Bill.Equals(paymentType) || PaymentType.Coin.Equals(paymentType))
                         {
                             Counters.SetAmount(paymentType, Counters.GetAmount(paymentType) + amount);
 
@@ -192,7 +192,7 @@ namespace Services.Counters
                 {
                     // Money and Coin refunds are not subtracted, because those amounts were
                     // already saved. This session amount is not clamped and can drop below zero.
-                    if(!PaymentType.Money.Equals(paymentType) && !PaymentType.Coin.Equals(paymentType))
+                    if(!PaymentType.Bill.Equals(paymentType) && !PaymentType.Coin.Equals(paymentType))
                     {
                         var device = _paymentService.PaymentDevicePlugins.Find(p => p.GetPaymentType().Equals(paymentType) && p.GetId() == deviceId);
 

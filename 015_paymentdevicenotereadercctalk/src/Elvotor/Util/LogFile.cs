@@ -145,7 +145,7 @@ namespace Elvotor.Util
         //-------------------------------------------------------------------------------------------
         public static string BufferToString(byte[] buffer)
         {
-            return BufferToString(buffer, 0, buffer.Length);
+            return BufferToString(buffer, 0, buffer == null ? 0 : buffer.Length);
         }
 
         //-------------------------------------------------------------------------------------------

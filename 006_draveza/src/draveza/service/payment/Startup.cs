@@ -68,7 +68,7 @@ namespace draveza.service.payment
                     {
                         var line = await sr.ReadLineAsync();
                         if (line != "/* >>" && line != "<< */")
-                            await ctx.Response.WriteAsync(line);
+                            await ctx.Response.WriteAsync(line + "\n");
                     }
                 });
 

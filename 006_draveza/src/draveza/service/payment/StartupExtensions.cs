@@ -4,8 +4,8 @@ using draveza.service.Extensions;
 using draveza.service.payment.configuration;
 using draveza.service.payment.configuration.CounterDevice;
 using draveza.service.payment.Infrastructure.Middlewares;
-using draveza.service.payment.Services;
-using draveza.service.payment.Services.Counters;
+using Services;
+using Services.Counters;
 using draveza.service.client;
 using draveza.services.client;
 using draveza.toolkit;
@@ -24,6 +24,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace draveza.service.payment
 {

@@ -6,7 +6,7 @@ using CommandLine;
 using draveza.service.payment.device;
 using draveza.service.payment.devices.coinAcceptor.superIo;
 using draveza.service.superio.debugApp.commands;
-using draveza.service.superio.debugApp.Services;
+using Services;
 using Microsoft.Extensions.DependencyInjection;
 using Program = draveza.service.payment.tools.debugApp.Program;
 

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommandLine;
 using draveza.service.payment.device;
-using draveza.service.superio.debugApp.Services;
+using Services;
 using Microsoft.Extensions.DependencyInjection;
 using Program = draveza.service.payment.tools.debugApp.Program;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using draveza.model.configuration.payment;
+using draveza.model.Payment;
 
 namespace draveza.service.payment.configuration;
 

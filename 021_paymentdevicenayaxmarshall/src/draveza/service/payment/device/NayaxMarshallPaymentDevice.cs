@@ -22,7 +22,7 @@ namespace draveza.service.payment.device
         private const string m_ConfigFileName = "payment-device-nayaxmarshall.json";
         private const string ModuleName = "NayaxMarshallPaymentDevice";
         private const string m_ModuleID = "NayaxMarshall";
-        private const PaymentType m_ModuleType = PaymentType.CASHLESS;
+        private const PaymentType m_ModuleType = PaymentType.CreditCard;
         private const bool m_ModuleStandalone = true;
         private const bool m_ModuleInternetNeeded = false;
 
@@ -132,7 +132,7 @@ namespace draveza.service.payment.device
             return m_currentAmount;
         }
 
-        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.IDLE;
+        private PaymentDeviceStatus m_currentStatus = PaymentDeviceStatus.Closed;
         public PaymentDeviceStatus GetStatus()
         {
             return m_currentStatus;
@@ -140,7 +140,7 @@ namespace draveza.service.payment.device
 
         public ReceiptTicketMode GetReceiptTicketMode()
         {
-            ReceiptTicketMode defaultValue = ReceiptTicketMode.APP_PRINTED;
+            ReceiptTicketMode defaultValue = ReceiptTicketMode.Optional;
 
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "GetReceiptTicketMode() returned " + defaultValue.ToString());
 
@@ -184,8 +184,8 @@ namespace draveza.service.payment.device
 
             // m_Initialized is tested first, so m_mdb is not read before initAsync has set it. The
             // comparison follows the declaration order of MDB.eCurrentState: any state declared
-            // before Reset means unavailable.
-            if (bOK && m_mdb.CurrentState < MDB.eCurrentState.Reset)
+            // before Disabled means unavailable.
+            if (bOK && m_mdb.CurrentState < MDB.eCurrentState.Disabled)
             {
                 bOK = false;
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName,
@@ -232,10 +232,10 @@ namespace draveza.service.payment.device
 
                 m_currentAmount = 0;
                 m_goToSuspendedOrClosed = false;
-                // OPENED is set and announced before the terminal is asked to start. Listeners may
-                // therefore see OPENED and then FAILURE if openAsync cannot start the session.
-                m_currentStatus = PaymentDeviceStatus.OPENED;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.OPENED);
+                // Opened is set and announced before the terminal is asked to start. Listeners may
+                // therefore see Opened and then Error if openAsync cannot start the session.
+                m_currentStatus = PaymentDeviceStatus.Opened;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
                 return await Task.Run(() => openAsync());
             }
 
@@ -259,7 +259,7 @@ namespace draveza.service.payment.device
 
             if (bOK)
             {
-                if (m_currentStatus != PaymentDeviceStatus.SUSPENDED)
+                if (m_currentStatus != PaymentDeviceStatus.Suspended)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                     bOK = false;
@@ -319,7 +319,7 @@ namespace draveza.service.payment.device
             // usefull for partial payment
             if (bOK)
             {
-                if (m_currentStatus != PaymentDeviceStatus.SUSPENDED)
+                if (m_currentStatus != PaymentDeviceStatus.Suspended)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "RefundAsync() ERROR we should be suspended");
                     bOK = false;
@@ -354,8 +354,8 @@ namespace draveza.service.payment.device
 
                 m_currentAmount = 0;
                 m_goToSuspendedOrClosed = false;
-                m_currentStatus = PaymentDeviceStatus.OPENED;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.OPENED);
+                m_currentStatus = PaymentDeviceStatus.Opened;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
                 return await Task.Run(() => openAsync());
             }
 
@@ -363,7 +363,7 @@ namespace draveza.service.payment.device
             return await Task.FromResult(false);
         }
 
-        public async Task<bool> CloseAsync() // should go to IDLE state
+        public async Task<bool> CloseAsync() // should go to Closed state
         {
             bool bOK = true;
 
@@ -398,7 +398,7 @@ namespace draveza.service.payment.device
 
             if (bOK)
             {
-                if (m_currentStatus != PaymentDeviceStatus.OPENED)
+                if (m_currentStatus != PaymentDeviceStatus.Opened)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SuspendAsync() ERROR failed, we are not in Opened state. currentState=" + m_currentStatus.ToString());
                     bOK = false;
@@ -408,7 +408,7 @@ namespace draveza.service.payment.device
             if (bOK)
             {
                 // Only a vend in progress needs cancelling and waiting. In any other terminal
-                // state the status becomes SUSPENDED and nothing is sent to the terminal.
+                // state the status becomes Suspended and nothing is sent to the terminal.
                 if (m_mdb.CurrentState == MDB.eCurrentState.Vend)
                 {
                     if (m_mdb.VendState == MDB.eVendState.VendInProgress)
@@ -420,8 +420,8 @@ namespace draveza.service.payment.device
                 }
 
                 LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "SuspendAsync() NOTICE no payment in progress, go suspended");
-                m_currentStatus = PaymentDeviceStatus.SUSPENDED;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.SUSPENDED);
+                m_currentStatus = PaymentDeviceStatus.Suspended;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
 
                 return await Task.FromResult(true);
             }
@@ -483,7 +483,7 @@ namespace draveza.service.payment.device
         {
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "openAsync() start");
 
-            // The sale is sent only once the session has started. A failed start sets FAILURE,
+            // The sale is sent only once the session has started. A failed start sets Error,
             // which closeAsync later clears with TermineSession.
             bool sessionStarted = m_mdb.DemarreSession();
             if (sessionStarted)
@@ -494,8 +494,8 @@ namespace draveza.service.payment.device
             if (!sessionStarted)
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "DoAutorisation() failed, cancel current session");
-                m_currentStatus = PaymentDeviceStatus.FAILURE;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.FAILURE);
+                m_currentStatus = PaymentDeviceStatus.Error;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                 return false;
             }
 
@@ -511,11 +511,11 @@ namespace draveza.service.payment.device
 
             // m_goToSuspendedOrClosed is raised above, before cancelling. A vend result that
             // arrives while cancelAsync waits then only fires its money or refusal event and
-            // cannot override SUSPENDED.
+            // cannot override Suspended.
             cancelAsync();
 
-            m_currentStatus = PaymentDeviceStatus.SUSPENDED;
-            NotifyStatusChangedEvent(PaymentDeviceStatus.SUSPENDED);
+            m_currentStatus = PaymentDeviceStatus.Suspended;
+            NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
 
             return true;
         }
@@ -570,11 +570,11 @@ namespace draveza.service.payment.device
             bool bOK = false;
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "closeAsync() currentStatus=" + m_currentStatus.ToString());
 
-            // Only OPENED, SUSPENDED and FAILURE are closed. Any other status returns false and
+            // Only Opened, Suspended and Error are closed. Any other status returns false and
             // leaves the terminal as it is.
             switch (m_currentStatus)
             {
-                case PaymentDeviceStatus.OPENED:
+                case PaymentDeviceStatus.Opened:
 
                     // This uses the same order as suspendAsync: the flag stops a late vend result
                     // from changing the status during the cancel.
@@ -591,15 +591,15 @@ namespace draveza.service.payment.device
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
 
-                    m_currentStatus = PaymentDeviceStatus.IDLE;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.IDLE);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
 
                     bOK = true;
                     break;
 
                 // An approved vend still waiting for delivery is voided before the session ends. A
                 // failed void is only logged, and the close still completes.
-                case PaymentDeviceStatus.SUSPENDED:
+                case PaymentDeviceStatus.Suspended:
 
                     // Lancer Remboursement 
                     if (    m_SessionAmount > 0
@@ -619,14 +619,14 @@ namespace draveza.service.payment.device
 
                     m_SessionAmount = 0;
                     m_currentAmount = 0;              
-                    m_currentStatus = PaymentDeviceStatus.IDLE;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.IDLE);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
 
                     bOK = true;
 
                     break;
 
-                case PaymentDeviceStatus.FAILURE:
+                case PaymentDeviceStatus.Error:
 
                     // no mean to cancel, since money has been refused
                     m_SessionAmount = 0;
@@ -634,8 +634,8 @@ namespace draveza.service.payment.device
 
                     m_mdb.TermineSession();
                     
-                    m_currentStatus = PaymentDeviceStatus.IDLE;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.IDLE);
+                    m_currentStatus = PaymentDeviceStatus.Closed;
+                    NotifyStatusChangedEvent(PaymentDeviceStatus.Closed);
 
                     bOK = true;
                     break;
@@ -741,7 +741,7 @@ namespace draveza.service.payment.device
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "mMdb_OnVendResult result=" + result.ToString());
 
             // just check state
-            if (m_currentStatus == PaymentDeviceStatus.OPENED)
+            if (m_currentStatus == PaymentDeviceStatus.Opened)
             {
                 if (result == true)
                 {
@@ -754,8 +754,8 @@ namespace draveza.service.payment.device
                     if (!m_goToSuspendedOrClosed)
                     {
                         NotifyMoneyInsertedEvent(m_SessionAmount);
-                        m_currentStatus = PaymentDeviceStatus.SUSPENDED;
-                        NotifyStatusChangedEvent(PaymentDeviceStatus.SUSPENDED);
+                        m_currentStatus = PaymentDeviceStatus.Suspended;
+                        NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
                     }
                     else  // should not happen since device is already done with payment
                     {
@@ -772,8 +772,8 @@ namespace draveza.service.payment.device
                     // common case
                     if (!m_goToSuspendedOrClosed)
                     {
-                        m_currentStatus = PaymentDeviceStatus.FAILURE;
-                        NotifyStatusChangedEvent(PaymentDeviceStatus.FAILURE);
+                        m_currentStatus = PaymentDeviceStatus.Error;
+                        NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                     }
                 }
             }

@@ -25,7 +25,7 @@ namespace draveza.service.payment.device
         private const string ModuleName = "MIDARIAInsyncPaymentDevice";
 
         private const string m_ModuleID = "MIDARIAInSync";     // unique string identifier, must match the module name, can not be modified ! 
-        private const PaymentType m_ModuleType = PaymentType.Creditcard;    // creditcard, cash, mobile, etc...
+        private const PaymentType m_ModuleType = PaymentType.CreditCard;    // creditcard, cash, mobile, etc...
         private const bool m_ModuleStandalone = true;      // can decide status by itself and not under control of checkout
         private const bool m_ModuleInternetNeeded = true;  // internet connection is mandatory for the plugin
         private bool m_Initialized = false;
@@ -181,7 +181,7 @@ namespace draveza.service.payment.device
         /// </summary>
         public ReceiptTicketMode GetReceiptTicketMode()
         {
-            ReceiptTicketMode mode = ReceiptTicketMode.NoTicket;  // Ticket are printed by customer profil
+            ReceiptTicketMode mode = ReceiptTicketMode.Optional;  // Ticket are printed by customer profil
 
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "GetReceiptTicketMode() returned " + mode.ToString());
 
@@ -293,7 +293,7 @@ namespace draveza.service.payment.device
                 m_cb.CurrentLanguage = m_currentLanguage;
 
                 // Opened is reported before the terminal starts the authorisation. If
-                // DoAutorisation fails, openAsync moves the status to Payment.
+                // DoAutorisation fails, openAsync moves the status to Error.
                 m_currentStatus = PaymentDeviceStatus.Opened;
                 NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
 
@@ -549,10 +549,10 @@ namespace draveza.service.payment.device
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "DoAutorisation() failed, cancel current session");
 
-                // A session whose authorisation could not start goes to Payment, which closeAsync
+                // A session whose authorisation could not start goes to Error, which closeAsync
                 // handles without contacting the terminal.
-                m_currentStatus = PaymentDeviceStatus.Payment;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.Payment);
+                m_currentStatus = PaymentDeviceStatus.Error;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
 
                 return false;
             }
@@ -666,8 +666,8 @@ namespace draveza.service.payment.device
                     result = true;
                     break;
 
-                case PaymentDeviceStatus.Payment:
-                    // Payment is set only when the authorisation was refused or could not start,
+                case PaymentDeviceStatus.Error:
+                    // Error is set only when the authorisation was refused or could not start,
                     // so nothing is pending on the terminal.
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
@@ -894,14 +894,14 @@ namespace draveza.service.payment.device
                 }
                 else
                 {
-                    // A refusal is always reported. The status moves to Payment only when no
+                    // A refusal is always reported. The status moves to Error only when no
                     // suspend or close is under way, since those set the status themselves.
                     NotifyPaymentRefusedEvent(status);
  
                     if (!m_goToSuspendedOrClosed)
                     {
-                        m_currentStatus = PaymentDeviceStatus.Payment;
-                        NotifyStatusChangedEvent(PaymentDeviceStatus.Payment);
+                        m_currentStatus = PaymentDeviceStatus.Error;
+                        NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                     }
                 }
             }

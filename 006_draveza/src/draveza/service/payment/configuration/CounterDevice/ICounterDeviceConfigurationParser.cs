@@ -1,0 +1,6 @@
+namespace draveza.service.payment.configuration.CounterDevice
+{
+    public interface ICounterDeviceConfigurationParser : IConfigurationParser<CounterDeviceConfig>
+    {
+    }
+}

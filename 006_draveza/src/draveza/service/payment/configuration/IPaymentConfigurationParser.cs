@@ -1,0 +1,6 @@
+namespace draveza.service.payment.configuration
+{
+    public interface IPaymentConfigurationParser : IConfigurationParser<PaymentConfigurationData>
+    {
+    }
+}
