@@ -7,7 +7,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using draveza.model.Payment;
 using draveza.service.client;
-using draveza.service.monitoring;
 using draveza.service.payment.configuration;
 using draveza.tool.payment.configuration;
 using draveza.tool.payment.Model;
@@ -61,7 +60,7 @@ namespace draveza.tool.payment.Components
 			{
 				// Called directly so availability refreshes now, rather than waiting for the next
 				// status event.
-				OnStatusChange(EPaymentStatus.Available);
+				OnStatusChange(EPaymentStatus.Initialized);
 				PaymentClient.OnStatusChangedEvent += OnStatusChange;
 				PaymentClient.OnMoneyInsertedEvent += OnMoneyInserted;
 				PaymentClient.OnMessageReceivedEvent += OnDeviceMessageReceived;
@@ -83,8 +82,8 @@ namespace draveza.tool.payment.Components
 		}
 
         /// <summary>
-        /// Selection rules: a Monaie-type device is only ever alone. Any other non-Especes types
-        /// may be combined, but never with Especes. Especes joins only an empty selection. Returns
+        /// Selection rules: a Monaie-type (CreditCard) device is only ever alone. Any other non-Especes
+        /// (non-Coin) types may be combined, but never with Especes. Especes joins only an empty selection. Returns
         /// true only when the device was added, never on removal.
         /// </summary>
         public bool OnDeviceSelect(PaymentDevice device)
@@ -94,7 +93,7 @@ namespace draveza.tool.payment.Components
             PaymentDevice toRemove = SelectedDevices.FirstOrDefault(d => d.Id == device.Id);
             if (toRemove == null)
             {
-            	if (device.Type == EPaymentType.Monaie)
+            	if (device.Type == EPaymentType.CreditCard)
             	{
                     if (SelectedDevices.Count == 0)
                     {
@@ -104,11 +103,11 @@ namespace draveza.tool.payment.Components
             	}
             	else
             	{
-	            	if (!SelectedDevices.Any(d => d.Type == EPaymentType.Monaie))
+	            	if (!SelectedDevices.Any(d => d.Type == EPaymentType.CreditCard))
 	            	{
 	            		if (IsMonaie(device))
 	            		{
-	            			bool hasEspece = SelectedDevices.Any(x => x.Type == EPaymentType.Especes);
+	            			bool hasEspece = SelectedDevices.Any(x => x.Type == EPaymentType.Coin);
 		            		if (!hasEspece)
 		            		{
 		            			SelectedDevices.Add(device);
@@ -134,7 +133,7 @@ namespace draveza.tool.payment.Components
             }
             else
             {
-                SelectedDevices.Remove(device);
+                SelectedDevices.Remove(toRemove);
             }
             // Recorded in every case, including a refused or removed device.
             BindedData.LastSelectedDevice = device;
@@ -143,7 +142,7 @@ namespace draveza.tool.payment.Components
 
         private bool IsMonaie(PaymentDevice device)
         {
-            return device.Type != EPaymentType.Especes;
+            return device.Type != EPaymentType.Coin;
         }
 
 		protected override void OnInitialized()
@@ -154,10 +153,11 @@ namespace draveza.tool.payment.Components
 			BindedData.OnPaymentStatusChange -= OnBindedStatusChange;
 			BindedData.OnPaymentStatusChange += OnBindedStatusChange;
             string file = ProjectInformation.GetServiceConfigurationFile("payment");
-            // A failed open is only logged, and initialisation carries on.
+            // A failed open is only logged, and no device is listed.
             if (!PaymentConfigurationParser.Open(file))
             {
                 Logger.LogCritical("Cannot open payment configuration at {ConfigurationFile}", file);
+                return;
             }
             foreach (DeviceData modelDevice in PaymentConfigurationParser.Configuration.Devices)
             {
@@ -189,14 +189,15 @@ namespace draveza.tool.payment.Components
 					device.IsAvailable = false;
 				}
 			}
+			await InvokeAsync(StateHasChanged);
 		}
 
 		/// <summary>
-		/// Entering Paying starts a new count, so every device's inserted amount goes back to zero.
+		/// Entering Opened starts a new count, so every device's inserted amount goes back to zero.
 		/// </summary>
 		private void OnBindedStatusChange(EPaymentStatus status)
 		{
-			if (status == EPaymentStatus.Paying)
+			if (status == EPaymentStatus.Opened)
 			{
 				foreach (PaymentDevice device in Devices)
 				{
@@ -235,6 +236,7 @@ namespace draveza.tool.payment.Components
 				toUpdate.Message = message; 
 				// A new message clears an earlier refusal, and a later refusal sets it again.
 				toUpdate.PaymentRefused = false;
+				InvokeAsync(StateHasChanged);
 			}
 		}
 
@@ -244,6 +246,7 @@ namespace draveza.tool.payment.Components
 			if (toUpdate != null)
 			{
 				toUpdate.PaymentRefused = true;
+				InvokeAsync(StateHasChanged);
 			}
 		}
 	}

@@ -29,13 +29,13 @@ namespace draveza.tool.payment.Components
         public decimal RefundedAmount { get; set; }
 
         /// <summary>
-        /// Disabled outside Paying and Ready, and also in Ready while an Especes device is
+        /// Disabled outside Opened and Closed, and also in Closed while a Coin device is
         /// selected.
         /// </summary>
         public bool ChangeSessionAmountDisabled()
         {
-            bool result = Status != EPaymentStatus.Paying && Status != EPaymentStatus.Ready;
-            result |= SelectedDevices.Any(d => d.Type == EPaymentType.Especes) && Status == EPaymentStatus.Ready;
+            bool result = Status != EPaymentStatus.Opened && Status != EPaymentStatus.Closed;
+            result |= SelectedDevices.Any(d => d.Type == EPaymentType.Coin) && Status == EPaymentStatus.Closed;
             return result;
         }
 
@@ -152,7 +152,7 @@ namespace draveza.tool.payment.Components
         /// <summary>
         /// RefundedAmount adds up across refunds: 2 then 3 gives 5. It resets on open or resume.
         /// NotRefunded goes false after any attempt and returns to true only when the status next
-        /// becomes Paying.
+        /// becomes Opened.
         /// </summary>
         protected async Task Refund()
         {
@@ -194,14 +194,14 @@ namespace draveza.tool.payment.Components
         private void OnMoneyInserted(EPaymentType paymentType, string deviceId, decimal amount)
         {
             // Sums every device's amounts, so 2 then 5 gives 7. It resets to zero when the status
-            // becomes Paying.
+            // becomes Opened.
             InsertedAmount += amount;
             InvokeAsync(StateHasChanged);
         }
 
         private void OnStatusChange(EPaymentStatus status)
         {
-            if (status == EPaymentStatus.Paying)
+            if (status == EPaymentStatus.Opened)
             {
                 InsertedAmount = 0;
                 NotRefunded = true;
