@@ -390,13 +390,13 @@ namespace Elvotor
         [DllImport("kernel32.dll", EntryPoint = "FreeLibrary", CallingConvention = CallingConvention.StdCall)]
         static extern bool FreeLibrary(IntPtr hModule);
 
-        [DllImport("libdl.so", EntryPoint = "dlopen")]
+        [DllImport("libdl.so.2", EntryPoint = "dlopen")]
         static extern IntPtr dlopen(string filename, Int32 flags);
 
-        [DllImport("libdl.so", EntryPoint = "dlsym")]
+        [DllImport("libdl.so.2", EntryPoint = "dlsym")]
         static extern IntPtr dlsym(IntPtr handle, String symbol);
 
-        [DllImport("libdl.so", EntryPoint = "dlclose")]
+        [DllImport("libdl.so.2", EntryPoint = "dlclose")]
         static extern Int32 dlclose(IntPtr handle);
 
         #endregion

@@ -291,10 +291,10 @@ namespace payment_device_valinabe
 		    m_RecordStatus = status;
 
 		    string sOutTicket;
-		    status = GetTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, out sOutTicket);
+		    status = GetTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, out sOutTicket);
 		    if (status == 0)
 		    {
-			    NotifyTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, sOutTicket);
+			    NotifyTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, sOutTicket);
 		    }
 
 		    // Change state
@@ -388,7 +388,8 @@ namespace payment_device_valinabe
 			    if (m_currentState == eTerminalState.NotInitialised)
 			    {
 				    ComValinaBENet.SetLogFile(m_param.global.LogFilePath + Path.DirectorySeparatorChar + "ComValinaBENet.txt");
-				    ComValinaBENet.SetLogLevel(m_param.global.LogLevel);
+				    // LogFile levels NONE..DEBUG (0..5) onto the library's None..Notice (0..3).
+				    ComValinaBENet.SetLogLevel((eComValinaBELogLevel)Math.Clamp((int)m_param.global.LogLevel - 1, 0, 3));
 				    int status = ComValinaBENet.InitializeRs232KISS(m_param.terminal.CommPortDevice, (uint)m_param.terminal.CommPortSpeed);
 				    if (status == 0)
 				    {
@@ -460,10 +461,10 @@ namespace payment_device_valinabe
 				    m_AutorisationStatus = status;
 
 				    string sOutTicket;
-				    status = GetTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, out sOutTicket);
+				    status = GetTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, out sOutTicket);
 				    if (status == 0)
 				    {
-					    NotifyTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, sOutTicket);
+					    NotifyTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, sOutTicket);
 				    }
 
 				    // Transition to waiting for product delivery state if authosation is successful
@@ -496,10 +497,10 @@ namespace payment_device_valinabe
 				    m_RecordStatus = status;
 
 				    string sOutTicket;
-				    status = GetTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, out sOutTicket);
+				    status = GetTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, out sOutTicket);
 				    if (status == 0)
 				    {
-					    NotifyTicket(eComValinaBETypeTicket.TYPE_TICKET_COMMERCANT, sOutTicket);
+					    NotifyTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, sOutTicket);
 				    }
 				    
 				    // The state is back to Idle before RecordDone, so a handler may start the next
@@ -518,7 +519,7 @@ namespace payment_device_valinabe
 		    LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "StatusPollThreadMain() start");
 
 		    int poll_delai_ms = 100;
-		    eComValinaBEState current_state = eComValinaBEState.UNKNOWN;
+		    eComValinaBEState current_state = eComValinaBEState.NOT_CONNECTED;
 		    while (true)
 		    {
 			    // Check end thread
@@ -535,7 +536,7 @@ namespace payment_device_valinabe
 				    LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "New terminal state: " + new_state  + ", previously was " + current_state);
 				    
 				    // Signal changement de statut
-				    if (new_state == eComValinaBEState.ATR_SC_INSERTED)
+				    if (new_state == eComValinaBEState.CARD_INSERTED)
 				    {
 					    NotifyInsertedCard(true);
 				    }
@@ -580,7 +581,7 @@ namespace payment_device_valinabe
 	        for (int iRetries = 0; iRetries < 3; iRetries++)
 	        {
 		        // Get current ticket
-		        iError = ComValinaBENet.GetTicket(typeTicket, ref OutTicket);
+		        iError = ComValinaBENet.GetTicket(typeTicket, out OutTicket);
 		        // Check for security error
 		        if ((iError == 0) || ((iError != -3) &&
 				        (iError != 6146)))

@@ -30,7 +30,7 @@ namespace payment_device_valina
     // Access Events
     public delegate void InsertedCardHandler(bool inserted);
     /// <summary>
-    /// Only ever raised with true, when the terminal state changes to STATE_CARD.
+    /// Only ever raised with true, when the terminal state changes to CARD_INSERTED.
     /// </summary>
     public event InsertedCardHandler? InsertedCard;
     public delegate void StatusChangeHandler(eTerminalState newState);
@@ -247,24 +247,22 @@ namespace payment_device_valina
       m_RecordStatus = status;
 
       string ticket_text;
-      status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, out ticket_text);
+      status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, out ticket_text);
       if (status == 0)
       {
-        NotifyTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, ticket_text);
+        NotifyTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, ticket_text);
       }
 
       string ticket_text2;
-      status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, out ticket_text2);
+      status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, out ticket_text2);
       if (status == 0)
       {
-        NotifyTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, ticket_text2);
+        NotifyTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, ticket_text2);
       }
 
       setCurrentState(eTerminalState.Idle);
 
-      // Returns the status of the Justificatif ticket fetch. The record result itself is kept in
-      // m_RecordStatus.
-      return status;
+      return m_RecordStatus;
     }
 
     // ------------------------------------------------
@@ -356,7 +354,8 @@ namespace payment_device_valina
         if (m_currentState == eTerminalState.NotInitialised)
         {
           ComValinaNet.SetLogFile(m_param.@global.LogFilePath + Path.DirectorySeparatorChar + "ComValinaNet.txt");
-          ComValinaNet.SetLogLevel(m_param.@global.LogLevel);
+          // LogFile levels NONE..DEBUG (0..5) onto the library's None..Notice (0..3).
+          ComValinaNet.SetLogLevel((ComValinaNet.eComValinaLogLevel)Math.Clamp((int)m_param.@global.LogLevel - 1, 0, 3));
 
           // On success the pass falls through and runs the startup procedure straight away.
           int status = ComValinaNet.InitializeRs232KISS(m_param.terminal.CommPortDevice, (uint)m_param.terminal.CommPortSpeed);
@@ -407,14 +406,14 @@ namespace payment_device_valina
           // null, so the first successful read fetches a ticket unless dateTelecol is null too.
           if (m_EMVAppPresent)    // récupération des tickets pour EMV
           {
-            status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.EMV, ref appState);
+            status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.APPLICATION_EMV, out appState);
             if ((status == 0) && (appState.dateTelecol != m_LastEMVClearingDate)) // si pas d'erreur de retour et si la date différente de la dernière date en mémoire
             {
               m_LastEMVClearingDate = appState.dateTelecol; // update date
-              status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Telecollecte, out sMessage); // getTicket retourne status et le message au format texte
+              status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.EMV_CLEARING_TICKET, out sMessage); // getTicket retourne status et le message au format texte
               if (status == 0)
               {
-                NotifyTicket(ComValinaNet.eComValinaTypeTicket.Telecollecte, sMessage);  // notify ticket
+                NotifyTicket(ComValinaNet.eComValinaTypeTicket.EMV_CLEARING_TICKET, sMessage);  // notify ticket
               }
               else
               {
@@ -426,14 +425,14 @@ namespace payment_device_valina
           // result.
           if (m_NFCAppPresent)    // récupération des tickets pour NFC
           {
-            status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.NFCAPP, ref appState);
+            status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.APPLICATION_NFC, out appState);
             if ((status == 0) && (appState.dateTelecol != m_LastNFCClearingDate))
             {
               m_LastNFCClearingDate = appState.dateTelecol; // update date
-              status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.NFCTelecollecte, out sMessage);
+              status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.NFC_CLEARING_TICKET, out sMessage);
               if (status == 0)
               {
-                NotifyTicket(ComValinaNet.eComValinaTypeTicket.NFCTelecollecte, sMessage);
+                NotifyTicket(ComValinaNet.eComValinaTypeTicket.NFC_CLEARING_TICKET, sMessage);
               }
               else
               {
@@ -470,16 +469,16 @@ namespace payment_device_valina
           String ticket_text;
           // Tickets are fetched whatever the authorisation result. Each one is passed on only if
           // its fetch returned 0.
-          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, out ticket_text);
+          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, out ticket_text);
           if (status == 0)
           {
-            NotifyTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, ticket_text);
+            NotifyTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, ticket_text);
           }
           String ticket_text2;
-          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, out ticket_text2);
+          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, out ticket_text2);
           if (status == 0)
           {
-            NotifyTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, ticket_text2);
+            NotifyTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, ticket_text2);
           }
 
           // The state changes before PaymentDone so a handler can call DoRecord, or DoAutorisation
@@ -512,16 +511,16 @@ namespace payment_device_valina
           m_RecordStatus = status;
 
           String ticket_text;
-          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, out ticket_text);
+          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, out ticket_text);
           if (status == 0)
           {
-            NotifyTicket(ComValinaNet.eComValinaTypeTicket.Remboursement, ticket_text);
+            NotifyTicket(ComValinaNet.eComValinaTypeTicket.MERCHANT_RECEIPT, ticket_text);
           }
           String ticket_text2;
-          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, out ticket_text2);
+          status = ComValinaNet.GetTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, out ticket_text2);
           if (status == 0)
           {
-            NotifyTicket(ComValinaNet.eComValinaTypeTicket.Justificatif, ticket_text2);
+            NotifyTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, ticket_text2);
           }
 
           // Idle is set before RecordDone so a handler can start the next sale at once.
@@ -535,9 +534,9 @@ namespace payment_device_valina
     // ------------------------------------------------
     private void StatusPollThreadMain()
     {
-      // Starts at STATE_INIT, so a first reading of STATE_INIT is not logged. Polls every 100 ms
+      // Starts at NOT_CONNECTED, so a first reading of NOT_CONNECTED is not logged. Polls every 100 ms
       // whether or not the port is open.
-      ComValinaNet.eComValinaState OldCBTermState = ComValinaNet.eComValinaState.STATE_INIT;
+      ComValinaNet.eComValinaState OldCBTermState = ComValinaNet.eComValinaState.NOT_CONNECTED;
       ComValinaNet.eComValinaState NewCBTermState;
       int threadPollInterval = 100; // 100ms
 
@@ -555,7 +554,7 @@ namespace payment_device_valina
         if (NewCBTermState != OldCBTermState)
         {
           LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "New terminal state: " + NewCBTermState.ToString() + ", previously was " + OldCBTermState.ToString());
-          if (NewCBTermState == ComValinaNet.eComValinaState.STATE_CARD)	// si le nouvel etat est STATE_CARD, alors carte insérée
+          if (NewCBTermState == ComValinaNet.eComValinaState.CARD_INSERTED)	// si le nouvel etat est CARD_INSERTED, alors carte insérée
           {
             NotifyInsertedCard(true);
           }
@@ -582,11 +581,11 @@ namespace payment_device_valina
     // ------------------------------------------------
     private int StartupProcedure()
     {
-      // Returns 0 when the terminal reports STATE_IDLE and at least one application answers, -1
+      // Returns 0 when the terminal reports IDLE and at least one application answers, -1
       // when the terminal is not idle, -2 when neither application is present, and otherwise the
       // GetAppState error. NFC is only queried if the EMV check succeeded.
       var state = ComValinaNet.GetCurrentState();
-      if (state != ComValinaNet.eComValinaState.STATE_IDLE)
+      if (state != ComValinaNet.eComValinaState.IDLE)
       {
         LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "StartupProcedure() failed, expected terminal state IDLE, currently is " + state.ToString());
         return -1;
@@ -596,7 +595,7 @@ namespace payment_device_valina
       m_EMVAppPresent = true;
       m_NFCAppPresent = true;
       ComValinaNet.sComValinaApplicationState appState = new ComValinaNet.sComValinaApplicationState();
-      int status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.EMV, ref appState);
+      int status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.APPLICATION_EMV, out appState);
       if (status == 6161) // app EMV pas présente dans la CB
       {
         status = 0; // set status pour ne pas arrêter le threadPoolingMain
@@ -604,7 +603,7 @@ namespace payment_device_valina
       }
       if (status == 0)
       {
-        status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.NFCAPP, ref appState);
+        status = ComValinaNet.GetAppState(ComValinaNet.eComValinaapplicationNumber.APPLICATION_NFC, out appState);
         if (status == 6161) // app NFC pas présente dans la CB
         {
           status = 0; // set status pour ne pas arrêter le threadPoolingMain

@@ -6,7 +6,7 @@ using Elvotor.Util;
 namespace payment_device_valina
 {
   /// <summary>
-  /// Container class for data in valinaparam.json
+  /// Container class for data in payment-device-valina.json
   /// </summary>
   internal class ValinaParam
   {

@@ -35,11 +35,11 @@ namespace Elvotor
         [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall)]
         static extern Boolean FreeLibrary(IntPtr hModule);
         // Linux
-        [DllImport("libdl.so", EntryPoint="dlopen")]
+        [DllImport("libdl.so.2", EntryPoint="dlopen")]
         private static extern IntPtr dlopen(string filename, int flags);
-        [DllImport("libdl.so", EntryPoint="dlsym")]
+        [DllImport("libdl.so.2", EntryPoint="dlsym")]
         private static extern IntPtr dlsym(IntPtr handle, string symbol);
-        [DllImport("libdl.so", EntryPoint="dlclose")]
+        [DllImport("libdl.so.2", EntryPoint="dlclose")]
         private static extern int dlclose(IntPtr handle);
         /// <summary>
         /// RTLD_NOW resolves every symbol inside dlopen, so a library with unresolved dependencies
