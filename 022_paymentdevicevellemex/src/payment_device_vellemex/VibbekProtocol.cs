@@ -435,6 +435,12 @@ namespace payment_device_vellemex
             eErrorCode nRetCode = eErrorCode.Ok;
             recvMessage = null;
 
+            // A System.Threading.Mutex belongs to the thread that acquired it, so it is taken and
+            // released within this one call. It is taken before the send, so an answer that comes
+            // back at once is handed over only once this thread waits for it.
+            m_mutex.WaitOne();
+            m_waitingAnswer = true;
+
             //-- Send the message --
             if (!m_client.Send(emitMessage))
             {
@@ -444,10 +450,6 @@ namespace payment_device_vellemex
             //=== Create the mutex and wait for the routines ===
             if (nRetCode == eErrorCode.Ok)
             {
-                // A System.Threading.Mutex belongs to the thread that acquired it, so it is taken
-                // and released within this one call.
-                m_mutex.WaitOne();
-                m_waitingAnswer = true;
                 // The wait counts as answered only when it returns 0. Any other result is reported
                 // as Timeout, and recvMessage stays null. The answer is read from
                 // m_receivedMessage while the mutex is held, because the receive handler writes
@@ -461,8 +463,8 @@ namespace payment_device_vellemex
                 {
                     nRetCode = eErrorCode.Timeout;
                 }
-                m_mutex.ReleaseMutex();
             }
+            m_mutex.ReleaseMutex();
 
             if (nRetCode == eErrorCode.Ok)
             {

@@ -50,30 +50,30 @@ namespace Elvotor.Util
 
         internal struct timespec_s
         {
-            public UInt32 tv_sec;   /* Seconds.  */
-            public UInt32 tv_nsec;  /* Nanoseconds.  */
+            public Int64 tv_sec;   /* Seconds.  */
+            public Int64 tv_nsec;  /* Nanoseconds.  */
         };
 
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_init(IntPtr cond, IntPtr cond_attr);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_signal(IntPtr cond);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_broadcast(IntPtr cond);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_wait(IntPtr cond, IntPtr mutex);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_timedwait(IntPtr cond, IntPtr mutex, ref timespec_s abstime);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_cond_destroy(IntPtr cond);
 
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_mutex_init(IntPtr mutex, IntPtr mutexattr);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_mutex_lock(IntPtr mutex);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_mutex_unlock(IntPtr mutex);
-        [DllImport("libpthread.so", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 pthread_mutex_destroy(IntPtr mutex);
 
         [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
@@ -255,11 +255,11 @@ namespace Elvotor.Util
             pthread_mutex_lock(m_mutex);
             external_mutex.ReleaseMutex();
 
-            pthread_cond_timedwait(m_cond, m_mutex, ref abstime);
+            Int32 rc = pthread_cond_timedwait(m_cond, m_mutex, ref abstime);
 
             external_mutex.WaitOne();
             pthread_mutex_unlock(m_mutex);
-            return 0;
+            return rc == 0 ? 0 : -1;
         }
         private int WaitWindows(Mutex external_mutex, TimeSpan timeout)
         {
@@ -362,7 +362,9 @@ namespace Elvotor.Util
         }
         private int SignalLinux()
         {
+            pthread_mutex_lock(m_mutex);
             pthread_cond_signal(m_cond);
+            pthread_mutex_unlock(m_mutex);
             return 0;
         }
         private int SignalWindows()

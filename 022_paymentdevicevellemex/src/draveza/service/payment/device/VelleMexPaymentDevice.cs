@@ -13,7 +13,7 @@ namespace draveza.service.payment.device
 {
     /// <summary>
     /// Exported through MEF as an IPaymentDevice. It drives one card terminal session at a time,
-    /// using the statuses Opened, Suspended, Cancelled and Closed.
+    /// using the statuses Opened, Suspended, Error and Closed.
     /// </summary>
     [Export(typeof(IPaymentDevice))]
     public class VelleMexPaymentDevice : IPaymentDevice
@@ -21,7 +21,7 @@ namespace draveza.service.payment.device
         private const string m_ConfigFileName = "payment-device-vellemex.json";
         private const string ModuleName  = "VelleMexPaymentDevice";
         private const string m_ModuleID = "VelleMex";
-        private const PaymentType m_ModuleType = PaymentType.BankCard;
+        private const PaymentType m_ModuleType = PaymentType.CreditCard;
         private const bool m_ModuleStandalone = true;
         private const bool m_ModuleInternetNeeded = true;
 
@@ -135,8 +135,8 @@ namespace draveza.service.payment.device
         public ReceiptTicketMode GetReceiptTicketMode()
         {
             ReceiptTicketMode result;
-            // Always Private, whatever the configuration.
-            result = ReceiptTicketMode.Private;
+            // Always Optional, whatever the configuration.
+            result = ReceiptTicketMode.Optional;
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "GetReceiptTicketMode() returned " + result.ToString());
             return result;
         }
@@ -288,7 +288,7 @@ namespace draveza.service.payment.device
                 m_goToSuspendedOrClosed = false;
                 m_currentStatus = PaymentDeviceStatus.Opened;
                 // Opened is announced before the authorisation starts. If DoAutorisation fails,
-                // Cancelled follows.
+                // Error follows.
                 NotifyStatusChangedEvent(PaymentDeviceStatus.Opened);
                 return await Task.Run(() => { return openAsync(); });
             }
@@ -301,8 +301,8 @@ namespace draveza.service.payment.device
             if(!m_cb.DoAutorisation(m_SessionAmount))
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "DoAutorisation() failed, cancel current session");
-                m_currentStatus = PaymentDeviceStatus.Cancelled;
-                NotifyStatusChangedEvent(PaymentDeviceStatus.Cancelled);
+                m_currentStatus = PaymentDeviceStatus.Error;
+                NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                 return false;
             }
             return true;
@@ -402,7 +402,7 @@ namespace draveza.service.payment.device
             uint amount = m_cb.AutorisationAmount;
             // Only a successful authorisation sets the inserted amount, for example 1234 becomes
             // 12.34. On any other status it keeps the 0 set when the session opened.
-            if (status == VibbekProtocol.eErrorCode.Success)
+            if (status == VibbekProtocol.eErrorCode.Ok)
             {
                 m_currentAmount = (decimal)amount / 100;
             }
@@ -470,10 +470,10 @@ namespace draveza.service.payment.device
         {
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "m_cb_PaymentDone status=" + status.ToString() + " amount=" + amount.ToString() + " m_currentStatus=" + m_currentStatus.ToString());
             // Terminal results are acted on only while Opened. A result that arrives after the
-            // session reached Suspended, Closed or Cancelled is logged and dropped.
+            // session reached Suspended, Closed or Error is logged and dropped.
             if(m_currentStatus == PaymentDeviceStatus.Opened)
             {
-                if(status == VibbekProtocol.eErrorCode.Success)
+                if(status == VibbekProtocol.eErrorCode.Ok)
                 {
                     m_currentAmount = (decimal) amount;
                     m_currentAmount /= 100;
@@ -497,12 +497,12 @@ namespace draveza.service.payment.device
                 else
                 {
                     NotifyPaymentRefusedEvent((int) status);
-                    // During a suspend or close, a refusal does not set Cancelled, because the
+                    // During a suspend or close, a refusal does not set Error, because the
                     // caller is about to set Suspended or Closed.
                     if (!m_goToSuspendedOrClosed)
                     {
-                        m_currentStatus = PaymentDeviceStatus.Cancelled;
-                        NotifyStatusChangedEvent(PaymentDeviceStatus.Cancelled);
+                        m_currentStatus = PaymentDeviceStatus.Error;
+                        NotifyStatusChangedEvent(PaymentDeviceStatus.Error);
                     }
                 }
             }
@@ -584,7 +584,7 @@ namespace draveza.service.payment.device
             {
                 case PaymentDeviceStatus.Opened:
                     // This must be set before cancelAsync. Otherwise a PaymentDone raised by the
-                    // cancel would move the status to Suspended or Cancelled in the middle of the
+                    // cancel would move the status to Suspended or Error in the middle of the
                     // close.
                     m_goToSuspendedOrClosed = true;
                     cancelAsync();
@@ -622,7 +622,7 @@ namespace draveza.service.payment.device
                     retval = true;
                 break;
 
-                case PaymentDeviceStatus.Cancelled:
+                case PaymentDeviceStatus.Error:
                     m_SessionAmount = 0;
                     m_currentAmount = 0;
                     m_currentStatus = PaymentDeviceStatus.Closed;
