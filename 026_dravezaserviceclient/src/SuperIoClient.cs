@@ -19,7 +19,7 @@ namespace draveza.services.client
     /// </summary>
     public class SuperIoClient : ISuperIoClient
     {
-        private ServiceSuperIo.ServiceSuperIoClient _client;
+        protected ServiceSuperIo.ServiceSuperIoClient _client;
 
         public bool Connect(string host, int port)
         {

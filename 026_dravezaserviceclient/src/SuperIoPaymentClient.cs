@@ -2,8 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Draveza.Services.SuperIo;
 using Google.Protobuf.WellKnownTypes;
-using Grpc.Core;
-using Grpc.Net.Client;
+using draveza.services.client;
 
 namespace draveza.service.client.superIo
 {
@@ -48,31 +47,12 @@ namespace draveza.service.client.superIo
     }
 
     /// <summary>
-    /// Client of the payment part of the SuperIo service. The Wait calls last until the service
+    /// Client of the payment part of the SuperIo service; Connect and IsAvailable are the SuperIo
+    /// client's. The Wait calls last until the service
     /// sends the next event or the token is cancelled.
     /// </summary>
-    public class SuperIoPaymentClient : ISuperIoPaymentClient
+    public class SuperIoPaymentClient : SuperIoClient, ISuperIoPaymentClient
     {
-        private ServiceSuperIo.ServiceSuperIoClient _client;
-
-        public bool Connect(string host, int port)
-        {
-            _client = new ServiceSuperIo.ServiceSuperIoClient(GrpcChannel.ForAddress($"http://{host}:{port}"));
-            return true;
-        }
-
-        public async Task<bool> IsAvailable()
-        {
-            try
-            {
-                return (await _client.IsAvailableAsync(new Empty())).Data;
-            }
-            catch (RpcException)
-            {
-                return false;
-            }
-        }
-
         public async Task OpenAsync(string id, decimal amount)
         {
             await _client.OpenAsync(new SuperIoAmountMessage { Id = id, Amount = amount });
