@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
-using System.Threading;
 using System.Threading.Tasks;
+using draveza.testing;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -16,67 +14,17 @@ namespace cctalk.tests
     /// Runs stubs/cctalk/cctalk_device.py (the bill validator or coin acceptor stand-in) on a pty
     /// pair and collects the events it prints.
     /// </summary>
-    public sealed class CcTalkDevice : IDisposable
+    public sealed class CcTalkDevice : ScriptStandIn
     {
         public static readonly string RepoRoot = typeof(CcTalkDevice).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
 
-        private readonly Process _process;
-        private readonly List<string> _events = new List<string>();
-
         public string Port { get; }
 
         public CcTalkDevice(string folder, string kind, params string[] options)
+            : base(Path.Combine(RepoRoot, "stubs", "cctalk", "cctalk_device.py"), new[] { kind, "--link", Path.Combine(folder, kind) }.Concat(options), 30000)
         {
             Port = Path.Combine(folder, kind);
-            var info = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var arg in new[] { "-u", Path.Combine(RepoRoot, "stubs", "cctalk", "cctalk_device.py"), kind, "--link", Port }.Concat(options))
-                info.ArgumentList.Add(arg);
-            _process = Process.Start(info);
-            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_events) { _events.Add(e.Data); Monitor.PulseAll(_events); } };
-            _process.BeginOutputReadLine();
-            WaitFor("EVENT READY");
-        }
-
-        public void Send(string command)
-        {
-            _process.StandardInput.WriteLine(command);
-            _process.StandardInput.Flush();
-        }
-
-        /// <summary>Waits (bounded) for the count-th event line starting with the prefix.</summary>
-        public string WaitFor(string prefix, int timeoutMs = 30000, int count = 1)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            lock (_events)
-            {
-                while (true)
-                {
-                    var lines = _events.Where(l => l.StartsWith(prefix)).ToList();
-                    if (lines.Count >= count)
-                        return lines[count - 1];
-                    var left = end - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero)
-                        throw new TimeoutException($"stand-in never printed '{prefix}' x{count}; got: {string.Join(" | ", _events.TakeLast(20))}");
-                    Monitor.Wait(_events, left);
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                Send("quit");
-                if (!_process.WaitForExit(3000))
-                    _process.Kill(true);
-            }
-            catch (Exception)
-            {
-                if (!_process.HasExited)
-                    _process.Kill(true);
-            }
-            _process.Dispose();
         }
     }
 
