@@ -59,10 +59,11 @@ namespace draveza.service.payment.device
         {
             minAmount = 0;
             maxAmount = 0;
-            if (m_Initialized && MerchantAccount >= 0)
+            int account = MerchantAccount;
+            if (m_Initialized && account >= 0)
             {
-                minAmount = (decimal)m_param.merchantParams[MerchantAccount].MinAmount / 100;
-                maxAmount = (decimal)m_param.merchantParams[MerchantAccount].MaxAmount / 100;
+                minAmount = (decimal)m_param.merchantParams[account].MinAmount / 100;
+                maxAmount = (decimal)m_param.merchantParams[account].MaxAmount / 100;
             }
         }
 
