@@ -83,6 +83,8 @@ namespace draveza.service.tests
         [Fact]
         public async Task SuspendedSessionIsRefundedAndResumed()
         {
+            // Time enough to see the resumed session in progress before the money comes.
+            _host.EditConfig("payment-device-test.json", j => j["TimeMsToInsert"] = 3000);
             _host.Start();
             using var money = Listen.Start(_host.Client.ListenMoneyInserted(new Empty()));
             await Task.Delay(300);

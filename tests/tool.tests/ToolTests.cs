@@ -71,7 +71,7 @@ namespace tool.tests
         [Fact]
         public void SessionRunsFromThePanelAndASecondOneCanBeOpened()
         {
-            _page.Host.EditConfig("payment-device-test.json", j => j["TimeMsToInsert"] = 2000);
+            _page.Host.EditConfig("payment-device-test.json", j => j["TimeMsToInsert"] = 8000);
             _page.StartService();
             var cut = _page.Render();
             cut.WaitForAssertion(() => Assert.Contains("Available - ", cut.Find(".device").TextContent), Wait);
