@@ -138,7 +138,10 @@ namespace VellemexTerminal
                         break;
                     case "financialTrxRequest":
                         XElement trxData = request.Element("trxData");
-                        _ = Task.Run(() => Payment(UInt(trxData, "amount"), UInt(trxData, "currency")));
+                        // Waited on from here, so an abort that comes right after the request ends it too.
+                        var card = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                        lock (Gate) s_cardDecision = card;
+                        _ = Task.Run(() => Payment(UInt(trxData, "amount"), UInt(trxData, "currency"), card));
                         break;
                     case "abortCardEntryNotification":
                         TaskCompletionSource<string> pending;
@@ -169,7 +172,7 @@ namespace VellemexTerminal
                 }
             }
 
-            private async Task Payment(uint amount, uint currency)
+            private async Task Payment(uint amount, uint currency, TaskCompletionSource<string> card)
             {
                 try
                 {
@@ -193,9 +196,8 @@ namespace VellemexTerminal
                     await Display(text, "Present card");
                     // The card is read s_cardDelayMs later ("wait": when the control input decides);
                     // an abortCardEntryNotification ends the wait first.
-                    var card = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                     string mode;
-                    lock (Gate) { mode = s_mode; s_cardDecision = card; }
+                    lock (Gate) mode = s_mode;
                     if (mode == "wait") Out("waiting for the card (approve / refuse)");
                     else _ = Task.Delay(s_cardDelayMs).ContinueWith(_ => card.TrySetResult(mode));
                     string decision = await card.Task;
