@@ -19,8 +19,9 @@ namespace ixdara.tests
 
             var log = Path.Combine(host.Root, "static", "logs", $"payment-device-ixdara_{DateTime.Now:yyyyMMdd}.log");
             Assert.True(PaymentServiceHost.Wait(() => File.Exists(log) && File.ReadAllText(log).Contains("no merchant account available"), 20000), host.Output);
-            Assert.Contains("CheckSignature() ERROR missing either NumIlot, InstallationDate, Signature", host.Output);
-            Assert.Contains("instance 1 opened", host.Output);
+            // The service's output is read on its own time, the library's stderr apart from its stdout.
+            Assert.True(PaymentServiceHost.Wait(() => host.Output.Contains("CheckSignature() ERROR missing either NumIlot, InstallationDate, Signature")
+                && host.Output.Contains("instance 1 opened")), host.Output);
 
             Assert.DoesNotContain(ProtoEPaymentType.CreditCard, host.Client.GetAvailablePaymentDevices(new Empty()).PaymentTypes);
             Assert.False(host.Client.OpenSession(new PaymentOpenResumeMessage { Amount = 5m, PaymentTypes = { ProtoEPaymentType.CreditCard } }).Data);

@@ -32,7 +32,7 @@ namespace vellemex.tests
             Assert.True(host.Client.Refund(new PaymentDecimalMessage { Data = 0m }).Data);
             Assert.True(host.Client.CloseSession(new Empty()).Data);
 
-            Assert.Contains("<- financialTrxRequest posId=1 trxData{amount=1234 currency=978", terminal.Output);
+            Assert.True(terminal.WaitFor("<- financialTrxRequest posId=1 trxData{amount=1234 currency=978", 5000), terminal.Output);
             Assert.DoesNotContain("reversalRequest", terminal.Output);
             Assert.DoesNotContain("adaptAmountRequest", terminal.Output);
             // Printed and stored as a bank receipt by the receipt stand-in; kept by the plug-in too.
@@ -65,7 +65,7 @@ namespace vellemex.tests
             Assert.Equal(0m, (decimal)host.Client.GetInsertedAmount(new Empty()).Data);
             Assert.True(host.Client.CloseSession(new Empty()).Data);
             Assert.Equal(ProtoEPaymentStatus.Ready, host.Client.GetStatus(new Empty()).Status);
-            Assert.Contains("-> financialTrxResponse trxResult=1", terminal.Output);
+            Assert.True(terminal.WaitFor("-> financialTrxResponse trxResult=1", 5000), terminal.Output);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace vellemex.tests
             Assert.True(WaitForStatus(host, ProtoEPaymentStatus.InSuspension));
             Assert.True(host.Client.Refund(new PaymentDecimalMessage { Data = 20m }).Data);
 
-            Assert.Contains("-> reversalResponse amountRev=2000", terminal.Output);
+            Assert.True(terminal.WaitFor("-> reversalResponse amountRev=2000", 5000), terminal.Output);
             Assert.Equal(0m, (decimal)host.Client.GetInsertedAmount(new Empty()).Data);
             Assert.True(host.Client.CloseSession(new Empty()).Data);
             Assert.Equal(1, terminal.Count("<- reversalRequest"));
@@ -130,7 +130,7 @@ namespace vellemex.tests
             Assert.True(Open(host, 5m));
             // Closed while the terminal waits for the card: the card entry is aborted.
             Assert.True(host.Client.CloseSession(new Empty()).Data);
-            Assert.Contains("<- abortCardEntryNotification abortCode=1", terminal.Output);
+            Assert.True(terminal.WaitFor("<- abortCardEntryNotification abortCode=1", 5000), terminal.Output);
             Assert.True(terminal.WaitFor("-> financialTrxResponse trxResult=2", 5000), terminal.Output);
             Assert.Equal(ProtoEPaymentStatus.Ready, host.Client.GetStatus(new Empty()).Status);
         }
