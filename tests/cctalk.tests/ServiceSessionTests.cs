@@ -56,7 +56,7 @@ namespace cctalk.tests
         private void RunSession(CcTalkDevice stand, ProtoEPaymentType type, string id, decimal amount, (string Command, decimal Value)[] inserts)
         {
             Assert.True(Available(type, 40000), "device never became available:\n" + _host.Output);
-            using var money = new Stream<PaymentMoneyInsertedMessage>(_host.Client.ListenMoneyInserted(new Empty()));
+            using var money = Listen.Start(_host.Client.ListenMoneyInserted(new Empty()));
             Thread.Sleep(300);
 
             Assert.True(_host.Client.OpenSession(Amount(amount, type)).Data);
@@ -64,7 +64,7 @@ namespace cctalk.tests
             foreach (var (command, value) in inserts)
             {
                 stand.Send(command);
-                var inserted = money.Next();
+                var inserted = money.Next(15000);
                 Assert.Equal(value, (decimal)inserted.Amount);
                 Assert.Equal(id, inserted.DeviceId);
                 Assert.Equal(type, inserted.PaymentType);
@@ -110,47 +110,6 @@ namespace cctalk.tests
             Assert.False(Available(ProtoEPaymentType.Coin, 12000));
             Assert.False(_host.Client.OpenSession(Amount(2m, ProtoEPaymentType.Coin)).Data);
             Assert.Equal(ProtoEPaymentStatus.InError, Status());
-        }
-    }
-
-    /// <summary>Reads a server stream in the background.</summary>
-    internal sealed class Stream<T> : IDisposable
-    {
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
-        private readonly AsyncServerStreamingCall<T> _call;
-        private readonly List<T> _items = new List<T>();
-        private int _taken;
-
-        public Stream(AsyncServerStreamingCall<T> call)
-        {
-            _call = call;
-            Task.Run(async () =>
-            {
-                try
-                {
-                    while (await _call.ResponseStream.MoveNext(_stop.Token))
-                        lock (_items) _items.Add(_call.ResponseStream.Current);
-                }
-                catch (RpcException)
-                {
-                }
-                catch (OperationCanceledException)
-                {
-                }
-            });
-        }
-
-        /// <summary>The next message not taken yet, waiting up to 15 s.</summary>
-        public T Next()
-        {
-            Assert.True(PaymentServiceHost.Wait(() => { lock (_items) return _items.Count > _taken; }, 15000), $"no {typeof(T).Name} streamed");
-            lock (_items) return _items[_taken++];
-        }
-
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _call.Dispose();
         }
     }
 }

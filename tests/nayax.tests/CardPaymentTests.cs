@@ -43,12 +43,12 @@ namespace nayax.tests
         public async Task ApprovedPaymentIsCommittedByRefundZeroAndClosed()
         {
             Start("approve");
-            using var money = new Stream<PaymentMoneyInsertedMessage>(Client.ListenMoneyInserted(new Empty()));
+            using var money = Listen.Start(Client.ListenMoneyInserted(new Empty()));
             await Task.Delay(300);
 
             Assert.True(Client.OpenSession(Card(2.5m)).Data);
             Assert.Equal("EVENT VEND_REQUEST 250", _terminal.WaitFor("EVENT VEND_REQUEST"));
-            var inserted = money.Next();
+            var inserted = money.Next(15000);
             Assert.Equal(2.5m, (decimal)inserted.Amount);
             Assert.Equal("NayaxMarshall", inserted.DeviceId);
             Assert.Equal(ProtoEPaymentType.CreditCard, inserted.PaymentType);
@@ -89,11 +89,11 @@ namespace nayax.tests
         public async Task DeniedPaymentIsRefusedAndPutsTheSessionInError()
         {
             Start("deny");
-            using var refused = new Stream<PaymentRefusedMessage>(Client.ListenPaymentRefused(new Empty()));
+            using var refused = Listen.Start(Client.ListenPaymentRefused(new Empty()));
             await Task.Delay(300);
 
             Assert.True(Client.OpenSession(Card(3m)).Data);
-            var refusal = refused.Next();
+            var refusal = refused.Next(15000);
             Assert.Equal("NayaxMarshall", refusal.DeviceId);
             Assert.Equal(ProtoEPaymentType.CreditCard, refusal.PaymentType);
             Assert.Equal(-1, refusal.Status);
@@ -153,43 +153,6 @@ namespace nayax.tests
             _host.Dispose();
             _terminal?.Dispose();
             Directory.Delete(_ptyFolder, true);
-        }
-    }
-
-    /// <summary>Collects a server stream in the background.</summary>
-    internal sealed class Stream<T> : IDisposable
-    {
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
-        private readonly AsyncServerStreamingCall<T> _call;
-        private readonly List<T> _items = new List<T>();
-
-        public Stream(AsyncServerStreamingCall<T> call)
-        {
-            _call = call;
-            Task.Run(async () =>
-            {
-                try
-                {
-                    while (await _call.ResponseStream.MoveNext(_stop.Token))
-                        lock (_items) _items.Add(_call.ResponseStream.Current);
-                }
-                catch (Exception e) when (e is RpcException || e is OperationCanceledException)
-                {
-                }
-            });
-        }
-
-        /// <summary>The first message, waiting up to 15 s.</summary>
-        public T Next()
-        {
-            Assert.True(PaymentServiceHost.Wait(() => { lock (_items) return _items.Count > 0; }, 15000), $"no {typeof(T).Name} streamed");
-            lock (_items) return _items[0];
-        }
-
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _call.Dispose();
         }
     }
 }
