@@ -61,6 +61,25 @@ namespace draveza.service.tests
         }
 
         [Fact]
+        public async Task EveryCloseIsStreamedAsClosedThenReadyBeforeTheNextOpen()
+        {
+            _host.EditConfig("payment-device-test.json", j => j["TimeMsToInsert"] = 50);
+            _host.Start();
+            using var money = Listen.Start(_host.Client.ListenMoneyInserted(new Empty()));
+            using var statuses = Listen.Start(_host.Client.ListenStatusChanged(new Empty()));
+            await Task.Delay(300);
+
+            for (var cycle = 0; cycle < 25; cycle++)
+            {
+                Assert.True(_host.Client.OpenSession(Amount(1m, ProtoEPaymentType.Test)).Data);
+                money.Next();
+                Assert.True(_host.Client.CloseSession(new Empty()).Data);
+                while (statuses.Next().Status != ProtoEPaymentStatus.Closed) { }
+                Assert.Equal(ProtoEPaymentStatus.Ready, statuses.Next(5000).Status);
+            }
+        }
+
+        [Fact]
         public async Task RefusedPaymentIsStreamedAndPutsTheSessionInError()
         {
             _host.EditConfig("payment-device-test.json", j => j["Result"] = false);

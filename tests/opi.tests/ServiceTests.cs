@@ -68,8 +68,10 @@ namespace opi.tests
 
             Assert.True(PaymentServiceHost.Wait(() => Directory.Exists(m_Services.Folder)
                 && Directory.GetFiles(m_Services.Folder, "bank-*").Any(f => File.ReadAllText(f).Contains("AMOUNT CHF 10.00"))));
+            // Named with the 24-hour time at which it was written.
             Assert.Contains(Directory.GetFiles(Path.Combine(m_Host.Root, "data", "receipts", "payment"), "MerchantReceipt_*"),
-                            f => File.ReadAllText(f).Contains("CHF 10.00"));
+                            f => File.ReadAllText(f).Contains("CHF 10.00") && Math.Abs((DateTime.Now - DateTime.ParseExact(
+                                Path.GetFileNameWithoutExtension(f).Split('_')[1], "yyyyMMddHHmmss", null)).TotalMinutes) < 5);
         }
 
         [Fact]

@@ -347,7 +347,6 @@ namespace ApiEntries.Grpc
                             await responseStream.WriteAsync(message);
                             message = null;
                         }
-                        _arStatusChanged.Reset();
                     }
                 }
                 catch (Exception e)

@@ -817,7 +817,7 @@ namespace draveza.service.payment.device
 
             // Receipts are saved under TicketPath as type_timestamp.txt, whether or not the
             // checkout prints them.
-            fileName = Path.Combine(m_cbparam.global.TicketPath, fileName + "_" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".txt");
+            fileName = Path.Combine(m_cbparam.global.TicketPath, fileName + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt");
 
             try
             {
