@@ -35,13 +35,15 @@ namespace draveza.service.tests
             return counters.EnumerateArray().Where(c => c.GetProperty("Type").ToString() == type).Select(c => c.GetProperty("Amount").GetDecimal()).SingleOrDefault();
         }
 
-        private async Task PaySuspendedSession(decimal amount)
+        private async Task PaySuspendedSession(decimal amount, bool disableCounter = false)
         {
             using var money = Listen.Start(_host.Client.ListenMoneyInserted(new Empty()));
             await Task.Delay(300);
             var open = new PaymentOpenResumeMessage { Amount = amount };
             open.PaymentTypes.Add(ProtoEPaymentType.Test);
             Assert.True(_host.Client.OpenSession(open).Data);
+            // As the payment tool does, right after the open and before the money (1 s later).
+            if (disableCounter) Assert.True(_host.Client.DisableCounterForOneSession(new Empty()).Data);
             money.Next();
             Assert.Equal(ProtoEPaymentStatus.InSuspension, _host.Client.GetStatus(new Empty()).Status);
         }
@@ -68,6 +70,25 @@ namespace draveza.service.tests
             _host.Stop();
             _host.Start();
             Assert.Equal(3m, Counter(ProtoEPaymentType.Test));
+        }
+
+        [Fact]
+        public async Task SessionWithTheCounterDisabledIsNotCountedButTheNextOneIs()
+        {
+            _host.Start();
+            await PaySuspendedSession(4m, disableCounter: true);
+            Assert.True(_host.Client.Refund(new PaymentDecimalMessage { Data = 0m }).Data);
+            Assert.True(_host.Client.CloseSession(new Empty()).Data);
+            Assert.Equal(0m, Counter(ProtoEPaymentType.Test));
+
+            await PaySuspendedSession(2.5m);
+            Assert.True(_host.Client.CloseSession(new Empty()).Data);
+
+            // Only the second session is in the file and has reached the script.
+            Assert.True(PaymentServiceHost.Wait(() => CounterInFile("Test") == 2.5m));
+            Assert.Equal(2.5m, Counter(ProtoEPaymentType.Test));
+            Assert.True(PaymentServiceHost.Wait(() => File.ReadAllText(QueueFile).Length > 0));
+            Assert.StartsWith("2 17 ", File.ReadAllLines(QueueFile).Single());
         }
 
         [Fact]

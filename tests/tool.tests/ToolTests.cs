@@ -138,9 +138,11 @@ namespace tool.tests
         }
 
         [Fact]
-        public void CountersShowWhatTheServiceCounted()
+        public void CountersShowWhatTheServiceCountedAndASessionOfTheToolIsNotCounted()
         {
             _page.StartService();
+            var set = new Draveza.Services.SetCounterMessage { PaymentType = Draveza.Services.ProtoEPaymentType.Test, Amount = 7m };
+            Assert.True(_page.Host.Client.SetCounterValue(set).Data);
             var cut = _page.Render();
             cut.WaitForAssertion(() => Assert.Contains("Available - ", cut.Find(".device").TextContent), Wait);
             Click(cut, "Select");
@@ -151,12 +153,15 @@ namespace tool.tests
             Click(cut, "Refund");
             cut.WaitForAssertion(() => Assert.True(HasButton(cut, "Close")), Wait);
             Click(cut, "Close");
+            cut.WaitForAssertion(() => Assert.Contains("Payment session : Closed", cut.Markup), Wait);
 
-            // Counted: the session amount less the refund.
+            // The tool disables the counters for its session: the service and the panel keep 7.
+            var test = new Draveza.Services.PaymentTypeMessage { PaymentType = Draveza.Services.ProtoEPaymentType.Test };
             cut.WaitForAssertion(() =>
             {
-                Assert.Contains("Current Amount : 3", cut.Markup);
-                Assert.Contains(cut.FindAll("p.counterText"), p => p.TextContent == "Test : 3");
+                Assert.Equal(7m, (decimal)_page.Host.Client.GetCounterValue(test).Data);
+                Assert.Contains("Current Amount : 7", cut.Markup);
+                Assert.Contains(cut.FindAll("p.counterText"), p => p.TextContent == "Test : 7");
             }, Wait);
         }
     }

@@ -22,6 +22,9 @@ namespace Services
     {
         List<IPaymentDevice> PaymentDevicePlugins { get; }
 
+        /// <summary>Set by DisableCounterForOneSession until the next session opens: the counters count nothing.</summary>
+        bool CounterDisabledForOneSession { get; }
+
         event PaymentMoneyInsertedHandler MoneyInsertedEvent;
         event PaymentStatusChangedHandler StatusChangedEvent;
         event PaymentMessageReceivedHandler MessageReceivedEvent;

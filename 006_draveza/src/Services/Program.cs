@@ -262,6 +262,7 @@ namespace Services
 				}
 				
 				SessionPaymentDevicePlugins.Clear();
+				CounterDisabledForOneSession = false;
 
 				var paymentDevicesToUse = new List<IPaymentDevice>();
 
@@ -768,8 +769,11 @@ namespace Services
 			return Task.FromResult(result);
 		}
 
+		public bool CounterDisabledForOneSession { get; private set; }
+
 		public Task<bool> DisableCounterForOneSession()
 		{
+			CounterDisabledForOneSession = true;
 			return Task.FromResult(true);
 		}
 

@@ -129,8 +129,12 @@ namespace Services.Counters
                     var device = _paymentService.PaymentDevicePlugins.Find(p => p.GetPaymentType().Equals(paymentType) && p.GetId() == deviceId);
 
                     // Insertions from an unknown device or a device that is not counted are
-                    // ignored.
-                    if (device?.IsCounted ?? false)
+                    // ignored, and so is all of a session whose counting is disabled.
+                    if (_paymentService.CounterDisabledForOneSession)
+                    {
+                        _logger.LogCounterDisabledSoNothingCounted();
+                    }
+                    else if (device?.IsCounted ?? false)
                     {
                         if (PaymentType.Bill.Equals(paymentType) || PaymentType.Coin.Equals(paymentType))
                         {
@@ -196,7 +200,7 @@ namespace Services.Counters
                     {
                         var device = _paymentService.PaymentDevicePlugins.Find(p => p.GetPaymentType().Equals(paymentType) && p.GetId() == deviceId);
 
-                        if(device?.IsCounted ?? false)
+                        if((device?.IsCounted ?? false) && !_paymentService.CounterDisabledForOneSession)
                         {
                             CurrentSessionCounters.SetAmount(paymentType, CurrentSessionCounters.GetAmount(paymentType) - amount);
                         }

@@ -180,7 +180,11 @@ namespace Services.Counters
 				_logger.LogPhysicalCounterMoneyInserted(amount, paymentType, deviceId);
 				var device = _paymentService.PaymentDevicePlugins.FirstOrDefault(p => p.GetPaymentType().Equals(paymentType) && p.GetId() == deviceId);
 				
-				if (device?.IsCounted ?? false)
+				if (_paymentService.CounterDisabledForOneSession)
+				{
+					_logger.LogCounterDisabledSoNothingCounted();
+				}
+				else if (device?.IsCounted ?? false)
 				{
 					// Refundable amounts are held back so that refunds can reduce them before
 					// anything reaches the hardware.
