@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using Bunit;
+using draveza.testing;
 using ConfiguratorPage = draveza.service.payment.ixdaraConfigurator.Pages.Index;
 using Xunit;
 
@@ -49,6 +52,32 @@ namespace ixdara.tests
 
             page.WaitForAssertion(() => Assert.Equal("Invalid signature", alert.VerifyInvoke("alert").Arguments[0]));
             Assert.Equal(before, File.ReadAllText(ParameterFile));
+        }
+
+        [Fact]
+        public void StartedAsTheReadmeSaysThePageServesTheFrameworkScript()
+        {
+            // cd 003_IxdaraConfigurator && DRAVEZA_ROOT=... dotnet run (built already by this project).
+            var start = new ProcessStartInfo("dotnet", "run --no-build") { WorkingDirectory = Path.Combine(RepoRoot(), "003_IxdaraConfigurator") };
+            start.Environment["DRAVEZA_ROOT"] = Root;
+            using var process = Process.Start(start);
+            try
+            {
+                using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5100/") };
+                string page = null;
+                Assert.True(PaymentServiceHost.Wait(() =>
+                {
+                    try { page = http.GetStringAsync("").Result; return true; }
+                    catch (AggregateException) { return false; }
+                }, 60000));
+                Assert.Contains("LAV001", page);
+                // Without it the page is never interactive.
+                Assert.NotEmpty(http.GetByteArrayAsync("_framework/blazor.web.js").Result);
+            }
+            finally
+            {
+                process.Kill(true);
+            }
         }
 
         internal static string RepoRoot() => typeof(ConfiguratorTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace draveza.service.payment.ixdaraConfigurator
@@ -11,6 +12,8 @@ namespace draveza.service.payment.ixdaraConfigurator
         public static void Main(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
+            // Serves the framework script and wwwroot from the build output as well, in any environment.
+            builder.WebHost.UseStaticWebAssets();
             builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
             var app = builder.Build();
