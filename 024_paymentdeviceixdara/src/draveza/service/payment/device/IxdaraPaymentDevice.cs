@@ -71,7 +71,8 @@ namespace draveza.service.payment.device
         {
             return await Task.Run(() =>
             {
-                // The log is set up first, so that the contract check's verdict lands in it.
+                // The log is named and placed first; its level is only known after LoadParam, so the
+                // contract check inside LoadParam reaches the console alone.
                 LogFile.LogFileName = "payment-device-ixdara";
                 LogFile.LogFilePath = draveza.toolkit.ProjectInformations.Instance.GetLogFolder();
                 try
