@@ -733,7 +733,7 @@ namespace Elvotor
             byte[] cTelech = new byte[12];
             appState = new sComValinaApplicationState();
             // The native call writes into this 45-byte block. The reads below take the status
-            // fields from offsets 0 to 5 and three 12-byte date fields from 8, 20 and 32, so the
+            // fields from offsets 0 to 7 and three 12-byte date fields from 8, 20 and 32, so the
             // last field ends at byte 44. If the native structure grows, this size and the offsets
             // must change together.
             structPtr = Marshal.AllocHGlobal(45);
@@ -743,8 +743,8 @@ namespace Elvotor
             {
                 appState.statusApp = (UInt16)Marshal.ReadInt16(structPtr, 0);
                 appState.statusAsl = (UInt16)Marshal.ReadInt16(structPtr, 2);
-                appState.readerStatus = Marshal.ReadByte(structPtr, 3);
-                appState.applicationState = (UInt16)Marshal.ReadInt16(structPtr, 4);
+                appState.readerStatus = Marshal.ReadByte(structPtr, 4);
+                appState.applicationState = (UInt16)Marshal.ReadInt16(structPtr, 6);
                 for (int i = 0; i < 12; i++)
                 {
                     cTelecol[i] = Marshal.ReadByte(structPtr, 8 + i);
