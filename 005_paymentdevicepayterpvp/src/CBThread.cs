@@ -99,7 +99,8 @@ namespace payment_device_payterpvp
 
         /// <summary>
         /// The end event is set before the join so the thread's WaitAny returns index 1 and leaves
-        /// its loop. The wait handles are disposed only after the join returns or times out.
+        /// its loop. The wait handles are disposed only after the join returns; on a timeout they
+        /// are left to the still running thread.
         /// </summary>
         public void Dispose()
         {
@@ -110,6 +111,7 @@ namespace payment_device_payterpvp
 
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, kill it!");
+                    return;
                 }
                 m_threadHandle = null;
             }
@@ -455,9 +457,15 @@ namespace payment_device_payterpvp
                     }
                     catch (Exception e)
                     {
-                        // After an exception the state stays Cashing, so the next pass sends the
-                        // transaction again.
+                        // After an exception during Cashing the payment fails and the state returns to
+                        // Idle, where the next poll checks the terminal.
                         LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "ThreadPollingMain() DoPayment failed with exception " + e.Message);                        
+                        if (m_currentState == eTerminalState.Cashing)
+                        {
+                            m_AutorisationStatus = 1;
+                            setCurrentState(eTerminalState.Idle);
+                            NotifyPaymentDone(m_AutorisationStatus, m_AutorisationAmount);
+                        }
                     }                    
                 }
 
