@@ -105,11 +105,14 @@ namespace Services.Counters
         /// </summary>
         public async Task<bool> SetCounterAmountAsync(PaymentType paymentType, decimal amount)
         {
-            Counters.SetAmount(paymentType, amount);
+            using (await _lock.LockAsync())
+            {
+                Counters.SetAmount(paymentType, amount);
 
-            CurrentSessionCounters.SetAmount(paymentType, 0);
+                CurrentSessionCounters.SetAmount(paymentType, 0);
 
-            await SaveCounterValueToFileAsync();
+                await SaveCounterValueToFileAsync();
+            }
             
             return true;
         }
