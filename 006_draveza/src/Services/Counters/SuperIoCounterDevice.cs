@@ -122,7 +122,7 @@ namespace Services.Counters
 		    }
 		    else
 		    {
-			    result = await IncrementDeviceCounter(previousAmount, amountToAdd);
+			    result = await IncrementDeviceCounter(previousAmount / _amountBase, amountToAdd);
 
 			    var newCounterAmount = previousAmount + amount;
 
