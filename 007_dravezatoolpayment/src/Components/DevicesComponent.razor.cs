@@ -159,7 +159,7 @@ namespace draveza.tool.payment.Components
                 Logger.LogCritical("Cannot open payment configuration at {ConfigurationFile}", file);
                 return;
             }
-            foreach (DeviceData modelDevice in PaymentConfigurationParser.Configuration.Devices)
+            foreach (DeviceData modelDevice in PaymentConfigurationParser.Configuration?.Devices ?? Enumerable.Empty<DeviceData>())
             {
                 PaymentDevice paymentDevice = new PaymentDevice()
                 {
