@@ -16,7 +16,7 @@ namespace draveza.tool.payment.Components
     /// Drives a payment session for the selected devices, and tracks what was inserted, refunded
     /// and asked for.
     /// </summary>
-    public class PaymentSessionBase : ComponentBase
+    public class PaymentSessionBase : ComponentBase, IDisposable
     {
         public IList<PaymentDevice> SelectedDevices => BindedData.SelectedDevices;
         public EPaymentStatus Status => BindedData.PaymentStatus;
@@ -104,7 +104,20 @@ namespace draveza.tool.payment.Components
                 BindedData.SelectedDevices.CollectionChanged += OnSelectedPaymentDeviceChange;
                 BindedData.OnPaymentStatusChange -= OnStatusChange;
                 BindedData.OnPaymentStatusChange += OnStatusChange;
+                if (BindedData.IsGrpcAlive)
+                {
+                    PaymentClient.OnMoneyInsertedEvent -= OnMoneyInserted;
+                    PaymentClient.OnMoneyInsertedEvent += OnMoneyInserted;
+                }
             }
+        }
+
+        public void Dispose()
+        {
+            BindedData.OnGrpcAliveChange -= OnAliveChange;
+            BindedData.SelectedDevices.CollectionChanged -= OnSelectedPaymentDeviceChange;
+            BindedData.OnPaymentStatusChange -= OnStatusChange;
+            PaymentClient.OnMoneyInsertedEvent -= OnMoneyInserted;
         }
 
         /// <summary>
