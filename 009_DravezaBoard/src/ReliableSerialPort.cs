@@ -85,7 +85,14 @@ namespace Draveza.Board
 
                         // The next read starts only after this chunk is handled, even after an
                         // exception.
-                        kickoffRead?.Invoke();
+                        try
+                        {
+                            kickoffRead?.Invoke();
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"OptimizedSerialPort exception ! {ex}");
+                        }
 
                     }, null);
                 };
