@@ -467,6 +467,8 @@ namespace payment_device_valinabe
 					    NotifyTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, sOutTicket);
 				    }
 
+				    int autorisationStatus = m_AutorisationStatus;
+				    uint autorisationAmount = m_AutorisationAmount;
 				    // Transition to waiting for product delivery state if authosation is successful
 				    if (m_AutorisationStatus == 0)
 				    {
@@ -478,7 +480,7 @@ namespace payment_device_valinabe
 				    }
 				    
 				    // Notify payment done
-				    NotifyPaymentDone(m_AutorisationStatus, m_AutorisationAmount);
+				    NotifyPaymentDone(autorisationStatus, autorisationAmount);
 			    }
 			    // Do Record
 			    if (m_currentState == eTerminalState.ConfirmProductDelivery)
@@ -503,11 +505,13 @@ namespace payment_device_valinabe
 					    NotifyTicket(eComValinaBETypeTicket.CUSTOMER_RECEIPT, sOutTicket);
 				    }
 				    
+				    int recordStatus = m_RecordStatus;
+				    uint recordAmount = m_RecordAmount;
 				    // The state is back to Idle before RecordDone, so a handler may start the next
 				    // DoAutorisation.
 				    setCurrentState(eTerminalState.Idle);
 				    // Notify record done
-				    NotifyRecordDone(m_RecordStatus, m_RecordAmount);
+				    NotifyRecordDone(recordStatus, recordAmount);
 			    }
 		    }
 		    LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "ThreadPollingMain() exited");
