@@ -64,6 +64,8 @@ namespace RALSALIA.OPI
 
             // If the StartMenu request cannot be sent, the loop is skipped, the result stays Error
             // and the channels are still closed below.
+            try
+            {
             if (l_TCPCommunication.SendDataToChannel0((new ByteArray(l_ServiceRequest.XMLData)).Value))
             {
                 int l_TimeOut = m_TimeOutGetMenu;
@@ -416,9 +418,13 @@ namespace RALSALIA.OPI
                     l_Result = "FlowTimedOut";
                 }
             }
+            }
+            finally
+            {
             // This is reached on every path after a successful InitializeChannels: normal end,
             // timeout or a failed send.
             CloseCommunicationChannel(l_TCPCommunication);
+            }
             this.m_EP.WriteEvent(EventPad.EventType.Info, "Final balance ended - Result = " + l_Result, true, 2);
             // OverallResult here is either the terminal's own value or one of the local values
             // Error and FlowTimedOut. RequestType is always StartMenu, matching the request that
@@ -513,6 +519,8 @@ namespace RALSALIA.OPI
             // and picks the next key of the restart sequence.
             int cont = 0;
 
+            try
+            {
             if (l_TCPCommunication.SendDataToChannel0((new ByteArray(l_ServiceRequest.XMLData)).Value))
             {
                 int l_TimeOut = m_TimeOutGetMenu;
@@ -823,9 +831,13 @@ namespace RALSALIA.OPI
                 }
 
             }
+            }
+            finally
+            {
             // Runs after the loop on both normal end and timeout, and also when the StartMenu
             // request could not be sent.
             CloseCommunicationChannel(l_TCPCommunication);
+            }
             this.m_EP.WriteEvent(EventPad.EventType.Info, "Restart terminal ended - Result = " + l_Result, true, 2);
             // OverallResult here is the terminal's own value or one of the local values Error and
             // FlowTimedOut. RequestType stays StartMenu even though the operation is a restart.
