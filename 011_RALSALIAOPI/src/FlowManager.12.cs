@@ -171,7 +171,8 @@ namespace RALSALIA.OPI
         /// </summary>
         ~TCPCommunication()
         {
-            m_EP.WriteEvent(EventPad.EventType.Info, "Destroying TCPCommunication", true, 0);
+            try { m_EP.WriteEvent(EventPad.EventType.Info, "Destroying TCPCommunication", true, 0); }
+            catch {};
             try { m_Listener1.Stop(); }
             catch {};
             try 
@@ -405,7 +406,7 @@ namespace RALSALIA.OPI
             NetworkStream l_NetworkStream = m_Channel0.GetStream();
             int l_IsHeaderRead = 0;
             int l_ByteRead = 0;
-            // A single empty poll before any body byte ends the wait. An idle channel 0 therefore
+            // A single empty poll before any frame byte ends the wait. An idle channel 0 therefore
             // returns at once, without sleeping, and the outer loop gets back to checking channel
             // 1.
             int l_TimeOut = 1 ;
@@ -419,6 +420,7 @@ namespace RALSALIA.OPI
                         // The header can arrive in pieces. The offset continues filling it from
                         // where the last read stopped.
                         l_ByteRead += l_NetworkStream.Read(l_Header, l_ByteRead, 4 - l_ByteRead);
+                        l_TimeOut = 100;
                         m_EP.WriteEvent(EventPad.EventType.Info, "Byte read (channel 0) = " + l_ByteRead.ToString(), true, 0);
                         if (l_ByteRead == 4)
                         {
@@ -452,8 +454,8 @@ namespace RALSALIA.OPI
                             m_EP.WriteEvent(EventPad.EventType.Info, System.Text.Encoding.Default.GetString(l_Header) + System.Text.Encoding.Default.GetString(l_Message), false, 1);
                             return l_Message;
                         }
-                        // Once body data flows, up to 100 empty polls of 50 ms, about 5 s, are
-                        // allowed between chunks. Header reads do not reset this counter.
+                        // Once frame data flows, up to 100 empty polls of 50 ms, about 5 s, are
+                        // allowed between chunks. Header reads also reset this counter.
                         l_TimeOut = 100;
                     }
                 }
