@@ -261,6 +261,8 @@ namespace RALSALIA.OPI
 
 			// If the request cannot be sent, the wait loop is skipped and the flow closes the
 			// channels and returns with l_sFlowResult still "Error".
+			try
+			{
 			if (l_TCPCommunication.SendDataToChannel0 (new ByteArray(l_CardServiceRequest.XMLData).Value))
 			{
 				// The budget counts passes through WaitDataFromChannels, not clock time. The first
@@ -876,6 +878,13 @@ namespace RALSALIA.OPI
 														+ "  </Tender>\r\n"
 														+ "</CardServiceResponse>\r\n");
 				}
+			}
+			}
+			catch
+			{
+				CloseCommunicationChannel (l_TCPCommunication);
+				m_Busy = false;
+				throw;
 			}
 
 			// This is reached after the final response or when the first send failed. Both paths
