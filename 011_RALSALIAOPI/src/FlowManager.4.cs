@@ -87,6 +87,7 @@ namespace RALSALIA.OPI{
       // "ConnectionError".
       if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value)){
         int l_TimeOut=m_TimeOutInitialDeviceRequest;
+        try {
         // The counter is decremented before the test, so a start value of N allows N-1 waits. For
         // example, 5 gives waits at 4, 3, 2 and 1, and the loop leaves with 0. Only running out
         // this way leaves l_TimeOut at exactly 0. A break leaves it above 0, and the timeout check
@@ -482,6 +483,11 @@ namespace RALSALIA.OPI{
             }
           }
           m_EP.WriteEvent(EventPad.EventType.Info,"OPIFlow l_TimeOut = "+l_TimeOut.ToString(),true, 0);            
+        }
+        } catch {
+          m_Busy = false;
+          CloseCommunicationChannel(l_TCPCommunication);
+          throw;
         }
 
         // TimedOut...
