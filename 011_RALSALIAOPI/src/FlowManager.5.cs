@@ -359,6 +359,14 @@ namespace RALSALIA.OPI
 			m_EP.WriteEvent(EventPad.EventType.Info, "Flexo script ended - Result = " + l_Result, true, 2);
 			
 			// Return result
+			if (l_Result == "Error")
+			{
+				return (new ServiceResponse(
+					"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" + 
+					"<ServiceResponse WorkstationID=\"" + WorkstationID + "\" RequestID=\"" + l_RequestID + 
+					"\" ApplicationID=\"Flexo\" RequestType=\"OnlineAgent\" OverallResult=\"" +
+					l_Result + "\" xmlns=\"http://www.nrf-arts.org/IXRetail/namespace\">\r\n</ServiceResponse>\r\n"));
+			}
 			return new ServiceResponse(l_Result);			
 		}		
 
