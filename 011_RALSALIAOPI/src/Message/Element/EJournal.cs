@@ -171,7 +171,8 @@ namespace RALSALIA.OPI.Message.Element
             StringReader sr = new StringReader(m_XMLData);
             XmlReader xmlReader = XmlReader.Create(sr);
 
-            while (xmlReader.Read())
+            xmlReader.Read();
+            while (!xmlReader.EOF)
             {
                 if (xmlReader.NodeType == XmlNodeType.Element)
                 {
@@ -262,6 +263,14 @@ namespace RALSALIA.OPI.Message.Element
                     {
                         m_AppPANEnc = xmlReader.ReadElementString();
                     }
+                    else
+                    {
+                        xmlReader.Read();
+                    }
+                }
+                else
+                {
+                    xmlReader.Read();
                 }
             }
         }
