@@ -71,7 +71,7 @@ namespace RALSALIA.OPI.Message.Element
 
             sbXml.Append(">");
 
-            sbXml.Append(m_Text);
+            sbXml.Append(System.Security.SecurityElement.Escape(m_Text));
 
             sbXml.Append("</TextLine>");
 
