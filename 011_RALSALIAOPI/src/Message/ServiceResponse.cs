@@ -198,8 +198,10 @@ namespace RALSALIA.OPI.Message
             StringReader sr = new StringReader(m_XMLData);
             XmlReader xmlReader = XmlReader.Create(sr);
 
-            while (xmlReader.Read())
+            bool consumed = false;
+            while (consumed || xmlReader.Read())
             {
+                consumed = false;
                 if (xmlReader.NodeType == XmlNodeType.Element)
                 {
                     // Missing attributes give null. GetAttribute leaves the reader on the start
@@ -226,22 +228,27 @@ namespace RALSALIA.OPI.Message
                     else if (xmlReader.Name == "ShiftNumber")
                     {
                         m_ShiftNumber = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "ClerkID")
                     {
                         m_ClerkID = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "Status")
                     {
                         m_Status = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "FirstTransactionDate")
                     {
                         m_FirstTransactionDate = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "LastTransactionDate")
                     {
                         m_LastTransactionDate = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "CircuitTotals")
                     {
@@ -254,6 +261,7 @@ namespace RALSALIA.OPI.Message
                         // it stays null.
                         m_CircuitTotalsXML += "<CircuitTotals>";
                         m_CircuitTotalsXML += xmlReader.ReadInnerXml().Replace("\n", "\r\n");
+                        consumed = true;
                         m_CircuitTotalsXML += "</CircuitTotals>\r\n";
                     }
                     else if (xmlReader.Name == "Identification")
@@ -263,22 +271,27 @@ namespace RALSALIA.OPI.Message
                         m_Hardware = xmlReader.GetAttribute("Hardware");
                         m_SerialNumber = xmlReader.GetAttribute("SerialNumber");
                         m_Identification = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "ConfigurationName")
                     {
                         m_ConfigurationName = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "ConfigurationVersion")
                     {
                         m_ConfigurationVersion = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "TerminalStatus")
                     { 
                         m_TerminalStatus = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "TerminalSubStatus")
                     {
                         m_TerminalSubStatus = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                     else if (xmlReader.Name == "ReaderStatus")
                     {
@@ -288,15 +301,18 @@ namespace RALSALIA.OPI.Message
                         if (xmlReader.GetAttribute("Reader") == "Icc")
                         {
                             m_ReaderStatusIcc = xmlReader.ReadElementString();
+                            consumed = true;
                         }
                         else if (xmlReader.GetAttribute("Reader") == "Magstripe")
                         { 
                             m_ReaderStatusMagstripe = xmlReader.ReadElementString();
+                            consumed = true;
                         }
                     }
                     else if (xmlReader.Name == "LocalPrinterStatus")
                     {
                         m_LocalPrinterStatus = xmlReader.ReadElementString();
+                        consumed = true;
                     }
                 }
             }
