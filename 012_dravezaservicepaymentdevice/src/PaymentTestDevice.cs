@@ -187,7 +187,7 @@ namespace draveza.service.payment.device
 
         private void UpdateFromConfiguration()
         {
-            if (!Configuration.Configuration.UpdateFromConfigFile) return;
+            if (Configuration.Configuration is null || !Configuration.Configuration.UpdateFromConfigFile) return;
 
             if (!Configuration.Open(_projectInformation.GetServiceConfigurationFile("payment", CONFIG_FILE_NAME)))
             {
