@@ -197,7 +197,7 @@ namespace payment_device_notereader_cctalk
             if (rc == eErrorCode.Ok)
             {
                 // Reply data bytes are read as ASCII text, e.g. 0x41 0x42 gives "AB".
-                productCode = Encoding.ASCII.GetString(recvBuffer);
+                productCode = Encoding.ASCII.GetString(recvBuffer ?? new byte[0]);
             }
             return rc;
         }
@@ -217,7 +217,7 @@ namespace payment_device_notereader_cctalk
             rc = SendCommand((byte)CoreCommands.CategoryId, null, out recvBuffer);
             if (rc == eErrorCode.Ok)
             {
-                categoryId = Encoding.ASCII.GetString(recvBuffer);
+                categoryId = Encoding.ASCII.GetString(recvBuffer ?? new byte[0]);
             }
             return rc;
         }
@@ -237,7 +237,7 @@ namespace payment_device_notereader_cctalk
             rc = SendCommand((byte)CoreCommands.VendorId, null, out recvBuffer);
             if (rc == eErrorCode.Ok)
             {
-                vendorId = Encoding.ASCII.GetString(recvBuffer);
+                vendorId = Encoding.ASCII.GetString(recvBuffer ?? new byte[0]);
             }
             return rc;
         }
