@@ -73,6 +73,7 @@ namespace payment_device_notereader_cctalk
                 if (m_threadHandle.Join(60000) == false)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Dispose() ERROR Waiting for thread end timeout");
+                    return;
                 }
                 m_threadHandle = null;
             }
@@ -149,6 +150,8 @@ namespace payment_device_notereader_cctalk
                     {
                         m_rs232.Close();
                     }
+                    m_noteReader = null;
+                    m_currentState = false;
 
                     m_rs232 = new Rs232Itf();
                     if (m_rs232.Open(m_param.noteReader.PortName, (int)m_param.noteReader.BaudRate, Parity.None, 8, StopBits.One) != Rs232Itf.Rs232ErrorCode.OK)
