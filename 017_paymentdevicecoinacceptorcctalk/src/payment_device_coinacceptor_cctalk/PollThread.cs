@@ -118,7 +118,11 @@ namespace payment_device_coinacceptor_cctalk
                 {
                     // The old port is closed before a new one is opened on the same port name.
                     if (m_rs232 != null)
+                    {
+                        m_coinAcceptor = null;
+                        m_currentState = false;
                         m_rs232.Close();
+                    }
 
                     // open RS232 connection
                     m_rs232 = new Rs232Itf();
