@@ -211,9 +211,8 @@ namespace Elvotor.Util
             {
                 try
                 {
-                    // Strips the folder plus one separator character, which assumes each path
-                    // starts with m_LogFilePath exactly.
-                    string file = f.Substring(m_LogFilePath.Length + 1);
+                    // Keeps only the file name, whatever separator ends the folder path.
+                    string file = Path.GetFileName(f);
 
                     /* extract date */
                     if (DateTime.Compare(DateTime.ParseExact(file.Substring(m_LogName.Length + 1, 8),
