@@ -655,6 +655,7 @@ namespace draveza.service.payment.device
             else
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "refundAsync() ERROR record failed with err " + retCode.ToString());
+                return false;
             }
             return true;
         }
