@@ -475,7 +475,15 @@ namespace payment_device_vellemex
 					{
 						LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Automatic FinalBalance time");
 
-						VibbekProtocol.eErrorCode err = m_vibbekProto.FinalBalance();
+						VibbekProtocol.eErrorCode err = VibbekProtocol.eErrorCode.Failed;
+						try
+						{
+							err = m_vibbekProto.FinalBalance();
+						}
+						catch (Exception exClearing)
+						{
+							LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "ThreadPollingMain() FinalBalance failed with exception " + exClearing.Message);
+						}
 						if (err == VibbekProtocol.eErrorCode.Ok)
 						{
 							// compute New next clearing time
@@ -532,7 +540,9 @@ namespace payment_device_vellemex
 						m_AutorisationStatus = status;
 						// The state is set before PaymentDone is raised, so a handler can call
 						// DoRecord, which requires WaitingProductDelivery.
-						if (m_AutorisationStatus == VibbekProtocol.eErrorCode.Ok)
+						if (m_currentState != eTerminalState.Cashing)
+							LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Autorisation ended while state is " + m_currentState.ToString());
+						else if (m_AutorisationStatus == VibbekProtocol.eErrorCode.Ok)
 							setCurrentState(eTerminalState.WaitingProductDelivery);
 						else
 							setCurrentState(eTerminalState.Idle);
