@@ -322,8 +322,8 @@ namespace payment_device_vellemex
                 /* on mac/linux socket extensions supports TCP_KEEPIDLE and TCP_KEEPINTVL settings */
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true); /* TCP_KEEPIDLE */
                 client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 10); /* TCP_KEEPINTVL */
-                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 1); /* retries TCP_KEEPCNT*/
-                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 10); /* retries TCP_KEEPCNT*/
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 1); /* interval TCP_KEEPINTVL*/
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 10); /* retries TCP_KEEPCNT*/
 
             }
         }
