@@ -733,9 +733,10 @@ namespace draveza.service.payment.device
             }
             else
             {
-                // On failure m_currentAmount and m_RefundAmount are kept, and the method still
-                // returns true.
+                // On failure m_currentAmount and m_RefundAmount are kept, and the method
+                // returns false.
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "refundAsync() ERROR record failed with err " + iRecordResult.ToString());
+                return false;
             }
 
             return true;
