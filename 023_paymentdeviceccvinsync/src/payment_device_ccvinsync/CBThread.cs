@@ -146,7 +146,8 @@ namespace payment_device_ccvinsync
                 // Wait for thread to quit with 30 sec timeout
                 if (!m_threadHandle.Join(30000))
                 {
-                    LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, kill it!");
+                    LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, handles left to the thread");
+                    return;
                 }
 
                 // Release thread
@@ -490,8 +491,8 @@ namespace payment_device_ccvinsync
                     // If still in cashing state, transiton to idle
                     if (m_currentState == eTerminalState.Cashing)
                     {
-                        // Still in Cashing means no delivery box came. A failure ends the payment
-                        // here, with its code as the status.
+                        // Still in Cashing means no delivery box came. The payment ends here
+                        // either way, with the returned code as the status.
                         if (midariaStatus != MIDARIAInterface.MIDARIAItfErrorCode.None)
                         {
                             m_AutorisationStatus = status;
@@ -502,6 +503,10 @@ namespace payment_device_ccvinsync
                         else
                         {
                             LogFile.WriteLine(LogFile.eLogLevel.WARNING, ModuleName, "ThreadPollingMain Autorisation() WARNING, received OK and current state != Cashing, =" + m_currentState);
+                            m_AutorisationStatus = status;
+
+                            setCurrentState(eTerminalState.Idle);
+                            NotifyPaymentDone(status, m_AutorisationAmount);
                         }
 
                     }
