@@ -42,6 +42,7 @@ namespace payment_device_ixdara
             SpecialTreatment, // Executing a special operation like code repriorisation
         }
         private eTerminalState m_currentState;
+        private readonly object m_stateLock = new object();
         private Thread m_threadHandle;
         private IxdaraTransaction m_currentTransac;
 
@@ -115,6 +116,8 @@ namespace payment_device_ixdara
                 {
                     // This should never happen !
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Dispose() ERROR Waiting for thread end timeout");
+                    // The thread still uses the wait handles, so they are kept until it has ended.
+                    return;
                 }
                 m_threadHandle = null;
             }
@@ -213,7 +216,11 @@ namespace payment_device_ixdara
 
             // The state changes here on the caller's thread before the polling thread wakes, so
             // StatusChange handlers run synchronously inside this call.
-            setCurrentState(eTerminalState.Cashing);
+            if (setCurrentStateIf(eTerminalState.Idle, eTerminalState.Cashing) == false)
+            {
+                LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "DoAutorisation() error, expected state IDLE, currently " + m_currentState.ToString());
+                return false;
+            }
             m_signalThreadEvent.Set();
             return true;
         }
@@ -481,7 +488,7 @@ namespace payment_device_ixdara
                     if (status != 0)
                     {
                         LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SoftReset() failed with err " + status.ToString() + " - terminal disconnected");
-                        setCurrentState(eTerminalState.Disconnected);
+                        setCurrentStateIf(eTerminalState.Idle, eTerminalState.Disconnected);
                         eventTimeout = PollNokInterval;
                     }
 
@@ -497,9 +504,11 @@ namespace payment_device_ixdara
                     {
                         LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Automatic terminal maintenance reached");
                         // Switch to Disconnected to perform the correct sequence
-                        setCurrentState(eTerminalState.Disconnected);
-                        // Next date should be after next run date == automatically calculated
-                        m_NextMaintenanceDateTime = CalculateNextMaintenance(m_param.global.MaintenanceTimeStart, m_param.global.MaintenanceTimeStop);
+                        if (setCurrentStateIf(eTerminalState.Idle, eTerminalState.Disconnected))
+                        {
+                            // Next date should be after next run date == automatically calculated
+                            m_NextMaintenanceDateTime = CalculateNextMaintenance(m_param.global.MaintenanceTimeStart, m_param.global.MaintenanceTimeStop);
+                        }
                     }
 
                     // look for pending transactions
@@ -595,7 +604,7 @@ namespace payment_device_ixdara
         private void m_client_TicketEvent(IxdaraClient.eTypeTicket typeTicket, string texteTicket)
         {
             // Forward event
-            NotifyTicket(IxdaraClient.eTypeTicket.TypeTicketClient, texteTicket);
+            NotifyTicket(typeTicket, texteTicket);
         }
         private void m_client_DisplayMessageEvent(string message)
         {
@@ -611,10 +620,21 @@ namespace payment_device_ixdara
         {
             LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "New terminal state: " + newState.ToString() + ", previously was" + m_currentState.ToString());
             m_currentState = newState;
-            // The null check is needed because Dispose releases the event even if the join timed
-            // out and the thread is still running.
+            // The null check is needed because Dispose may already have released the event.
             if (m_stateChangeEvent != null) m_stateChangeEvent.Set();
             NotifyStatusChange(newState);
+        }
+        private bool setCurrentStateIf(eTerminalState expected, eTerminalState newState)
+        {
+            lock (m_stateLock)
+            {
+                if (m_currentState != expected) return false;
+                m_currentState = newState;
+            }
+            LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "New terminal state: " + newState.ToString() + ", previously was" + expected.ToString());
+            if (m_stateChangeEvent != null) m_stateChangeEvent.Set();
+            NotifyStatusChange(newState);
+            return true;
         }
         private int StartupProcedure()
         {
@@ -685,7 +705,7 @@ namespace payment_device_ixdara
                             if (DateTime.Compare(transac.next_record_date, DateTime.Now) < 1)
                             {
                                 // We should record_confirm, we can send before printing
-                                setCurrentState(eTerminalState.SpecialTreatment);
+                                if (setCurrentStateIf(eTerminalState.Idle, eTerminalState.SpecialTreatment) == false) return;
                                 int status = m_client.Record(transac.record_amount, transac, false);
 
                                 if (status == 0)
