@@ -404,11 +404,11 @@ namespace payment_device_ixdara
             if (ret == 0)
             {
                 ret = GetResultInt(messageOut);
-                // Here RS 1 to 9 count as success, so RS 10 (RESULT_OK_ONLINE) is returned as a
-                // non-zero code, unlike the GetResult checks elsewhere. RS 0 becomes -1. A missing
+                // Here RS 1 to 10 count as success, so RS 10 (RESULT_OK_ONLINE) gives 0, as in
+                // the GetResult checks elsewhere. RS 0 becomes -1. A missing
                 // or non-numeric RS is already -1, and other codes pass through, e.g. 35 for
                 // RESULT_CUSTOMER_CANCEL.
-                if (ret >= (int)EFtagDataResult.RESULT_OK && ret <= 9)
+                if (ret >= (int)EFtagDataResult.RESULT_OK && ret <= (int)EFtagDataResult.RESULT_OK_ONLINE)
                 {
                     ret = 0;
                 }
@@ -699,9 +699,9 @@ namespace payment_device_ixdara
             nativeRetCode = m_ixdaraLib.SWimApiSendMessage(service, message);
             if (nativeRetCode == IxdaraNativeWrapper.SWimApiError.SWIMAPI_OK)
             {
-                // TickCount is an int and timeoutMs a uint, so the sum is computed as long and
-                // cannot overflow.
-                endTime = Environment.TickCount + timeoutMs;
+                // endTime holds the start tick. The elapsed time is computed with unchecked int
+                // subtraction, so it stays correct when TickCount wraps.
+                endTime = Environment.TickCount;
                 do
                 {
                     nativeRetCode = m_ixdaraLib.SWimApiWaitSynchro(200);
@@ -718,6 +718,7 @@ namespace payment_device_ixdara
                             {
                                 response = messageOut;
                                 received = true;
+                                ret = 0;
 
                                 LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName,
                                     "SendMessage() received final response, service=" + serviceOut + " message=" + messageOut);
@@ -739,7 +740,7 @@ namespace payment_device_ixdara
                             "SendMessage() ERROR SWimApiWaitSynchro returned " + nativeRetCode.ToString());
                         ret = -1;
                     }
-                } while (Environment.TickCount <= endTime);
+                } while ((uint)unchecked(Environment.TickCount - (int)endTime) <= timeoutMs);
                 if (!received)
                 {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "SendMessage() timeout reached waiting answer");
