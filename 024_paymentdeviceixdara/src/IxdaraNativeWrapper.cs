@@ -57,6 +57,7 @@ namespace payment_device_ixdara
                 m_SWimApiSendMessage = null;
                 m_SWimApiGetMessage = null;
                 m_SWimApiWaitSynchro = null;
+                m_libLoaded = false;
 
                 if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
@@ -482,7 +483,7 @@ namespace payment_device_ixdara
                 return SWimApiError.SWIMAPI_ERROR_OVERFLOW;
             }
 
-            IdService_p = Marshal.AllocHGlobal(4);
+            IdService_p = Marshal.AllocHGlobal((int)MAX_BUFFER_LENGTH);
             if(IdService_p == IntPtr.Zero)
             {
                 Elvotor.Util.LogFile.WriteLine(Elvotor.Util.LogFile.eLogLevel.ERROR, ModuleName, $"ERROR SWimApiSendMessage failed to allocate service buffer");
