@@ -26,7 +26,8 @@ namespace draveza.mocks
                 pin = AddPin(pinNumber, mode, true);
 
             }
-            // An existing pin keeps its mode. Only a newly added pin takes the requested one.
+            // An existing pin takes the requested mode as well.
+            pin.PinMode = mode;
             pin.IsOpened = true;
         }
 
@@ -63,7 +64,7 @@ namespace draveza.mocks
             }
 
 
-            // Handlers are matched on the exact key. Adding an empty list keeps the indexer from
+            // Handlers are matched when their key equals the type or shares a flag with it. Adding an empty list keeps the indexer from
             // throwing for a type nobody registered.
             if(!pin.PinValueChangeHandlers.ContainsKey(eventType))
             {
@@ -74,7 +75,8 @@ namespace draveza.mocks
 
             // Callbacks run synchronously in registration order. Changing this list from inside a
             // callback throws, because it is being enumerated.
-            foreach(var h in pin.PinValueChangeHandlers[eventType])
+            foreach(var key in pin.PinValueChangeHandlers.Keys.Where(k => k == eventType || (k & eventType) != 0).ToList())
+            foreach(var h in pin.PinValueChangeHandlers[key])
             {
                 var arg = new PinValueChangedEventArgs(eventType, pin.PinNumber);
                 h.Invoke(this, arg);
