@@ -19,7 +19,7 @@ namespace draveza.mocks
         public bool IsOpen {get;set;}
 
         /// <summary>
-        /// Reports the whole buffer, because reading never shrinks it.
+        /// Reports the buffered bytes that have not been read yet.
         /// </summary>
         public int BytesToRead {
             get
@@ -97,10 +97,13 @@ namespace draveza.mocks
             var read = 0;
             if(Buffer != null)
             {
-                // Always copies from the start of Buffer and leaves it intact. With 5 buffered
-                // bytes, Read(b, 0, 3) copies the first 3, returns 3, and BytesToRead stays 5.
+                // Copies from the start of Buffer and removes the copied bytes. With 5 buffered
+                // bytes, Read(b, 0, 3) copies the first 3, returns 3, and BytesToRead becomes 2.
                 read = Math.Min(Buffer.Length, count);
                 Array.Copy(Buffer, 0, buffer, offset, read);
+                var rest = new byte[Buffer.Length - read];
+                Array.Copy(Buffer, read, rest, 0, rest.Length);
+                Buffer = rest;
             }
             DataRead?.Invoke(this);
             return read;
