@@ -139,6 +139,7 @@ namespace payment_device_valinabe
 			    if (!m_threadHandle.Join(30000))
 			    {
 				    LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, kill it!");
+				    return;
 			    }
 			    m_threadHandle = null;
 		    }
@@ -149,6 +150,7 @@ namespace payment_device_valinabe
 			    if (!m_statusThreadHandle.Join(30000))
 			    {
 				    LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for status thread end timeout, kill it!");
+				    return;
 			    }
 			    m_statusThreadHandle = null;
 		    }

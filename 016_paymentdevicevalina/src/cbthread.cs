@@ -96,10 +96,11 @@ namespace payment_device_valina
         // Both threads wait on this ManualResetEvent, so this one Set stops both of them. It must
         // come before the joins.
         m_endThreadEvent.Set();
-        // Waits up to 30 s. On timeout the error is logged and the handle is dropped.
+        // Waits up to 30 s. On timeout the error is logged and the handles are left to the thread.
         if (!m_threadHandle.Join(30000))
         {
           Elvotor.Util.LogFile.WriteLine(Elvotor.Util.LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, kill it!");
+          return;
         }
         m_threadHandle = null;
       }
@@ -108,6 +109,7 @@ namespace payment_device_valina
         if (!m_statusThreadHandle.Join(30000))
         {
           Elvotor.Util.LogFile.WriteLine(Elvotor.Util.LogFile.eLogLevel.ERROR, ModuleName, "Waiting for status thread end timeout, kill it!");
+          return;
         }
         m_statusThreadHandle = null;
       }

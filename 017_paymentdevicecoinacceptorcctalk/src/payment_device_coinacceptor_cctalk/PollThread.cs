@@ -55,10 +55,12 @@ namespace payment_device_coinacceptor_cctalk
             if (m_threadHandle != null)
             {
                 m_endThreadEvent.Set();
-                // On timeout the wait handles and the port are still released below, while the
-                // thread may still be running.
+                // On timeout the wait handles and the port are left to the still running thread.
                 if (!m_threadHandle.Join(60000))
+                {
                     LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Dispose() ERROR Waiting for thread end timeout");
+                    return;
+                }
                 m_threadHandle = null;
             }
 

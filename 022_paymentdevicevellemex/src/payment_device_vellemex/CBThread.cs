@@ -119,6 +119,7 @@ namespace payment_device_vellemex
 				if (m_threadHandle.Join(30000) == false)
 				{
 					LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Waiting for thread end timeout, kill it!");
+					return;
 				}
 				m_threadHandle = null;
 			}
