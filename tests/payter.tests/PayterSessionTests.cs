@@ -173,7 +173,11 @@ namespace payter.tests
 
             // This authorisation comes without EMV data: the plug-in has nothing of its own to clear.
             _terminal.Mode = "payonly";
-            PaySession(4.00m, 0m);
+            Assert.True(Open(4.00m));
+            Assert.True(PaymentServiceHost.Wait(() => Status() == ProtoEPaymentStatus.InSuspension), "no approval");
+            // Its record fails, and the refund says so.
+            Assert.False(Refund(0m));
+            Assert.True(Close());
 
             var clearing = Assert.Single(_terminal.Clearings);
             Assert.Equal(300u, clearing.Captured);

@@ -463,6 +463,7 @@ namespace draveza.service.payment.device
             else
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "refundAsync() ERROR record failed with err " + iRecordResult.ToString());
+                return false;
             }
             return true;
         }

@@ -702,10 +702,9 @@ namespace draveza.service.payment.device
             else
             {
                 LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "refundAsync() ERROR record failed");
+                return false;
             }
 
-            // This returns true even when the record fails. Only m_currentAmount shows whether the
-            // record took effect.
             return true;
 
         }
