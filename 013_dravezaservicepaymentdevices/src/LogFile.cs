@@ -178,7 +178,7 @@ namespace draveza.service.payment.devices
                 try
                 {
                     // Remove path
-                    string fName = fileName.Substring(m_LogFilePath.Length + 1);
+                    string fName = Path.GetFileName(fileName);
                     // test date extracted from file name
                     if (DateTime.Compare(DateTime.ParseExact(fName.Substring(m_LogName.Length + 1, 8), "yyyyMMdd", CultureInfo.InvariantCulture), dateDebut) <= 0)
                     {

@@ -234,9 +234,9 @@ namespace Elvotor.Util
             {
                 try
                 {
-                    // Strips the folder and one separator. The date is then read as the 8
+                    // Keeps only the file name. The date is then read as the 8
                     // characters after the base name and its underscore.
-                    string f = file.Substring(m_LogFilePath.Length + 1);
+                    string f = Path.GetFileName(file);
                     //verify name and date, __yyyymmdd.log
                     if (DateTime.Compare(DateTime.ParseExact(f.Substring(m_LogName.Length + 1, 8), "yyyyMMdd", CultureInfo.InvariantCulture), dateDebut) <= 0)
                     {

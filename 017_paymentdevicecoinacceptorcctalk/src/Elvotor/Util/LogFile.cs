@@ -247,9 +247,9 @@ namespace Elvotor.Util
             {
                 try
                 {
-                    // Strips m_LogFilePath and one separator from the path returned by GetFiles,
-                    // leaving the bare file name.
-                    string shortFileName = fileName.Substring(m_LogFilePath.Length + 1);
+                    // Keeps the bare file name of the path returned by GetFiles, whatever
+                    // separator ends the folder path.
+                    string shortFileName = Path.GetFileName(fileName);
                     // The eight characters after "<name>_" are parsed as yyyyMMdd. A file that
                     // matches the pattern but has other text there throws and is skipped.
                     DateTime fileDate = DateTime.ParseExact(shortFileName.Substring(m_LogName.Length + 1, 8), "yyyyMMdd", CultureInfo.InvariantCulture);

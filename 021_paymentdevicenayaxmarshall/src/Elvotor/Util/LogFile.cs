@@ -159,7 +159,7 @@ namespace Elvotor.Util
                 {
                     // The date is the 8 characters after "<name>_". A name that does not parse
                     // throws; the per-file catch logs it and the purge continues.
-                    string baseName = fileName.Substring(m_LogFilePath.Length + 1);
+                    string baseName = Path.GetFileName(fileName);
 
                     // The name date parses to midnight, so a file dated on the cutoff day is
                     // deleted even when the cutoff falls later that day.

@@ -159,9 +159,9 @@ namespace Elvotor.Util
             {
                 try
                 {
-                    // Strips the folder and one separator. The eight characters after "name_" must
+                    // Keeps only the file name. The eight characters after "name_" must
                     // parse as yyyyMMdd, otherwise the exception is logged and the file is kept.
-                    fileName = currentFileName.Substring(m_LogFilePath.Length + 1);
+                    fileName = Path.GetFileName(currentFileName);
                     // A parsed date is midnight, so a file from the cutoff day is deleted when
                     // dateDebut carries a time of day.
                     if (DateTime.Compare(DateTime.ParseExact(fileName.Substring(m_LogName.Length + 1, 8), "yyyyMMdd", CultureInfo.InvariantCulture), dateDebut)
