@@ -139,7 +139,7 @@ namespace payment_device_coinacceptor_cctalk
             eErrorCode coderet = SendCommand((byte)CoreCommands.ProductCode, null, out optionalResponse);
             if (coderet == eErrorCode.Ok)
             {
-                productCode = Encoding.ASCII.GetString(optionalResponse);
+                productCode = Encoding.ASCII.GetString(optionalResponse ?? new byte[0]);
             }
             return coderet;
 
@@ -158,7 +158,7 @@ namespace payment_device_coinacceptor_cctalk
             eErrorCode coderet = SendCommand((byte)CoreCommands.CategoryId, null, out optionalResponse);
             if (coderet == eErrorCode.Ok)
             {
-                categoryId = Encoding.ASCII.GetString(optionalResponse);
+                categoryId = Encoding.ASCII.GetString(optionalResponse ?? new byte[0]);
             }
             return coderet;
 
@@ -177,7 +177,7 @@ namespace payment_device_coinacceptor_cctalk
             eErrorCode coderet = SendCommand((byte)CoreCommands.VendorId, null, out optionalResponse);
             if (coderet == eErrorCode.Ok)
             {
-                vendorId = Encoding.ASCII.GetString(optionalResponse);
+                vendorId = Encoding.ASCII.GetString(optionalResponse ?? new byte[0]);
             }
             return coderet;
 
