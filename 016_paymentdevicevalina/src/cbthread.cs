@@ -483,6 +483,8 @@ namespace payment_device_valina
             NotifyTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, ticket_text2);
           }
 
+          int autorisationStatus = m_AutorisationStatus;
+          uint autorisationAmount = m_AutorisationAmount;
           // The state changes before PaymentDone so a handler can call DoRecord, or DoAutorisation
           // after a refusal, straight away.
           if (m_AutorisationStatus == 0)
@@ -494,7 +496,7 @@ namespace payment_device_valina
             setCurrentState(eTerminalState.Idle);
           }
 
-          NotifyPaymentDone(m_AutorisationStatus, m_AutorisationAmount);  // notify received status and autorisation amount
+          NotifyPaymentDone(autorisationStatus, autorisationAmount);  // notify received status and autorisation amount
         }
 
         //----- Wait for product dispensing, confirm record
@@ -525,9 +527,11 @@ namespace payment_device_valina
             NotifyTicket(ComValinaNet.eComValinaTypeTicket.CUSTOMER_RECEIPT, ticket_text2);
           }
 
+          int recordStatus = m_RecordStatus;
+          uint recordAmount = m_RecordAmount;
           // Idle is set before RecordDone so a handler can start the next sale at once.
           setCurrentState(eTerminalState.Idle);
-          NotifyRecordDone(m_RecordStatus, m_RecordAmount);  // notify received status and record amount
+          NotifyRecordDone(recordStatus, recordAmount);  // notify received status and record amount
         }
       }
       LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "ThreadPollingMain() exited");

@@ -543,6 +543,7 @@ namespace payment_device_ixdara
                         LogFile.WriteLine(LogFile.eLogLevel.NOTICE, ModuleName, "Start autorisation amount=" + m_AutorisationAmount.ToString());
                         status = m_client.Autorisation(m_AutorisationAmount, m_language, m_param.merchantParams[m_MerchantAccountNumber], out m_currentTransac);
                     }
+                    uint autorisationAmount = m_AutorisationAmount;
                     // Anaylse result
                     if (status == 0)
                     {
@@ -566,7 +567,7 @@ namespace payment_device_ixdara
                     }
 
                     // Send event payment completed
-                    NotifyPaymentDone(status, m_AutorisationAmount);
+                    NotifyPaymentDone(status, autorisationAmount);
                 }
 
                 //Initiate the record_confirm procedure
@@ -592,9 +593,10 @@ namespace payment_device_ixdara
                     }
 
                     // Return to Idle Mode
+                    uint recordAmount = m_RecordAmount;
                     setCurrentState(eTerminalState.Idle);
                     // The status passed here is always 0, whatever Record returned.
-                    NotifyRecordDone(0, m_RecordAmount);
+                    NotifyRecordDone(0, recordAmount);
                     m_client.DisplayMessage(m_param.merchantParams[m_MerchantAccountNumber].WelcomeMsg);
                 }
             }

@@ -539,6 +539,7 @@ namespace payment_device_vellemex
 						}
 
 						m_AutorisationStatus = status;
+						uint autorisationAmount = m_AutorisationAmount;
 						// The state is set before PaymentDone is raised, so a handler can call
 						// DoRecord, which requires WaitingProductDelivery.
 						if (m_currentState != eTerminalState.Cashing)
@@ -549,7 +550,7 @@ namespace payment_device_vellemex
 							setCurrentState(eTerminalState.Idle);
 
 						// Call delegate registered by Draveza comm layer
-						NotifyPaymentDone(m_AutorisationStatus, m_AutorisationAmount);
+						NotifyPaymentDone(status, autorisationAmount);
 					}
 					else
 					{
@@ -606,12 +607,13 @@ namespace payment_device_vellemex
 					}
 
 					m_RecordStatus = status;
+					uint recordAmount = m_RecordAmount;
 					// The state is Idle before RecordDone is raised, so a handler can start the
 					// next authorisation.
 					setCurrentState(eTerminalState.Idle);
 
 					// Call delegate registered by Draveza comm layer
-					NotifyRecordDone(m_RecordStatus, m_RecordAmount);
+					NotifyRecordDone(status, recordAmount);
 				}
 			}
 
