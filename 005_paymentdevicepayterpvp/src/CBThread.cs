@@ -288,11 +288,11 @@ namespace payment_device_payterpvp
                 return true;
             }
 
-            long endTimeTicks = Environment.TickCount + timeoutMs;
+            long endTimeTicks = Environment.TickCount64 + timeoutMs;
 
-            while (Environment.TickCount <= endTimeTicks)
+            while (Environment.TickCount64 <= endTimeTicks)
             {
-                long waitTime = endTimeTicks - Environment.TickCount;
+                long waitTime = endTimeTicks - Environment.TickCount64;
                 // Reaching the deadline exactly leaves 0, so one millisecond is waited instead.
                 if (waitTime <= 0)
                     waitTime = 1;

@@ -315,11 +315,11 @@ namespace payment_device_valinabe
 			    return true;		// We are not transacting
 		    }
 
-		    long end_tick = Environment.TickCount + timeoutMs;
-		    while (Environment.TickCount <= end_tick)
+		    long end_tick = Environment.TickCount64 + timeoutMs;
+		    while (Environment.TickCount64 <= end_tick)
 		    {
 			    // Calculate remaining time
-			    long rema_ms = end_tick - Environment.TickCount;
+			    long rema_ms = end_tick - Environment.TickCount64;
 			    if (rema_ms <= 0)
 			    {
 				    // The timeout is kept at least 1 ms, because WaitOne treats -1 as infinite and

@@ -280,10 +280,10 @@ namespace payment_device_valina
 
       // This is the deadline, not a start time. For example, TickCount 10000 with timeoutMs 3000
       // gives 13000.
-      long startTicks = Environment.TickCount + timeoutMs;
-      while (Environment.TickCount <= startTicks)
+      long startTicks = Environment.TickCount64 + timeoutMs;
+      while (Environment.TickCount64 <= startTicks)
       {
-        long duration = startTicks - Environment.TickCount;
+        long duration = startTicks - Environment.TickCount64;
         if (duration <= 0)
         {
           // Keeps the wait positive when the deadline passes between the loop test and this line.

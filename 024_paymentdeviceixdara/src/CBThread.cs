@@ -332,14 +332,14 @@ namespace payment_device_ixdara
                 // Not started or already completed
                 return true;
             }
-            long endTimeMs = Environment.TickCount + timeoutMs;
+            long endTimeMs = Environment.TickCount64 + timeoutMs;
             // m_stateChangeEvent fires for every state change, and it is usually already set by
             // the switch to Cashing. The first wait can therefore return at once, and the state
             // test filters that wake-up out.
-            while (Environment.TickCount <= endTimeMs)
+            while (Environment.TickCount64 <= endTimeMs)
             {
 
-                Int64 remains = endTimeMs - Environment.TickCount;
+                Int64 remains = endTimeMs - Environment.TickCount64;
                 if (remains <= 0)
                 {
                     // The timeout is clamped to 1 ms so WaitOne never gets zero or a negative

@@ -186,7 +186,7 @@ namespace payment_device_nayaxmarshall
         // Le timeout est en millisecondes
         public bool WaitData(int nbBytesToRead, uint TimeoutMs)
         {
-            int timeoutTick = System.Environment.TickCount + (int)TimeoutMs;
+            long timeoutTick = System.Environment.TickCount64 + TimeoutMs;
             bool status = false;
 
             if (mPort == null)
@@ -201,12 +201,12 @@ namespace payment_device_nayaxmarshall
 
             // attente reception data pendant le timeout
             // la boucle while evite de sauter le début du buffer quand plusieurs octets vont arriver 
-            while (mPort.BytesToRead < nbBytesToRead && System.Environment.TickCount <= timeoutTick)
+            while (mPort.BytesToRead < nbBytesToRead && System.Environment.TickCount64 <= timeoutTick)
             {
                 // The remaining time is recomputed on each pass so that the total wait stays
                 // bounded by TimeoutMs. For example, with 500 ms and 200 elapsed, the next wait is
                 // 300. A stale event set by earlier bytes only causes another check.
-                TimeoutMs = (uint)(timeoutTick - System.Environment.TickCount);
+                TimeoutMs = (uint)(timeoutTick - System.Environment.TickCount64);
                 if (!DataReceivedEvent.WaitOne((int)TimeoutMs))
                 {
                     break;

@@ -333,13 +333,13 @@ namespace payment_device_vellemex
 
 			// Wait for state change from m_stateChangeEvent
 			long waitTimeMs = timeoutMs;
-			long endTime = System.Environment.TickCount + timeoutMs;
-			while(System.Environment.TickCount <= endTime)
+			long endTime = System.Environment.TickCount64 + timeoutMs;
+			while(System.Environment.TickCount64 <= endTime)
             {
 				// The event is auto-reset and set on every state change, so a wake-up may be for
 				// an unrelated change. The state is rechecked and the wait resumes with the
 				// remaining time.
-				waitTimeMs = endTime - System.Environment.TickCount; // remaining time
+				waitTimeMs = endTime - System.Environment.TickCount64; // remaining time
 				// Keeps the WaitOne argument positive.
 				if (waitTimeMs <= 0)
 					waitTimeMs = 1;

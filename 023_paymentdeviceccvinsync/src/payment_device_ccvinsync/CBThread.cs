@@ -299,11 +299,11 @@ namespace payment_device_ccvinsync
             // Remaining time is worked out again on each pass, because the event fires on any
             // state change, not only on leaving Cashing. For example, with a 10000 ms timeout and
             // a wake-up after 3000 ms, the next wait is 7000 ms.
-            long endTime = Environment.TickCount + timeoutMs;
+            long endTime = Environment.TickCount64 + timeoutMs;
 
-            while (Environment.TickCount <= endTime)
+            while (Environment.TickCount64 <= endTime)
             {
-                var dt = endTime - Environment.TickCount;
+                var dt = endTime - Environment.TickCount64;
                 // WaitOne with 0 would not block, so the remaining time is kept at 1 ms or more.
                 if (dt <= 0)
                     dt = 1;
@@ -330,11 +330,11 @@ namespace payment_device_ccvinsync
             if (m_currentState != eTerminalState.WaitingProductDelivery)
                 return true;
 
-            long endTime = Environment.TickCount + timeoutMs;
+            long endTime = Environment.TickCount64 + timeoutMs;
 
-            while (Environment.TickCount <= endTime)
+            while (Environment.TickCount64 <= endTime)
             {
-                long dt = endTime - Environment.TickCount;
+                long dt = endTime - Environment.TickCount64;
                 if (dt <= 0)
                     dt = 1;
 
