@@ -117,7 +117,7 @@ namespace draveza.service.payment.device
             return await Task.FromResult(true);
         }
 
-        public PaymentType GetPaymentType() => Configuration.Configuration.TypeToReturn;
+        public PaymentType GetPaymentType() => Configuration.Configuration?.TypeToReturn ?? PaymentType.Coin;
 
         public decimal GetInsertedAmount() => InsertedAmount;
 
@@ -128,7 +128,7 @@ namespace draveza.service.payment.device
 
         public bool IsStandalone() => true;
 
-        public bool IsInternetNeeded() => Configuration.Configuration.InternetNeeded;
+        public bool IsInternetNeeded() => Configuration.Configuration?.InternetNeeded ?? false;
 
         public void GetMinMaxAmount(out decimal minAmount, out decimal maxAmount)
         {
