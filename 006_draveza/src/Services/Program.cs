@@ -691,7 +691,7 @@ namespace Services
 		{
 			IList<PaymentDevices> devices = new List<PaymentDevices>();
 
-			foreach (var od in Configuration.Configuration.Devices)
+			foreach (var od in Configuration.Configuration?.Devices ?? new List<DeviceData>())
 			{
 				var p = new PaymentDevices();
 				var r = new List<PaymentDeviceInfo> { new PaymentDeviceInfo { DeviceId = od.DeviceId, Used = od.Active } }; 
@@ -832,7 +832,7 @@ namespace Services
 				_mefContainer.ComposeParts(this);
 
 				// Remove plugins whose device is not active in the configuration
-				var activeDevices = Configuration.Configuration.Devices.Where(d => d.Active).ToList();
+				var activeDevices = (Configuration.Configuration?.Devices ?? new List<DeviceData>()).Where(d => d.Active).ToList();
 				var missingDevices = this.PaymentDevicePlugins.Where(dp => !activeDevices.Exists(d => d.DeviceId == dp.GetId()));
 				PaymentDevicePlugins = PaymentDevicePlugins.Except(missingDevices).ToList();
 
