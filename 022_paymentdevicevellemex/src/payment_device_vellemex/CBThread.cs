@@ -610,7 +610,10 @@ namespace payment_device_vellemex
 					uint recordAmount = m_RecordAmount;
 					// The state is Idle before RecordDone is raised, so a handler can start the
 					// next authorisation.
-					setCurrentState(eTerminalState.Idle);
+					if (m_currentState != eTerminalState.ConfirmProductDelivery)
+						LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "Record ended while state is " + m_currentState.ToString());
+					else
+						setCurrentState(eTerminalState.Idle);
 
 					// Call delegate registered by Draveza comm layer
 					NotifyRecordDone(status, recordAmount);
