@@ -86,6 +86,8 @@ namespace RALSALIA.OPI
             int l_TestStep = 0;
 
             // First call method Send data to channel 0 (all dependencies are included in this call)
+            try
+            {
             if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value))
             {
                 // Set time out object to avoid infinite loop
@@ -478,8 +480,12 @@ namespace RALSALIA.OPI
 
             }
 
+            }
+            finally
+            {
             // Close communication (does not matter if something has already gone wrong)
             CloseCommunicationChannel(l_TCPCommunication);
+            }
 
             // Write Trace
             m_EP.WriteEvent(EventPad.EventType.Info, "Contact TMS ended - Result = " + l_Result, true, 2);
@@ -575,6 +581,8 @@ namespace RALSALIA.OPI
             int l_TestStep = 0;
 
             // First call method Send data to channel 0 (all dependencies are included in this call)
+            try
+            {
             if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value))
             {
                 // Set time out object to avoid infinite loop
@@ -936,8 +944,12 @@ namespace RALSALIA.OPI
 
             }
 
+            }
+            finally
+            {
             // Close communication (does not matter if something has already gone wrong)
             CloseCommunicationChannel(l_TCPCommunication);
+            }
 
             // Write Trace
             m_EP.WriteEvent(EventPad.EventType.Info, "Test all connections ended - Result = " + l_Result, true, 2);

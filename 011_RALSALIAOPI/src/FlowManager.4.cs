@@ -521,6 +521,15 @@ namespace RALSALIA.OPI{
       m_Busy = false;
       // l_Result is either the terminal's complete response XML or the default result word when
       // the send failed.
+      if (l_Result == "ConnectionError"){
+        return new ServiceResponse("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n"+
+                                   "<ServiceResponse WorkstationID=\""+WorkstationID+
+                                   "\" RequestID=\""+l_RequestID+
+                                   "\" RequestType=\""+RequestType+
+                                   "\" OverallResult=\""+l_Result+
+                                   "\" xmlns=\"http://www.nrf-arts.org/IXRetail/namespace\">\r\n"+
+                                   "</ServiceResponse>\r\n");
+      }
       return new ServiceResponse(l_Result);
     }
     
@@ -579,6 +588,7 @@ namespace RALSALIA.OPI{
       // "Error" for the common exit.
       if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value)){
         int l_TimeOut=m_TimeOutGetStatus;
+        try {
         while ((--l_TimeOut)>0) {   
           l_ByteArray=new ByteArray(l_TCPCommunication.WaitDataFromChannels());
           if (l_ByteArray.Length>0){
@@ -922,6 +932,10 @@ namespace RALSALIA.OPI{
           m_EP.WriteEvent(EventPad.EventType.Info,"OPIFlow l_TimeOut = "+l_TimeOut.ToString(),true, 0);            
 
         }
+        } catch {
+          CloseCommunicationChannel(l_TCPCommunication);
+          throw;
+        }
         // This is reached with exactly 0 only when the waits ran out. The channels are closed
         // before the hand-built response is returned.
         if (l_TimeOut==0){
@@ -944,6 +958,14 @@ namespace RALSALIA.OPI{
       // XML or the default "Error".
       CloseCommunicationChannel(l_TCPCommunication);
       m_EP.WriteEvent(EventPad.EventType.Info,"Get status ended - Result = "+l_Result,true,2);
+      if (l_Result == "Error"){
+        return new ServiceResponse("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n"+
+                                   "<ServiceResponse WorkstationID=\""+WorkstationID+
+                                   "\" RequestID=\""+l_RequestID+
+                                   "\" RequestType=\"GetStatus\" OverallResult=\""+l_Result+
+                                   "\" xmlns=\"http://www.nrf-arts.org/IXRetail/namespace\">\r\n"+
+                                   "</ServiceResponse>\r\n");
+      }
       return new ServiceResponse(l_Result);         
     }
 

@@ -70,6 +70,8 @@ namespace RALSALIA.OPI
 				null,
 				FlexoServiceName, FlexoScriptName, FlexoParams); 
 
+			try
+			{
 			if (l_Channel.SendDataToChannel0(new ByteArray(l_OutgoingRequest.XMLData).Value) )
 			{
 				//**********************************************************************************	
@@ -350,6 +352,12 @@ namespace RALSALIA.OPI
 						"\" ApplicationID=\"Flexo\" RequestType=\"OnlineAgent\" OverallResult=\"" +
 						l_Result + "\" xmlns=\"http://www.nrf-arts.org/IXRetail/namespace\">\r\n</ServiceResponse>\r\n"));
 				}
+			}
+			}
+			catch
+			{
+				CloseCommunicationChannel(l_Channel);
+				throw;
 			}
 
 			// Close communication channel

@@ -81,6 +81,8 @@ namespace RALSALIA.OPI
 			
 			// If this send fails, the loop is skipped and the result stays Error. The channels are
 			// still closed below.
+			try
+			{
 			if(l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value)) {
 				
 				// The first wait allows m_TimeOutGetMenu passes and later waits allow m_TimeOut
@@ -411,8 +413,12 @@ namespace RALSALIA.OPI
 			
 			}
 			
+			}
+			finally
+			{
 			// This is reached both after the loop ends and after a failed StartMenu send.
 			CloseCommunicationChannel(l_TCPCommunication);
+			}
 			
 			
 			m_EP.WriteEvent(EventPad.EventType.Info, "Activation ended (v9) - Result = " + l_OverallResult, true, 2);
@@ -491,6 +497,8 @@ namespace RALSALIA.OPI
 			i = 0;
 			
 			// If this send fails, the loop is skipped and the result stays Error.
+			try
+			{
 			if(l_TCPCommunication.SendDataToChannel0(new ByteArray(l_ServiceRequest.XMLData).Value)) {
 				
 				// With the pre-decrement, a start of 5 gives four empty waits before the counter
@@ -782,7 +790,11 @@ namespace RALSALIA.OPI
 			
 			}
 			
+			}
+			finally
+			{
 			CloseCommunicationChannel(l_TCPCommunication);
+			}
 			
 			
 			m_EP.WriteEvent(EventPad.EventType.Info, "Activation ended - Result = " + l_OverallResult, true, 2);

@@ -233,6 +233,8 @@ namespace RALSALIA.OPI
             Int32 traNumGetMenu = 0;
             // If the StartMenu request cannot be sent, the loop is skipped and no timeout is
             // recorded, so the result stays Error. The channels are still closed below.
+            try
+            {
             if (traCommunication.SendDataToChannel0(new ByteArray(traServiceRequest.XMLData).Value))
             {
             	// Communication objects
@@ -723,8 +725,12 @@ namespace RALSALIA.OPI
 
             }   // if (traCommunication.SendDataToChannel0(new ByteArray(traServiceRequest.XMLData).Value))
 
+            }
+            finally
+            {
             // Close communication channels
             CloseCommunicationChannel(traCommunication);
+            }
 
             // Log
             m_EP.WriteEvent(EventPad.EventType.Info, "Deactivation ended (v9) - Result = " + l_OverallResult, true, 2);

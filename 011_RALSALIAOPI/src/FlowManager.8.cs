@@ -61,6 +61,8 @@ namespace RALSALIA.OPI
       // each menu depends on how many menus came before it.
       int l_NumberOfGetMenu = 0;
 
+      try
+      {
       if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_Request.XMLData).Value))
       {
         int l_TimeOut = m_TimeOutGetMenu;
@@ -455,8 +457,12 @@ namespace RALSALIA.OPI
 
       }
 
+      }
+      finally
+      {
       // Close communication
       CloseCommunicationChannel(l_TCPCommunication);
+      }
 
       m_EP.WriteEvent(EventPad.EventType.Info, "Deactivation ended - Result = " + l_Result, true, 2);
 
@@ -557,6 +563,8 @@ namespace RALSALIA.OPI
       // Per-session GetMenu count, read by the sequence below.
       int l_NumberOfGetMenu = 0;
 
+      try
+      {
       if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_Request.XMLData).Value))
       {
         // Same countdown rule as deactivation: N - 1 empty waits before the first data, then
@@ -917,8 +925,12 @@ namespace RALSALIA.OPI
 
       }
 
+      }
+      finally
+      {
       // Close communication
       CloseCommunicationChannel(l_TCPCommunication);
+      }
 
       m_EP.WriteEvent(EventPad.EventType.Info, "Transmission ended - Result = " + l_Result, true, 2);
 

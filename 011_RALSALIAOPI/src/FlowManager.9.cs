@@ -199,6 +199,8 @@ namespace RALSALIA.OPI
             int l_MenuID = 0;
             // If the StartMenu request cannot be sent, the wait loop is skipped and the result
             // stays "Error". The channels are still closed below.
+            try
+            {
             if (l_TCPCommunication.SendDataToChannel0(new ByteArray(l_StartRequest.XMLData).Value) == true)
             {
                 int l_TimeOut = m_TimeOutGetMenu;
@@ -635,9 +637,13 @@ namespace RALSALIA.OPI
                 }
             }
 
+            }
+            finally
+            {
             // Closes the channels on every path that got past InitializeChannels, including a
             // failed send and a timeout.
             CloseCommunicationChannel(l_TCPCommunication); 
+            }
 
             m_EP.WriteEvent(EventPad.EventType.Info, "Final balance ended (v9) - Result = " + l_Result, true, (int)EventPad.Verbosity.Medium);
 
