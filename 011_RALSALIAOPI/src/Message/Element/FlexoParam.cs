@@ -42,9 +42,9 @@ namespace RALSALIA.OPI.Message.Element
             StringBuilder sbXml = new StringBuilder();
 
             sbXml.Append("<Param Name=\"");
-            sbXml.Append(m_Name);
+            sbXml.Append(System.Security.SecurityElement.Escape(m_Name));
             sbXml.Append("\">");
-            sbXml.Append(m_Value);
+            sbXml.Append(System.Security.SecurityElement.Escape(m_Value));
             sbXml.Append("</Param>");
 
             m_XMLData = sbXml.ToString();
