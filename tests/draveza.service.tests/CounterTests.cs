@@ -92,6 +92,21 @@ namespace draveza.service.tests
         }
 
         [Fact]
+        public async Task WithAnAmountBaseOfTwoTheScriptGetsAUnitOnceTwoSessionsMakeIt()
+        {
+            _host.EditConfig("counterDeviceConfig.json", j => j["AmountBase"] = 2);
+            _host.Start();
+            await PaySuspendedSession(1m);
+            Assert.True(_host.Client.CloseSession(new Empty()).Data);
+            await PaySuspendedSession(1m);
+            Assert.True(_host.Client.CloseSession(new Empty()).Data);
+
+            // Half a unit each: the second session's carry completes one unit.
+            Assert.True(PaymentServiceHost.Wait(() => File.ReadAllText(QueueFile).Length > 0));
+            Assert.StartsWith("1 17 ", File.ReadAllLines(QueueFile).Single());
+        }
+
+        [Fact]
         public async Task RefundLowersNoCounterWhenTheDeviceCannotRefund()
         {
             _host.EditConfig("payment-device-test.json", j => j["CanRefund"] = false);

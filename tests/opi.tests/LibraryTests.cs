@@ -96,12 +96,42 @@ namespace opi.tests
         }
 
         [Fact]
+        public void A_customer_display_handler_that_throws_does_not_leave_the_flow_busy()
+        {
+            using var terminal = new OpiTerminal();
+            // nocard: the abandoned payment sends nothing more on channel 1 after its display.
+            terminal.Send("nocard");
+            var opi = NewFlowManager();
+            int displays = 0;
+            opi.CustomerDisplay += (s, e) => { if (displays++ == 0) throw new InvalidOperationException("display down"); e.Success = true; };
+            opi.DeliveryBox += (s, e) => { e.Success = true; e.DeliveredAmount = 7.5m; };
+
+            Assert.Throws<InvalidOperationException>(() => opi.StartCardServiceFlow("POS", CardServiceRequestType.CardPayment, LanguageCode.en, 0, 0,
+                PrinterStatus.Available, JournalPrinterStatus.Available, EJournalStatus.Available, Currency.CHF, 7.5m));
+            terminal.Send("approve");
+
+            var payment = opi.StartCardServiceFlow("POS", CardServiceRequestType.CardPayment, LanguageCode.en, 0, 0,
+                PrinterStatus.Available, JournalPrinterStatus.Available, EJournalStatus.Available, Currency.CHF, 7.5m);
+            Assert.Equal("Success", payment.OverallResult);
+            terminal.WaitFor("CAPTURED CHF 7.50", 5);
+        }
+
+        [Fact]
         public void Admin_flows_without_a_terminal_give_ConnectionError()
         {
             var opi = NewFlowManager();
 
             Assert.Equal("ConnectionError", opi.StartActivationFlow("POS", LanguageCode.en, PrinterStatus.Available).OverallResult);
             Assert.Equal("ConnectionError", opi.StartGetStatusFlow("POS", LanguageCode.en, PrinterStatus.Available).OverallResult);
+        }
+
+        [Fact]
+        public void A_compact_service_response_gives_every_status_element()
+        {
+            var status = new ServiceResponse("<ServiceResponse WorkstationID=\"POS\" RequestID=\"1\" RequestType=\"GetStatus\" OverallResult=\"Success\" " +
+                "xmlns=\"http://www.nrf-arts.org/IXRetail/namespace\"><TerminalStatus>Idle</TerminalStatus><TerminalSubStatus>Ok</TerminalSubStatus></ServiceResponse>");
+
+            Assert.Equal(("Success", "Idle", "Ok"), (status.OverallResult, status.TerminalStatus, status.TerminalSubStatus));
         }
     }
 }
