@@ -490,10 +490,12 @@ namespace payment_device_payterpvp
                         m_RecordStatus = 1;
                     }
 
+                    int recordStatus = m_RecordStatus;
+                    uint recordAmount = m_RecordAmount;
                     // Idle is set before RecordDone is raised so that a handler can start the next
                     // DoAutorisation, which requires Idle.
                     setCurrentState(eTerminalState.Idle);
-                    NotifyRecordDone(m_RecordStatus, m_RecordAmount);
+                    NotifyRecordDone(recordStatus, recordAmount);
                 }
             }
 

@@ -527,11 +527,12 @@ namespace payment_device_ccvinsync
                         }
 
                         m_RecordStatus = (int)midariaStatus;
+                        uint recordAmount = m_RecordAmount;
 
                         // The state changes before RecordDone fires, so WaitForRecordEnd has
                         // already been released when the handlers run.
                         setCurrentState(eTerminalState.Idle);
-                        NotifyRecordDone((int)midariaStatus, m_RecordAmount);
+                        NotifyRecordDone((int)midariaStatus, recordAmount);
                     }
                     else
                     {
