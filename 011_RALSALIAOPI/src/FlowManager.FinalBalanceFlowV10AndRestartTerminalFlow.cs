@@ -166,8 +166,8 @@ namespace RALSALIA.OPI
                                     // terminal sent with this request, so the answer fits only
                                     // that one challenge. ByteArray decides the bytes of the text,
                                     // and changing that conversion changes every digest.
-                                    string SomeText = m_MerchantPassword + l_DeviceRequest.UnpredictableNumber;
-                                    ByteArray textBytes = new ByteArray(SomeText);
+                                    string l_StringToHash = m_MerchantPassword + l_DeviceRequest.UnpredictableNumber;
+                                    ByteArray textBytes = new ByteArray(l_StringToHash);
                                     byte[] inArray = System.Security.Cryptography.SHA256.Create().ComputeHash(textBytes.Value);
                                     string shaString = "";
                                     // Each of the 32 digest bytes becomes two uppercase hex
@@ -607,8 +607,8 @@ namespace RALSALIA.OPI
                                 }
                                 else if (l_DeviceRequest.Command == "GetChar")
                                 {
-                                    string SomeText = m_MerchantPassword + l_DeviceRequest.UnpredictableNumber;
-                                    ByteArray textBytes = new ByteArray(SomeText);
+                                    string l_StringToHash = m_MerchantPassword + l_DeviceRequest.UnpredictableNumber;
+                                    ByteArray textBytes = new ByteArray(l_StringToHash);
                                     byte[] inArray = System.Security.Cryptography.SHA256.Create().ComputeHash(textBytes.Value);
                                     string shaString = "";
                                     // The name i is free here because the menu counter in this

@@ -36,12 +36,12 @@ namespace Services
 	/// </summary>
 	public class PaymentService : DravezaServiceCore, IPaymentService
 	{
-		private const string debsUrl = "https://connectivity-check.example";
+		private const string DefaultConnectivityCheckUrl = "https://connectivity-check.example";
 
 		/// <summary>
-		/// The connectivity-check URL: the setting ConnectivityCheck:Url, else debsUrl.
+		/// The connectivity-check URL: the setting ConnectivityCheck:Url, else DefaultConnectivityCheckUrl.
 		/// </summary>
-		private string ConnectivityCheckUrl => _serviceProvider.GetService<IConfiguration>()?["ConnectivityCheck:Url"] ?? debsUrl;
+		private string ConnectivityCheckUrl => _serviceProvider.GetService<IConfiguration>()?["ConnectivityCheck:Url"] ?? DefaultConnectivityCheckUrl;
 
 		private readonly AsyncLock _lock = new AsyncLock();
 
@@ -1068,7 +1068,7 @@ namespace Services
 			return true;
 		}
 		
-		private async Task<bool> CheckForInternetConnectionAsync(int timeoutMs = 2000, string url = debsUrl)
+		private async Task<bool> CheckForInternetConnectionAsync(int timeoutMs = 2000, string url = DefaultConnectivityCheckUrl)
 		{
 			try
 			{

@@ -39,24 +39,24 @@ namespace draveza.tool.payment.Components
             return result;
         }
 
-        private string _internalSomeProperty;
+        private string _sessionAmountText;
 
         /// <summary>
         /// Bound to the amount text. SessionAmount changes only when the text parses, with
         /// Decimal.Parse using the current culture. Empty or unparsable text keeps the previous
         /// amount.
         /// </summary>
-        public string SomeProperty
+        public string SessionAmountText
         {
-            get { return _internalSomeProperty; }
+            get { return _sessionAmountText; }
             set
             {
-                _internalSomeProperty = value;
-                if (!String.IsNullOrEmpty(_internalSomeProperty))
+                _sessionAmountText = value;
+                if (!String.IsNullOrEmpty(_sessionAmountText))
                 {
                     try
                     {
-                        SessionAmount = Decimal.Parse(_internalSomeProperty);
+                        SessionAmount = Decimal.Parse(_sessionAmountText);
                     }
                     catch (Exception)
                     {
