@@ -225,7 +225,7 @@ namespace RALSALIA.OPI
 
 			// For card detection the caller's amount is replaced by "0.00". The new value is what
 			// goes into the request, into the DeliveryBox check and into the timeout reply.
-			if( RequestType ==((CardServiceRequestType)CardServiceRequestType.CardDetection).ToString() )
+			if( RequestType ==CardServiceRequestType.CardDetection.ToString() )
 			{
 				TotalAmount = "0.00";
 			}
@@ -749,7 +749,7 @@ namespace RALSALIA.OPI
 							// A response of type AbortRequest answers the abort this flow sent
 							// itself. It does not end the loop, and the flow keeps waiting for the
 							// response to the original request.
-							if (l_CardServiceResponse.RequestType == ((CardServiceRequestType)CardServiceRequestType.AbortRequest).ToString())
+							if (l_CardServiceResponse.RequestType == CardServiceRequestType.AbortRequest.ToString())
 							{
 								FlowManagerEventArgs l_FlowManagerEventArgs = new FlowManagerEventArgs(	l_baRequestResult.Text
 																										, l_CardServiceResponse
@@ -819,7 +819,7 @@ namespace RALSALIA.OPI
 						// the original request.
 						l_CardServiceRequest = new CardServiceRequest(	WorkstationID
 																		, GetNextRequestID().ToString()
-																		, ((CardServiceRequestType)CardServiceRequestType.AbortRequest).ToString()
+																		, CardServiceRequestType.AbortRequest.ToString()
 																		, null
 																		, LanguageCode
 																		, TrxReferenceNumber
@@ -904,7 +904,7 @@ namespace RALSALIA.OPI
 		/// </summary>
 		public ServiceResponse StartServiceFlow(string WorkstationID, ServiceRequestType RequestType, LanguageCode LanguageCode, int ShiftNumber, PrinterStatus PrinterStatus, Target Target)
 		{
-			return StartServiceFlow(WorkstationID, ((ServiceRequestType)RequestType).ToString(), ((LanguageCode)LanguageCode).ToString(), ShiftNumber.ToString(), ((PrinterStatus)PrinterStatus).ToString(), ((Target)Target).ToString());
+			return StartServiceFlow(WorkstationID, RequestType.ToString(), LanguageCode.ToString(), ShiftNumber.ToString(), PrinterStatus.ToString(), Target.ToString());
 		}
 		#endregion
     }

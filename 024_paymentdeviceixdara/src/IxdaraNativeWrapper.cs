@@ -416,13 +416,13 @@ namespace payment_device_ixdara
         /// <returns>0 if success</returns>
         public SWimApiError SWimApiSendMessage(string IdService, String message)
         {
-            if(message.Length >= (10000 - 1))
+            if(message.Length >= (MAX_BUFFER_LENGTH - 1))
             {
                 Elvotor.Util.LogFile.WriteLine(Elvotor.Util.LogFile.eLogLevel.ERROR, ModuleName, $"ERROR SWimApiSendMessage message too long");
                 return SWimApiError.SWIMAPI_ERROR_OVERFLOW;
             }
 
-            IntPtr message_p = Marshal.AllocHGlobal(10000);
+            IntPtr message_p = Marshal.AllocHGlobal((int)MAX_BUFFER_LENGTH);
             uint maxLength = MAX_BUFFER_LENGTH;
 
             if(message_p == IntPtr.Zero)
@@ -473,7 +473,7 @@ namespace payment_device_ixdara
             IdService = null;
             message = null;
 
-            IntPtr message_p = Marshal.AllocHGlobal(10000);
+            IntPtr message_p = Marshal.AllocHGlobal((int)MAX_BUFFER_LENGTH);
             IntPtr IdService_p;
             uint maxLength = MAX_BUFFER_LENGTH;
 

@@ -25,7 +25,7 @@ public static class CRC16
             for (UInt16 Cpt = 0; Cpt < length; Cpt++)
             {
                 // Calcul CRC retenu
-                crc = Update_CRC16(crc, Buffer[index + (Int32)Cpt]);
+                crc = Update_CRC16(crc, Buffer[index + Cpt]);
             }
 
             // Renvoi CRC16
