@@ -46,8 +46,6 @@ namespace payment_device_nayaxmarshall
         /// </summary>
         public static NayaxMarshallParam LoadParam(string fileName)
         {
-            NayaxMarshallParam param = new NayaxMarshallParam();
-
             String jsonString = File.ReadAllText(fileName);
             NayaxMarshallParam jsonParam = JsonSerializer.Deserialize<NayaxMarshallParam>(jsonString);
 
