@@ -95,6 +95,24 @@ namespace cctalk.tests
         }
 
         [Fact]
+        public void ACoinAlreadyInWhenTheAmountIsReachedIsStillCredited()
+        {
+            using var stand = new CcTalkDevice(_folder, "coin");
+            StartService("Coin", "CoinAcceptorCCTalk", "payment-device-coinacceptor-cctalk.json", "coinAcceptor", stand);
+            Assert.True(Available(ProtoEPaymentType.Coin, 40000), "device never became available:\n" + _host.Output);
+            using var money = Listen.Start(_host.Client.ListenMoneyInserted(new Empty()));
+            Thread.Sleep(300);
+
+            Assert.True(_host.Client.OpenSession(Amount(2m, ProtoEPaymentType.Coin)).Data);
+            // Two 2.00 coins in one poll: the first makes the amount, the second is already in.
+            stand.Send("insert 5 2");
+            Assert.Equal(2m, (decimal)money.Next(15000).Amount);
+            Assert.Equal(2m, (decimal)money.Next(15000).Amount);
+            Assert.True(PaymentServiceHost.Wait(() => Status() == ProtoEPaymentStatus.InSuspension));
+            Assert.Equal(4m, (decimal)_host.Client.GetInsertedAmount(new Empty()).Data);
+        }
+
+        [Fact]
         public void EncryptedNotePaymentRunsThroughTheService()
         {
             using var stand = new CcTalkDevice(_folder, "note", "--key", "1,2,3,4,5,6");

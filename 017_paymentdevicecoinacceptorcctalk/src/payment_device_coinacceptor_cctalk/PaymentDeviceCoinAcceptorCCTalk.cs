@@ -511,8 +511,16 @@ namespace payment_device_coinacceptor_cctalk
                         LogFile.WriteLine(LogFile.eLogLevel.ERROR, ModuleName, "M_device_MoneyInserted ERROR failed to inhibate device try " + (i+1));
                     }
 
-                    m_currentStatus = PaymentDeviceStatus.Suspended;
-                    NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
+                    // As in suspendAsync, no second suspend starts, and the status changes only
+                    // after the settling delay and off this poll thread, so a coin already
+                    // rolling is still polled and credited.
+                    m_goToSuspendedOrClosed = true;
+                    Task.Run(() =>
+                    {
+                        System.Threading.Thread.Sleep(500);
+                        m_currentStatus = PaymentDeviceStatus.Suspended;
+                        NotifyStatusChangedEvent(PaymentDeviceStatus.Suspended);
+                    });
                 }
             }
             else
