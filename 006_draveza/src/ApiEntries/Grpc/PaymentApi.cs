@@ -35,6 +35,11 @@ namespace ApiEntries.Grpc
         /// ListenStatusChanged loop on different threads.
         /// </summary>
         private readonly object _statusQueueLock;
+        /// <summary>
+        /// Guards the insertion, refusal and message fields below, which an event handler sets and
+        /// a Listen loop reads and clears on different threads.
+        /// </summary>
+        private readonly object _currentEventLock = new object();
 
         /// <summary>
         /// Status changes are queued rather than held in single fields, so one wake-up of the
@@ -217,19 +222,23 @@ namespace ApiEntries.Grpc
                     // loop checks cancellation again.
                     if (_arMoneyInserted.WaitOne(1000))
                     {
-                        PaymentMoneyInsertedMessage message = new PaymentMoneyInsertedMessage
+                        PaymentMoneyInsertedMessage message;
+                        lock (_currentEventLock)
                         {
-                            Amount = _currentInsertedAmount,
-                            DeviceId = _currentInsertedDeviceId,
-                            PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType
-                        };
+                            message = new PaymentMoneyInsertedMessage
+                            {
+                                Amount = _currentInsertedAmount,
+                                DeviceId = _currentInsertedDeviceId,
+                                PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType
+                            };
+                            // Fields are cleared before the write, so an event that lands during
+                            // the write keeps its values and its signal for the next pass.
+                            _currentInsertedAmount = 0;
+                            _currentInsertedDeviceId = string.Empty;
+                            _currentInsertedPaymentType = default;
+                            _arMoneyInserted.Reset();
+                        }
                         await responseStream.WriteAsync(message);
-                        // Fields are cleared after the write, so an event that lands during the
-                        // write and is then read shows these cleared values.
-                        _currentInsertedAmount = 0;
-                        _currentInsertedDeviceId = string.Empty;
-                        _currentInsertedPaymentType = default;
-                        _arMoneyInserted.Reset();
                         message = null;
                     }
                 }
@@ -255,16 +264,20 @@ namespace ApiEntries.Grpc
                 {
                     if (_arMessageReceived.WaitOne(1000))
                     {
-                        PaymentMessageReceivedMessage message = new PaymentMessageReceivedMessage
+                        PaymentMessageReceivedMessage message;
+                        lock (_currentEventLock)
                         {
-                            DeviceId = _currentMessageDeviceId,
-                            PaymentType = (ProtoEPaymentType)_currentMessagePaymentType,
-                            Message = _currentMessage ?? string.Empty,
-                        };
+                            message = new PaymentMessageReceivedMessage
+                            {
+                                DeviceId = _currentMessageDeviceId,
+                                PaymentType = (ProtoEPaymentType)_currentMessagePaymentType,
+                                Message = _currentMessage ?? string.Empty,
+                            };
+                            _currentMessageDeviceId = string.Empty;
+                            _currentMessagePaymentType = default;
+                            _arMessageReceived.Reset();
+                        }
                         await responseStream.WriteAsync(message);
-                        _currentMessageDeviceId = string.Empty;
-                        _currentMessagePaymentType = default;
-                        _arMessageReceived.Reset();
                         message = null;
                     }
                 }
@@ -290,29 +303,38 @@ namespace ApiEntries.Grpc
 
         private void OnMessageReceived(Device.PaymentType paymenttype, string deviceid, string message)
         {
-            _currentMessagePaymentType = paymenttype;
-            _currentMessageDeviceId = deviceid;
-            _currentMessage = message;
-            _arMessageReceived.Set();
+            lock (_currentEventLock)
+            {
+                _currentMessagePaymentType = paymenttype;
+                _currentMessageDeviceId = deviceid;
+                _currentMessage = message;
+                _arMessageReceived.Set();
+            }
         }
 
         private void OnMoneyInserted(Device.PaymentType paymenttype, string deviceid, decimal amount)
         {
-            _currentInsertedAmount = amount;
-            _currentInsertedPaymentType = paymenttype;
-            _currentInsertedDeviceId = deviceid;
-            _arMoneyInserted.Set();
+            lock (_currentEventLock)
+            {
+                _currentInsertedAmount = amount;
+                _currentInsertedPaymentType = paymenttype;
+                _currentInsertedDeviceId = deviceid;
+                _arMoneyInserted.Set();
+            }
         }
 
         private void OnPaymentRefused(Device.PaymentType paymenttype, string deviceid, int status)
         {
             // -1 marks the shared fields as a refusal rather than an insertion. ListenPaymentRefused
             // sends the device id, payment type and status, so this amount never reaches the client.
-            _currentInsertedAmount = -1.0m;
-            _currentInsertedPaymentType = paymenttype;
-            _currentInsertedDeviceId = deviceid;
-            _currentRefusedStatus = status;
-            _arPaymentRefusedReceived.Set();
+            lock (_currentEventLock)
+            {
+                _currentInsertedAmount = -1.0m;
+                _currentInsertedPaymentType = paymenttype;
+                _currentInsertedDeviceId = deviceid;
+                _currentRefusedStatus = status;
+                _arPaymentRefusedReceived.Set();
+            }
         }
 
         /// <summary>
@@ -374,19 +396,23 @@ namespace ApiEntries.Grpc
                 {
                     if (_arPaymentRefusedReceived.WaitOne(1000))
                     {
-                        var message = new PaymentRefusedMessage
+                        PaymentRefusedMessage message;
+                        lock (_currentEventLock)
                         {
-                            DeviceId = _currentInsertedDeviceId,
-                            PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType,
-                            Status = _currentRefusedStatus
-                        };
+                            message = new PaymentRefusedMessage
+                            {
+                                DeviceId = _currentInsertedDeviceId,
+                                PaymentType = (ProtoEPaymentType)_currentInsertedPaymentType,
+                                Status = _currentRefusedStatus
+                            };
+                            // Clears the same fields used by money insertion, so a refusal and an
+                            // insertion arriving close together share one set of values.
+                            _currentInsertedAmount = 0;
+                            _currentInsertedDeviceId = string.Empty;
+                            _currentInsertedPaymentType = default;
+                            _arPaymentRefusedReceived.Reset();
+                        }
                         await responseStream.WriteAsync(message);
-                        // Clears the same fields used by money insertion, so a refusal and an
-                        // insertion arriving close together share one set of values.
-                        _currentInsertedAmount = 0;
-                        _currentInsertedDeviceId = string.Empty;
-                        _currentInsertedPaymentType = default;
-                        _arPaymentRefusedReceived.Reset();
                         message = null;
                     }
                 }
