@@ -172,12 +172,13 @@ namespace Elvotor.Util
                 return -1;
             }
             // pthread_cond_wait needs m_mutex held on entry. It releases the mutex while blocked
-            // and takes it again before returning.
+            // and takes it again before returning. m_mutex is let go before the external mutex is
+            // taken again, so a thread that holds the external one can still Wait or Signal.
             pthread_mutex_lock(m_mutex);
             external_mutex.ReleaseMutex();
             pthread_cond_wait(m_cond, m_mutex);
-            external_mutex.WaitOne();
             pthread_mutex_unlock(m_mutex);
+            external_mutex.WaitOne();
 
             return 0;
         }
@@ -257,8 +258,8 @@ namespace Elvotor.Util
 
             Int32 rc = pthread_cond_timedwait(m_cond, m_mutex, ref abstime);
 
-            external_mutex.WaitOne();
             pthread_mutex_unlock(m_mutex);
+            external_mutex.WaitOne();
             return rc == 0 ? 0 : -1;
         }
         private int WaitWindows(Mutex external_mutex, TimeSpan timeout)
@@ -402,7 +403,9 @@ namespace Elvotor.Util
         }
         private int BroadcastLinux()
         {
+            pthread_mutex_lock(m_mutex);
             pthread_cond_broadcast(m_cond);
+            pthread_mutex_unlock(m_mutex);
             return 0;
         }
         private int BroadcastWindows()
