@@ -738,7 +738,7 @@ namespace payment_device_ccvinsync
                 if (iRetCha > 0)
                 {
                     // Le texte contient un retour chariot : on ne prend que le texte avant le retour chariot pour impression courante
-                    chaineDecoupee += texte.Substring(0, iRetCha);
+                    chaineDecoupee += texte.Substring(0, iRetCha) + "\r\n";
                     // Advances only up to the break, so the next pass finds the break at position
                     // 0 and steps over it.
                     i += iRetCha;
