@@ -457,9 +457,9 @@ namespace Elvotor
             if (libLoaded)
                 return; /* All good */
 
-            /* Dynamic loading that failed, extract from Assembly to tmp dir */
+            /* Dynamic loading that failed, extract from Assembly to a new tmp dir that only this user can write */
             string libDirName = string.Format("{0}.{1}.{2}", assemblyName.Name, assemblyName.ProcessorArchitecture, assemblyName.Version);
-            string tempAssemblyPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), libDirName);
+            string tempAssemblyPath = System.IO.Directory.CreateTempSubdirectory(libDirName + ".").FullName;
             if (!System.IO.Directory.Exists(tempAssemblyPath))
                 System.IO.Directory.CreateDirectory(tempAssemblyPath);
 

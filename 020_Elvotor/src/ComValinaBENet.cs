@@ -222,10 +222,10 @@ namespace Elvotor
 
             // 1) Extract native library from embedded resources
             string resFolderName = string.Format("{0}.{1}.{2}", aName.Name, aName.ProcessorArchitecture, aName.Version);
-            // The folder name is "<assembly name>.<processor architecture>.<assembly version>".
-            // Builds that differ in any of these extract to separate folders and don't overwrite
-            // each other's copy.
-            string tmpFolderPath = Path.Combine(Path.GetTempPath(), resFolderName);
+            // Each load extracts to a new folder that only this user can write, named
+            // "<assembly name>.<processor architecture>.<assembly version>." and a random suffix,
+            // so no other user can plant or swap the library that is loaded.
+            string tmpFolderPath = Directory.CreateTempSubdirectory(resFolderName + ".").FullName;
             if (!Directory.Exists(tmpFolderPath))
             {
                 Directory.CreateDirectory(tmpFolderPath);
