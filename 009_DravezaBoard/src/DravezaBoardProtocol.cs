@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -17,8 +18,9 @@ namespace Draveza.Board
     {
         IDravezaSerialPort _serial;
 
-        Dictionary<int, FrameInfos> _receivedAck;
-        Dictionary<int, FrameInfos> _receivedAnswer;
+        // Filled and emptied by senders on pool threads while the read thread looks entries up.
+        ConcurrentDictionary<int, FrameInfos> _receivedAck;
+        ConcurrentDictionary<int, FrameInfos> _receivedAnswer;
 
         bool _frameStarted;
 
@@ -33,8 +35,8 @@ namespace Draveza.Board
 
         public DravezaBoardProtocol(IDravezaSerialPort serial)
         {
-            _receivedAck = new Dictionary<int, FrameInfos>();
-            _receivedAnswer = new Dictionary<int, FrameInfos>();
+            _receivedAck = new ConcurrentDictionary<int, FrameInfos>();
+            _receivedAnswer = new ConcurrentDictionary<int, FrameInfos>();
             _serial = serial;
 
             RegisterDataEvents(true);
@@ -98,21 +100,22 @@ namespace Draveza.Board
                             && frame.CommandId == "EN")
                         {
                             Log($"Cleaning history of recevied notifications who've been treated", LogLevel.Debug);
-                            _traitedNotif.Clear();
+                            lock (_lock) _traitedNotif.Clear();
                         }
 
-                        _receivedAck.Remove(frame.Id);
+                        _receivedAck.TryRemove(frame.Id, out _);
 
                         return result;
                     }
                     else Log($"[DravezaBoardProtocol] - SendFrame [{frame.Id}] - Ack NOT received", LogLevel.Debug);
-                    
+
+                    _receivedAck.TryRemove(frame.Id, out _);
                     return false;
                 }
 
                 Log($"[DravezaBoardProtocol] - SendFrame [{frame.Id}] - Can't write frame", LogLevel.Error);
 
-                _receivedAck.Remove(frame.Id);
+                _receivedAck.TryRemove(frame.Id, out _);
                 return false;
             });
         }
@@ -149,7 +152,7 @@ namespace Draveza.Board
             {
                 Log($"[DravezaBoardProtocol] - InternalSendFrame [{frame.Id}] - Can't send frame", LogLevel.Error);
 
-                _receivedAnswer.Remove(id);
+                _receivedAnswer.TryRemove(id, out _);
                 return await Task.FromResult((false, new byte[0]));
             }
 
@@ -158,7 +161,7 @@ namespace Draveza.Board
             if (_receivedAnswer[id].Event.WaitOne(waitAnswerTimeOut))
             {
                 var dataReceived = _receivedAnswer[id].Data;
-                _receivedAnswer.Remove(id);
+                _receivedAnswer.TryRemove(id, out _);
                 Log($"[DravezaBoardProtocol] - InternalSendFrame [{frame.Id}] - answerReceived - Data = {DataToString(dataReceived)}", LogLevel.Debug);
                 try
                 {
@@ -173,6 +176,7 @@ namespace Draveza.Board
             }
 
             Log($"[DravezaBoardProtocol] - InternalSendFrame [{frame.Id}] - answerReceived Error", LogLevel.Error);
+            _receivedAnswer.TryRemove(id, out _);
 
             return await Task.FromResult((false, new byte[0]));
         }
@@ -296,7 +300,7 @@ namespace Draveza.Board
                                 Log($"[DravezaBoardProtocol] - ProcessFrames - Ack received - {result.Item2}", LogLevel.Message);
 
                                 // Acks for Ids with no pending send are ignored.
-                                if (_receivedAck.ContainsKey(result.Item2.Id))
+                                if (_receivedAck.TryGetValue(result.Item2.Id, out var ackInfos))
                                 {
                                     AckFrame frame = (AckFrame)result.Item2;
 
@@ -308,8 +312,8 @@ namespace Draveza.Board
                                     l.Add(r);
                                     l.Add(c);
 
-                                    _receivedAck[result.Item2.Id].Data = l.ToArray();
-                                    _receivedAck[result.Item2.Id].Event.Set();
+                                    ackInfos.Data = l.ToArray();
+                                    ackInfos.Event.Set();
                                 }
                             }
                             else if (result.Item2.FrameType == FrameType.CommandAnswer)
@@ -317,12 +321,12 @@ namespace Draveza.Board
                                 Log($"[DravezaBoardProtocol] - ProcessFrames - CommandAnswer received - {DateTime.Now} - {result.Item2}", LogLevel.Message);
 
                                 // Answers for unknown Ids are logged and not acknowledged.
-                                if (_receivedAnswer.ContainsKey(result.Item2.Id))
+                                if (_receivedAnswer.TryGetValue(result.Item2.Id, out var answerInfos))
                                 {
                                     Log($"[DravezaBoardProtocol] - ProcessFrames - CommandAnswer found frame Id={result.Item2.Id} - {result.Item2}", LogLevel.Debug);
                                     
-                                    _receivedAnswer[result.Item2.Id].Data = result.Item2.Data;
-                                    bool eventResult = _receivedAnswer[result.Item2.Id].Event.Set();
+                                    answerInfos.Data = result.Item2.Data;
+                                    bool eventResult = answerInfos.Event.Set();
                                     Log($"[DravezaBoardProtocol] - ProcessFrames - EventAnswerHappen ={eventResult} for frame {result.Item2.Id}", LogLevel.Debug);
 
                                     // The answer is acked after the waiting sender is released. On
