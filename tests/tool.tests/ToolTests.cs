@@ -120,7 +120,9 @@ namespace tool.tests
         [Fact]
         public void RefusedPaymentShowsTheErrorAndTheSessionCanBeClosed()
         {
-            _page.Host.EditConfig("payment-device-test.json", j => j["Result"] = false);
+            // The refusal comes 3 s after open, so the status the tool reads after its open is
+            // in before the streamed Error, also on a slow machine.
+            _page.Host.EditConfig("payment-device-test.json", j => { j["Result"] = false; j["TimeMsToInsert"] = 3000; });
             _page.StartService();
             var cut = _page.Render();
             cut.WaitForAssertion(() => Assert.Contains("Available - ", cut.Find(".device").TextContent), Wait);
