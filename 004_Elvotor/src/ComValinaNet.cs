@@ -460,8 +460,6 @@ namespace Elvotor
             /* Dynamic loading that failed, extract from Assembly to a new tmp dir that only this user can write */
             string libDirName = string.Format("{0}.{1}.{2}", assemblyName.Name, assemblyName.ProcessorArchitecture, assemblyName.Version);
             string tempAssemblyPath = System.IO.Directory.CreateTempSubdirectory(libDirName + ".").FullName;
-            if (!System.IO.Directory.Exists(tempAssemblyPath))
-                System.IO.Directory.CreateDirectory(tempAssemblyPath);
 
             byte[] libFileBytes;
 

@@ -226,10 +226,6 @@ namespace Elvotor
             // "<assembly name>.<processor architecture>.<assembly version>." and a random suffix,
             // so no other user can plant or swap the library that is loaded.
             string tmpFolderPath = Directory.CreateTempSubdirectory(resFolderName + ".").FullName;
-            if (!Directory.Exists(tmpFolderPath))
-            {
-                Directory.CreateDirectory(tmpFolderPath);
-            }
 
             // Every manifest resource is written out and tried as a library, in the order
             // GetManifestResourceNames returns them. The first one that loads with all exports
